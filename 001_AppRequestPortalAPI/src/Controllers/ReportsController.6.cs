@@ -1,0 +1,82 @@
+using System.Security.Claims;
+using Azure.Identity;
+using Azure.ResourceManager;
+using Azure.ResourceManager.AppService;
+using Azure.ResourceManager.AppService.Models;
+using Azure.Core;
+using AppRequestPortal.Core.DTOs;
+using AppRequestPortal.Core.Interfaces;
+using AppRequestPortal.Core.Models;
+using AppRequestPortal.Core.Enums;
+using AppRequestPortal.Infrastructure.Data;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using AppRequestPortal.API.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace AppRequestPortal.API.Controllers;
+
+public partial class ReportsController : ControllerBase
+{
+    /// <summary>
+    ///       Gets summary counts of app requests by status (admin only)
+    /// </summary>
+    public async Task<IActionResult> GetSummary()
+    {
+        // Checked before any query runs, so non-admins never reach the database.
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { message = "Admin access required" });
+
+        try
+        {
+            // Captured once so the 30-day, 90-day and one-year windows share one reference
+            // instant. The windows overlap: a request completed 10 days ago counts in all three.
+            var now = DateTime.UtcNow;
+            // No filter is applied, so every request is counted.
+            var query = _dbContext.AppRequests;
+
+            // Each count is a separate query, awaited one at a time because a DbContext does not
+            // allow concurrent operations. The counts are not one snapshot, so rows changing
+            // between queries can make the status totals differ from TotalRequests.
+            var summary = new ReportsSummaryDto
+            {
+                TotalRequests = await query.CountAsync(),
+                PendingRequests = await query.CountAsync(r => r.Status == ApprovalStatus.Pending),
+                ApprovedRequests = await query.CountAsync(r => r.Status == ApprovalStatus.Approved),
+                RejectedRequests = await query.CountAsync(r => r.Status == ApprovalStatus.Rejected),
+                CompletedRequests = await query.CountAsync(r => r.Status == ApprovalStatus.Completed),
+                FailedRequests = await query.CountAsync(r => r.Status == ApprovalStatus.Failed),
+
+                Last30DaysCompleted = await query.CountAsync(r =>
+                    r.Status == ApprovalStatus.Completed && r.CompletedDate >= now.AddDays(-30)),
+                Last90DaysCompleted = await query.CountAsync(r =>
+                    r.Status == ApprovalStatus.Completed && r.CompletedDate >= now.AddDays(-90)),
+                LastYearCompleted = await query.CountAsync(r =>
+                    r.Status == ApprovalStatus.Completed && r.CompletedDate >= now.AddYears(-1)),
+
+                // Install status breakdown
+                PendingInstall = await query.CountAsync(r => r.InstallStatus == InstallDeploymentStatus.Pending),
+                Installing = await query.CountAsync(r => r.InstallStatus == InstallDeploymentStatus.Installing),
+                Installed = await query.CountAsync(r => r.InstallStatus == InstallDeploymentStatus.Installed),
+                InstallFailed = await query.CountAsync(r => r.InstallStatus == InstallDeploymentStatus.Failed),
+                CompletedInstalled = await query.CountAsync(r =>
+                    r.Status == ApprovalStatus.Completed && r.InstallStatus == InstallDeploymentStatus.Installed),
+                CompletedDeploying = await query.CountAsync(r =>
+                    r.Status == ApprovalStatus.Completed && 
+                    (r.InstallStatus == InstallDeploymentStatus.Pending || r.InstallStatus == InstallDeploymentStatus.Installing)),
+                CompletedInstallFailed = await query.CountAsync(r =>
+                    r.Status == ApprovalStatus.Completed && r.InstallStatus == InstallDeploymentStatus.Failed)
+            };
+
+            return Ok(summary);
+        }
+        catch (Exception ex)
+        {
+            // The exception detail goes only to the log. The client gets a generic message.
+            _logger.LogError(ex, "Error retrieving reports summary");
+            return StatusCode(500, new { message = "Error retrieving reports summary" });
+        }
+    }
+}

@@ -1,0 +1,104 @@
+using System;
+using System.Linq;
+using System.Security.Claims;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using AppRequestPortal.Infrastructure.Data;
+using AppRequestPortal.Core.Models;
+using AppRequestPortal.Core.Interfaces;
+
+namespace AppRequestPortal.API.Controllers
+{
+    public partial class ReportsController : ControllerBase
+    {
+        private async Task<IActionResult> GetUsersWithRequestCount(string? search)
+        {
+            if (!await IsAdminAsync())
+            {
+                return StatusCode(403, new { message = "Admin access required" });
+            }
+
+            try
+            {
+                // Grouping on all three fields means one user whose email or display name changed
+                // appears as separate rows, each with its own count.
+                var query = _dbContext.AppRequests
+                    .GroupBy(r => new { r.UserId, r.UserEmail, r.UserDisplayName })
+                    .Select(g => new UserSearchResultDto
+                    {
+                        UserId = g.Key.UserId,
+                        Email = g.Key.UserEmail,
+                        DisplayName = g.Key.UserDisplayName,
+                        RequestCount = g.Count()
+                    });
+
+                if (!string.IsNullOrWhiteSpace(search))
+                {
+                    var searchLower = search.ToLower();
+                    // The filter runs on the grouped rows before Take, so the fifty returned are
+                    // the top matches rather than matches within an overall top fifty. Lowering
+                    // both sides makes the match case-insensitive.
+                    query = query.Where(u =>
+                        u.Email.ToLower().Contains(searchLower) ||
+                        u.DisplayName.ToLower().Contains(searchLower));
+                }
+
+                // Ordering must come before Take so the cut keeps the highest counts. Equal counts
+                // have no fixed order, so ties at the boundary may vary between calls.
+                var users = await query
+                    .OrderByDescending(u => u.RequestCount)
+                    .Take(50)
+                    .ToListAsync();
+
+                return Ok(users);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error searching users for reports");
+                // The response carries only a generic message, and the exception details go to the
+                // log.
+                return StatusCode(500, new { message = "Error searching users" });
+            }
+        }
+    }
+
+    public record ReportsSummaryDto
+    {
+        public int TotalRequests { get; init; }
+        public int PendingRequests { get; init; }
+        public int ApprovedRequests { get; init; }
+        public int RejectedRequests { get; init; }
+        public int CompletedRequests { get; init; }
+        public int FailedRequests { get; init; }
+        public int Last30DaysCompleted { get; init; }
+        public int Last90DaysCompleted { get; init; }
+        public int LastYearCompleted { get; init; }
+        public int PendingInstall { get; init; }
+        public int Installing { get; init; }
+        public int Installed { get; init; }
+        public int InstallFailed { get; init; }
+        public int CompletedInstalled { get; init; }
+        public int CompletedDeploying { get; init; }
+        public int CompletedInstallFailed { get; init; }
+    }
+
+    public record RoiReportDto
+    {
+        public int CompletedRequests { get; init; }
+        public decimal CostPerTicket { get; init; }
+        public decimal TotalSavings { get; init; }
+        public string CurrencyCode { get; init; } = "USD";
+        public string CurrencySymbol { get; init; } = "$";
+        public string TimePeriod { get; init; } = "all";
+    }
+
+    public record AppSummaryDto
+    {
+        public string Id { get; init; } = string.Empty;
+        public string DisplayName { get; init; } = string.Empty;
+        public int RequestCount { get; init; }
+    }
+}

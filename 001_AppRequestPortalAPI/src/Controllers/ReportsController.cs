@@ -1,0 +1,689 @@
+using System.Security.Claims;
+using AppRequestPortal.Core.Interfaces;
+using AppRequestPortal.Core.Models;
+using AppRequestPortal.Infrastructure.Data;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+
+namespace AppRequestPortal.API.Controllers;
+
+[ApiController]
+[Route("api/[controller]")]
+[Authorize]
+public partial class ReportsController : ControllerBase
+{
+    private readonly IPortalSettingsService _settingsService;
+    private readonly IAzureADService _azureADService;
+    private readonly IConfiguration _configuration;
+    private readonly ILogger<ReportsController> _logger;
+    private readonly AppDbContext _dbContext;
+
+    public ReportsController(
+        IPortalSettingsService settingsService,
+        IAzureADService azureADService,
+        IConfiguration configuration,
+        ILogger<ReportsController> logger,
+        AppDbContext dbContext)
+    {
+        _settingsService = settingsService;
+        _azureADService = azureADService;
+        _configuration = configuration;
+        _logger = logger;
+        _dbContext = dbContext;
+    }
+
+    private string? GetUserId()
+    {
+        return User.FindFirstValue("oid")
+            ?? User.FindFirstValue("http://schemas.microsoft.com/identity/claims/objectidentifier")
+            ?? User.FindFirstValue(ClaimTypes.NameIdentifier);
+    }
+
+    private async Task<bool> IsAdminAsync()
+    {
+        var settings = await _settingsService.GetSettingsAsync();
+        var adminGroupId = settings.AdminGroupId;
+        if (string.IsNullOrEmpty(adminGroupId))
+            adminGroupId = _configuration["AppSettings:AdminGroupId"];
+        
+        if (string.IsNullOrEmpty(adminGroupId))
+            return true;
+
+        var userId = GetUserId();
+        if (string.IsNullOrEmpty(userId))
+            return false;
+
+        return await _azureADService.IsUserInGroupAsync(userId, adminGroupId);
+    }
+
+    [HttpGet("summary")]
+    public async Task<IActionResult> GetSummary()
+    {
+        try
+        {
+            var counts = await _dbContext.AppRequests
+                .GroupBy(r => r.Status)
+                .Select(g => new { Status = g.Key, Count = g.Count() })
+                .ToListAsync();
+
+            var totalRequests = counts.Sum(c => c.Count);
+            var pendingRequests = counts.FirstOrDefault(c => c.Status == RequestStatus.Pending)?.Count ?? 0;
+            var processingRequests = counts.FirstOrDefault(c => c.Status == RequestStatus.Processing)?.Count ?? 0;
+            var completedRequests = counts.FirstOrDefault(c => c.Status == RequestStatus.Completed)?.Count ?? 0;
+            var rejectedRequests = counts.FirstOrDefault(c => c.Status == RequestStatus.Rejected)?.Count ?? 0;
+            var failedRequests = counts.FirstOrDefault(c => c.Status == RequestStatus.Failed)?.Count ?? 0;
+            var requiresManualInstallRequests = counts.FirstOrDefault(c => c.Status == RequestStatus.RequiresManualInstall)?.Count ?? 0;
+
+            var cutoff = DateTime.UtcNow.AddDays(-30);
+            var dailyCounts = await _dbContext.AppRequests
+                .Where(r => r.RequestedDate >= cutoff)
+                .GroupBy(r => r.RequestedDate.Date)
+                .Select(g => new { Date = g.Key, Count = g.Count() })
+                .ToListAsync();
+
+            var dailyData = new List<object>();
+            for (var date = cutoff.Date; date <= DateTime.UtcNow.Date; date = date.AddDays(1))
+            {
+                var dayData = dailyCounts.FirstOrDefault(d => d.Date == date);
+                dailyData.Add(new { date = date.ToString("yyyy-MM-dd"), count = dayData?.Count ?? 0 });
+            }
+
+            return Ok(new
+            {
+                totalRequests,
+                pendingRequests,
+                processingRequests,
+                completedRequests,
+                rejectedRequests,
+                failedRequests,
+                requiresManualInstallRequests,
+                dailyRequests = dailyData
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error retrieving summary");
+            return StatusCode(500, new { error = "Error retrieving summary" });
+        }
+    }
+
+    [HttpGet("trending")]
+    public async Task<IActionResult> GetTrending([FromQuery] int days = 30)
+    {
+        try
+        {
+            var cutoff = DateTime.UtcNow.AddDays(-days);
+            var dailyCounts = await _dbContext.AppRequests
+                .Where(r => r.RequestedDate >= cutoff)
+                .GroupBy(r => r.RequestedDate.Date)
+                .Select(g => new { Date = g.Key, Count = g.Count() })
+                .ToListAsync();
+
+            var result = new List<object>();
+            for (var date = cutoff.Date; date <= DateTime.UtcNow.Date; date = date.AddDays(1))
+            {
+                var dayData = dailyCounts.FirstOrDefault(d => d.Date == date);
+                result.Add(new { date = date.ToString("yyyy-MM-dd"), count = dayData?.Count ?? 0 });
+            }
+
+            return Ok(result);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error retrieving trending data");
+            return StatusCode(500, new { error = "Error retrieving trending data" });
+        }
+    }
+
+    [HttpGet("install-status")]
+    public async Task<IActionResult> GetInstallStatusSummary()
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        try
+        {
+            var requests = await _dbContext.AppRequests
+                .Include(r => r.App)
+                .Where(r => r.InstallStatus != AppInstallStatus.NotApplicable)
+                .OrderByDescending(r => r.InstallStatusLastChecked ?? r.RequestedDate)
+                .Take(100)
+                .Select(r => new InstallStatusItemDto
+                {
+                    RequestId = r.Id,
+                    UserId = r.RequestedOnBehalfOfUserId ?? r.UserId,
+                    AppName = r.App.DisplayName,
+                    UserEmail = r.RequestedOnBehalfOfEmail ?? r.UserEmail,
+                    UserDisplayName = r.RequestedOnBehalfOfDisplayName ?? r.UserDisplayName,
+                    DeviceName = r.DeviceName,
+                    InstallStatus = r.InstallStatus.ToString(),
+                    ErrorMessage = r.InstallStatusErrorMessage,
+                    LastChecked = r.InstallStatusLastChecked,
+                    RequestedDate = r.RequestedDate
+                })
+                .ToListAsync();
+
+            var summary = new InstallStatusSummaryDto
+            {
+                PendingInstall = requests.Count(r => r.InstallStatus == "PendingInstall"),
+                Installing = requests.Count(r => r.InstallStatus == "Installing"),
+                Installed = requests.Count(r => r.InstallStatus == "Installed"),
+                InstallFailed = requests.Count(r => r.InstallStatus == "InstallFailed"),
+                RecentItems = requests.Take(20).ToList()
+            };
+
+            return Ok(summary);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error retrieving install status summary");
+            return StatusCode(500, new { error = "Error retrieving install status summary" });
+        }
+    }
+
+    [HttpGet("user-details/{userId}")]
+    public async Task<IActionResult> GetUserDetails(string userId)
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        try
+        {
+            var user = await _azureADService.GetUserDetailsAsync(userId);
+            if (user == null)
+                return NotFound(new { error = "User not found" });
+            return Ok(user);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error retrieving user details for {UserId}", userId);
+            return StatusCode(500, new { error = "Error retrieving user details" });
+        }
+    }
+
+    [HttpPost("user-details/batch")]
+    public async Task<IActionResult> GetUserDetailsBatch([FromBody] List<string> userIds)
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        if (userIds == null || !userIds.Any())
+            return BadRequest(new { error = "User IDs are required" });
+
+        try
+        {
+            var userIdList = userIds.Take(50).ToList();
+            var details = await _azureADService.GetUserDetailsBatchAsync(userIdList);
+            return Ok(details);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error retrieving batch user details");
+            return StatusCode(500, new { error = "Error retrieving user details" });
+        }
+    }
+
+    [HttpGet("roi")]
+    public async Task<IActionResult> GetRoi([FromQuery] string period = "all")
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        try
+        {
+            var settings = await _settingsService.GetSettingsAsync();
+            var now = DateTime.UtcNow;
+            var query = _dbContext.AppRequests.Where(r => r.Status == RequestStatus.Completed);
+
+            query = period switch
+            {
+                "30days" => query.Where(r => r.CompletedDate >= now.AddDays(-30)),
+                "90days" => query.Where(r => r.CompletedDate >= now.AddDays(-90)),
+                "year" => query.Where(r => r.CompletedDate >= now.AddYears(-1)),
+                _ => query
+            };
+
+            var completedRequests = await query.CountAsync();
+            var costPerTicket = settings.HelpDeskCostPerTicket;
+            var totalSavings = completedRequests * costPerTicket;
+
+            return Ok(new RoiReportDto
+            {
+                CompletedRequests = completedRequests,
+                CostPerTicket = costPerTicket,
+                TotalSavings = totalSavings,
+                CurrencyCode = settings.CurrencyCode,
+                CurrencySymbol = settings.CurrencySymbol,
+                TimePeriod = period
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error retrieving ROI report");
+            return StatusCode(500, new { error = "Error retrieving ROI report" });
+        }
+    }
+
+    [HttpGet("apps")]
+    public async Task<IActionResult> GetAppsForReports([FromQuery] bool onlyWithRequests = false)
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        try
+        {
+            var appsQuery = _dbContext.Apps.Select(a => new AppSummaryDto
+            {
+                Id = a.Id,
+                DisplayName = a.DisplayName,
+                RequestCount = a.AppRequests.Count
+            });
+
+            if (onlyWithRequests)
+                appsQuery = appsQuery.Where(a => a.RequestCount > 0);
+
+            var apps = await appsQuery.OrderByDescending(a => a.RequestCount).ThenBy(a => a.DisplayName).ToListAsync();
+            return Ok(apps);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error retrieving apps for reports");
+            return StatusCode(500, new { error = "Error retrieving apps for reports" });
+        }
+    }
+
+    [HttpGet("by-app/{appId}")]
+    public async Task<IActionResult> GetAppReport(string appId)
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        try
+        {
+            var app = await _dbContext.Apps
+                .Include(a => a.AppRequests)
+                .FirstOrDefaultAsync(a => a.Id == appId);
+
+            if (app == null)
+                return NotFound(new { error = "App not found" });
+
+            var report = new AppReportDto
+            {
+                AppId = app.Id,
+                AppName = app.DisplayName,
+                TotalRequests = app.AppRequests.Count,
+                Completed = app.AppRequests.Count(r => r.Status == RequestStatus.Completed),
+                Pending = app.AppRequests.Count(r => r.Status == RequestStatus.Pending),
+                Rejected = app.AppRequests.Count(r => r.Status == RequestStatus.Rejected),
+                Requests = app.AppRequests
+                    .OrderByDescending(r => r.RequestedDate)
+                    .Select(r => new AppRequestSummaryDto
+                    {
+                        RequestId = r.Id,
+                        UserId = r.UserId,
+                        UserEmail = r.UserEmail,
+                        UserDisplayName = r.UserDisplayName,
+                        Status = r.Status.ToString(),
+                        InstallStatus = r.InstallStatus.ToString(),
+                        RequestedDate = r.RequestedDate,
+                        CompletedDate = r.CompletedDate
+                    })
+                    .ToList()
+            };
+
+            return Ok(report);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error retrieving app report for {AppId}", appId);
+            return StatusCode(500, new { error = "Error retrieving app report" });
+        }
+    }
+
+    [HttpGet("users/search")]
+    public async Task<IActionResult> SearchUsers([FromQuery] string search)
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        if (string.IsNullOrWhiteSpace(search) || search.Length < 2)
+            return BadRequest(new { error = "Search query must be at least 2 characters" });
+
+        try
+        {
+            var users = await _dbContext.AppRequests
+                .Select(r => new
+                {
+                    r.UserId,
+                    r.UserEmail,
+                    r.UserDisplayName
+                })
+                .Distinct()
+                .Where(r => (r.UserEmail != null && r.UserEmail.ToLower().Contains(search.ToLower())) ||
+                            (r.UserDisplayName != null && r.UserDisplayName.ToLower().Contains(search.ToLower())))
+                .OrderBy(r => r.UserDisplayName)
+                .Take(20)
+                .ToListAsync();
+
+            var uniqueUsers = users
+                .GroupBy(r => r.UserId)
+                .Select(g => g.First())
+                .Select(u => new { id = u.UserId, displayName = u.UserDisplayName, email = u.UserEmail })
+                .ToList();
+
+            return Ok(uniqueUsers);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error searching users for reports");
+            return StatusCode(500, new { error = "Error searching users" });
+        }
+    }
+
+    [HttpGet("by-user/{userId}")]
+    public async Task<IActionResult> GetUserReport(string userId)
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        try
+        {
+            var requests = await _dbContext.AppRequests
+                .Include(r => r.App)
+                .Where(r => r.UserId == userId)
+                .OrderByDescending(r => r.RequestedDate)
+                .ToListAsync();
+
+            if (!requests.Any())
+                return NotFound(new { error = "No requests found for this user" });
+
+            var firstRequest = requests.First();
+            var userDetails = await _azureADService.GetUserDetailsAsync(userId);
+
+            var report = new UserReportDto
+            {
+                UserId = userId,
+                UserEmail = firstRequest.UserEmail,
+                UserDisplayName = firstRequest.UserDisplayName,
+                TotalRequests = requests.Count,
+                Requests = requests.Select(r => new UserAppRequestDto
+                {
+                    RequestId = r.Id,
+                    AppId = r.AppId,
+                    AppName = r.App?.DisplayName ?? "Unknown",
+                    Status = r.Status.ToString(),
+                    InstallStatus = r.InstallStatus.ToString(),
+                    RequestedDate = r.RequestedDate,
+                    CompletedDate = r.CompletedDate
+                }).ToList(),
+                Department = userDetails?.Department,
+                OfficeLocation = userDetails?.OfficeLocation,
+                JobTitle = userDetails?.JobTitle,
+                MobilePhone = userDetails?.MobilePhone,
+                BusinessPhone = userDetails?.BusinessPhone,
+                ManagerDisplayName = userDetails?.ManagerDisplayName,
+                ManagerEmail = userDetails?.ManagerEmail
+            };
+
+            return Ok(report);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error retrieving user report for {UserId}", userId);
+            return StatusCode(500, new { error = "Error retrieving user report" });
+        }
+    }
+
+    [HttpGet("approvals")]
+    public async Task<IActionResult> GetApprovalReport()
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        try
+        {
+            var approvalRequests = await _dbContext.AppRequests
+                .Include(r => r.App)
+                .Where(r => r.RequiresApproval)
+                .OrderByDescending(r => r.RequestedDate)
+                .Select(r => new
+                {
+                    requestId = r.Id,
+                    userId = r.UserId,
+                    userEmail = r.UserEmail,
+                    userDisplayName = r.UserDisplayName,
+                    appId = r.AppId,
+                    appName = r.App.DisplayName,
+                    status = r.Status.ToString(),
+                    installStatus = r.InstallStatus.ToString(),
+                    approvalStatus = r.ApprovalStatus != null ? r.ApprovalStatus.Result.ToString() : "Pending",
+                    highRisk = r.ApprovalStatus != null ? r.ApprovalStatus.HighRisk : false,
+                    requestedDate = r.RequestedDate,
+                    completedDate = r.CompletedDate,
+                    completedBy = r.CompletedBy
+                })
+                .ToListAsync();
+
+            var summary = new
+            {
+                total = approvalRequests.Count,
+                pending = approvalRequests.Count(r => r.status == "Pending"),
+                approved = approvalRequests.Count(r => r.approvalStatus == "Approved"),
+                rejected = approvalRequests.Count(r => r.approvalStatus == "Rejected"),
+                highRisk = approvalRequests.Count(r => r.highRisk),
+                requests = approvalRequests
+            };
+
+            return Ok(summary);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error retrieving approval report");
+            return StatusCode(500, new { error = "Error retrieving approval report" });
+        }
+    }
+
+    [HttpGet("export/all-requests")]
+    public async Task<IActionResult> ExportAllRequests()
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        try
+        {
+            var requests = await _dbContext.AppRequests
+                .Include(r => r.App)
+                .OrderByDescending(r => r.RequestedDate)
+                .ToListAsync();
+
+            var csv = new System.Text.StringBuilder();
+            csv.AppendLine("Request ID,User ID,User Email,User Display Name,App ID,App Name,Status,Install Status,Error Message,Requested Date,Completed Date,Completed By");
+            
+            foreach (var r in requests)
+            {
+                csv.AppendLine($"\"{r.Id}\",\"{r.UserId}\",{CsvEscape(r.UserEmail)},{CsvEscape(r.UserDisplayName)},\"{r.AppId}\",{CsvEscape(r.App?.DisplayName)},\"{r.Status}\",\"{r.InstallStatus}\",{CsvEscape(r.InstallStatusErrorMessage)},\"{r.RequestedDate:yyyy-MM-dd HH:mm:ss}\",\"{r.CompletedDate:yyyy-MM-dd HH:mm:ss}\",{CsvEscape(r.CompletedBy)}");
+            }
+
+            return File(System.Text.Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", $"all-requests-{DateTime.UtcNow:yyyyMMdd}.csv");
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error exporting all requests");
+            return StatusCode(500, new { error = "Error exporting all requests" });
+        }
+    }
+
+    [HttpGet("export/by-app/{appId}")]
+    public async Task<IActionResult> ExportAppReport(string appId)
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        try
+        {
+            var app = await _dbContext.Apps
+                .Include(a => a.AppRequests)
+                .FirstOrDefaultAsync(a => a.Id == appId);
+
+            if (app == null)
+                return NotFound(new { error = "App not found" });
+
+            var csv = new System.Text.StringBuilder();
+            csv.AppendLine($"App: {app.DisplayName}");
+            csv.AppendLine($"Exported: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}");
+            csv.AppendLine();
+            csv.AppendLine("Request ID,User ID,User Email,User Display Name,Device Name,Status,Install Status,Error Message,Requested Date,Completed Date,Completed By");
+            
+            foreach (var r in app.AppRequests.OrderByDescending(r => r.RequestedDate))
+            {
+                csv.AppendLine($"\"{r.Id}\",\"{r.UserId}\",{CsvEscape(r.UserEmail)},{CsvEscape(r.UserDisplayName)},{CsvEscape(r.DeviceName)},\"{r.Status}\",\"{r.InstallStatus}\",{CsvEscape(r.InstallStatusErrorMessage)},\"{r.RequestedDate:yyyy-MM-dd HH:mm:ss}\",\"{r.CompletedDate:yyyy-MM-dd HH:mm:ss}\",{CsvEscape(r.CompletedBy)}");
+            }
+
+            return File(System.Text.Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", $"app-report-{app.DisplayName}-{DateTime.UtcNow:yyyyMMdd}.csv");
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error exporting app report for {AppId}", appId);
+            return StatusCode(500, new { error = "Error exporting app report" });
+        }
+    }
+
+    [HttpGet("export/by-user/{userId}")]
+    public async Task<IActionResult> ExportUserReport(string userId)
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        try
+        {
+            var requests = await _dbContext.AppRequests
+                .Include(r => r.App)
+                .Where(r => r.UserId == userId)
+                .OrderByDescending(r => r.RequestedDate)
+                .ToListAsync();
+
+            if (!requests.Any())
+                return NotFound(new { error = "No requests found for this user" });
+
+            var firstRequest = requests.First();
+
+            var csv = new System.Text.StringBuilder();
+            csv.AppendLine($"User: {firstRequest.UserDisplayName ?? firstRequest.UserEmail}");
+            csv.AppendLine($"Email: {firstRequest.UserEmail}");
+            csv.AppendLine($"User ID: {userId}");
+            csv.AppendLine($"Total Requests: {requests.Count}");
+            csv.AppendLine($"Exported: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}");
+            csv.AppendLine();
+            csv.AppendLine("Request ID,App ID,App Name,Device Name,Status,Install Status,Error Message,Requested Date,Completed Date");
+            
+            foreach (var r in requests)
+            {
+                csv.AppendLine($"\"{r.Id}\",\"{r.AppId}\",{CsvEscape(r.App?.DisplayName)},{CsvEscape(r.DeviceName)},\"{r.Status}\",\"{r.InstallStatus}\",{CsvEscape(r.InstallStatusErrorMessage)},\"{r.RequestedDate:yyyy-MM-dd HH:mm:ss}\",\"{r.CompletedDate:yyyy-MM-dd HH:mm:ss}\"");
+            }
+
+            return File(System.Text.Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", $"user-report-{userId[..8]}-{DateTime.UtcNow:yyyyMMdd}.csv");
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error exporting user report for {UserId}", userId);
+            return StatusCode(500, new { error = "Error exporting user report" });
+        }
+    }
+
+    [HttpGet("export/approvals")]
+    public async Task<IActionResult> ExportApprovalReport()
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        try
+        {
+            var approvalRequests = await _dbContext.AppRequests
+                .Include(r => r.App)
+                .Where(r => r.RequiresApproval)
+                .OrderByDescending(r => r.RequestedDate)
+                .Select(r => new
+                {
+                    r.Id,
+                    r.UserId,
+                    r.UserEmail,
+                    r.UserDisplayName,
+                    r.AppId,
+                    AppName = r.App.DisplayName,
+                    Status = r.Status.ToString(),
+                    ApprovalStatus = r.ApprovalStatus != null ? r.ApprovalStatus.Result.ToString() : "Pending",
+                    HighRisk = r.ApprovalStatus != null ? r.ApprovalStatus.HighRisk : false,
+                    r.RequestedDate,
+                    r.CompletedDate,
+                    r.CompletedBy,
+                    r.ApprovalStatus.ApproverNotes,
+                    r.ApprovalStatus.BusinessJustification
+                })
+                .ToListAsync();
+
+            var csv = new System.Text.StringBuilder();
+            csv.AppendLine("Request ID,User ID,User Email,User Display Name,App ID,App Name,Status,Approval Status,High Risk,Requested Date,Completed Date,Completed By,Approver Notes,Business Justification");
+            
+            foreach (var r in approvalRequests)
+            {
+                csv.AppendLine($"\"{r.Id}\",\"{r.UserId}\",{CsvEscape(r.UserEmail)},{CsvEscape(r.UserDisplayName)},\"{r.AppId}\",{CsvEscape(r.AppName)},\"{r.Status}\",\"{r.ApprovalStatus}\",\"{r.HighRisk}\",\"{r.RequestedDate:yyyy-MM-dd HH:mm:ss}\",\"{r.CompletedDate:yyyy-MM-dd HH:mm:ss}\",{CsvEscape(r.CompletedBy)},{CsvEscape(r.ApproverNotes)},{CsvEscape(r.BusinessJustification)}");
+            }
+
+            return File(System.Text.Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", $"approval-report-{DateTime.UtcNow:yyyyMMdd}.csv");
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error exporting approval report");
+            return StatusCode(500, new { error = "Error exporting approval report" });
+        }
+    }
+
+    [HttpGet("export/apps-summary")]
+    public async Task<IActionResult> ExportAppsSummary()
+    {
+        if (!await IsAdminAsync())
+            return StatusCode(403, new { error = "Admin access required" });
+
+        try
+        {
+            var apps = await _dbContext.Apps
+                .Select(a => new
+                {
+                    a.Id,
+                    a.DisplayName,
+                    RequestCount = a.AppRequests.Count,
+                    CompletedCount = a.AppRequests.Count(r => r.Status == RequestStatus.Completed),
+                    PendingCount = a.AppRequests.Count(r => r.Status == RequestStatus.Pending),
+                    RejectedCount = a.AppRequests.Count(r => r.Status == RequestStatus.Rejected),
+                    RequiresApproval = a.RequiresApproval
+                })
+                .OrderByDescending(a => a.RequestCount)
+                .ToListAsync();
+
+            var csv = new System.Text.StringBuilder();
+            csv.AppendLine("App ID,App Name,Requires Approval,Total Requests,Completed,Pending,Rejected,Completion Rate");
+            
+            foreach (var a in apps)
+            {
+                var completionRate = a.RequestCount > 0 ? (int)((double)a.CompletedCount / a.RequestCount * 100) : 0;
+                csv.AppendLine($"\"{a.Id}\",{CsvEscape(a.DisplayName)},\"{a.RequiresApproval}\",\"{a.RequestCount}\",\"{a.CompletedCount}\",\"{a.PendingCount}\",\"{a.RejectedCount}\",\"{completionRate}%\"");
+            }
+
+            return File(System.Text.Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", $"apps-summary-{DateTime.UtcNow:yyyyMMdd}.csv");
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error exporting apps summary");
+            return StatusCode(500, new { error = "Error exporting apps summary" });
+        }
+    }
+
+    private static string CsvEscape(string? value)
+    {
+        if (string.IsNullOrEmpty(value)) return "";
+        if (value.Contains(',') || value.Contains('\n') || value.Contains('\r') || value.Contains('"'))
+            return $"\"{value.Replace("\"", "\"\"")}\"";
+        return value;
+    }
+}

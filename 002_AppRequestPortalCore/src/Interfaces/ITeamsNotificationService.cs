@@ -1,0 +1,39 @@
+using AppRequestPortal.Core.Models;
+
+namespace AppRequestPortal.Core.Interfaces;
+
+/// <summary>
+/// Service for sending Microsoft Teams notifications
+/// </summary>
+public interface ITeamsNotificationService
+{
+    /// <summary>
+    /// Sends notification when a request requires approval
+    /// </summary>
+    Task SendApprovalRequiredAsync(AppRequest request, IEnumerable<ApproverInfo> approvers);
+
+    /// <summary>
+    /// Sends notification when a request is approved
+    /// </summary>
+    Task SendRequestApprovedAsync(AppRequest request);
+
+    /// <summary>
+    /// Sends notification when a request is rejected
+    /// </summary>
+    Task SendRequestRejectedAsync(AppRequest request);
+
+    /// <summary>
+    /// Sends notification when an app is installed
+    /// </summary>
+    Task SendAppInstalledAsync(AppRequest request);
+
+    /// <summary>
+    /// Sends notification when a package is published to Intune
+    /// </summary>
+    Task SendAppPublishedAsync(PackagingJob job, string creatorUserId);
+
+    /// <summary>
+    /// Sends a test notification to verify Teams notifications are configured correctly
+    /// </summary>
+    Task<bool> SendTestNotificationAsync(string userId);
+}
