@@ -74,8 +74,8 @@ public class ApprovalService : IApprovalService
         {
             foreach (var stage in app.ApprovalWorkflow.Stages.OrderBy(s => s.StageOrder))
             {
-                var stageType = app.ApprovalWorkflow.WorkflowType == ApprovalWorkflowType.Sequential
-                    ? ApprovalStageType.Sequential
+                var stageType = app.ApprovalWorkflow.WorkflowType == ApprovalWorkflowType.Linear
+                    ? ApprovalStageType.Linear
                     : ApprovalStageType.Pooled;
 
                 approvals.Add(new RequestApproval
@@ -244,7 +244,7 @@ public class ApprovalService : IApprovalService
 
                 if (!string.IsNullOrEmpty(app.IntuneAppId) && !app.IntuneAppId.StartsWith("winget-"))
                 {
-                    request.InstallStatus = InstallStatus.Pending;
+                    request.InstallStatus = InstallStatus.PendingInstall;
                 }
 
                 _logger.LogInformation(
@@ -254,7 +254,7 @@ public class ApprovalService : IApprovalService
             else
             {
                 request.Status = RequestStatus.Failed;
-                request.InstallStatus = InstallStatus.Failed;
+                request.InstallStatus = InstallStatus.InstallFailed;
                 request.InstallStatusErrorMessage = "Failed to add to target group";
                 _logger.LogError("Failed to add to group for request {RequestId}", requestId);
             }
@@ -266,7 +266,7 @@ public class ApprovalService : IApprovalService
             
             if (!string.IsNullOrEmpty(app.IntuneAppId) && !app.IntuneAppId.StartsWith("winget-"))
             {
-                request.InstallStatus = InstallStatus.Pending;
+                request.InstallStatus = InstallStatus.PendingInstall;
             }
         }
 
@@ -320,7 +320,7 @@ public class ApprovalService : IApprovalService
                 });
             }
         }
-        else if (currentApproval.StageType == ApprovalStageType.Sequential)
+        else if (currentApproval.StageType == ApprovalStageType.Linear)
         {
             info.Approvers.Add(new ApproverInfo
             {
@@ -398,7 +398,7 @@ public class ApprovalService : IApprovalService
             case ApprovalStageType.Manager:
                 return approval.ExpectedApproverUserId == userId;
 
-            case ApprovalStageType.Sequential:
+            case ApprovalStageType.Linear:
                 return approval.ExpectedApproverUserId == userId;
 
             case ApprovalStageType.Pooled:

@@ -66,13 +66,13 @@ public class ConditionEvaluator : IConditionEvaluator
             // rather than skipping it.
             return condition.Type switch
             {
-                ConditionType.AlwaysApply => true,
-                ConditionType.Disabled => false,
+                ConditionType.Always => true,
+                ConditionType.Never => false,
                 ConditionType.CostThreshold => EvaluateCostCondition(condition, app),
-                ConditionType.AppCategory => EvaluateCategoryCondition(condition, app),
-                ConditionType.Platform => EvaluatePlatformCondition(condition, app),
-                ConditionType.Publisher => EvaluatePublisherCondition(condition, app),
-                ConditionType.Department => EvaluateDepartmentCondition(condition, requesterInfo),
+                ConditionType.CategoryMatch => EvaluateCategoryCondition(condition, app),
+                ConditionType.PlatformMatch => EvaluatePlatformCondition(condition, app),
+                ConditionType.PublisherMatch => EvaluatePublisherCondition(condition, app),
+                ConditionType.RequesterDepartment => EvaluateDepartmentCondition(condition, requesterInfo),
                 _ => true // Default to required for unknown condition types
             };
         }
@@ -105,9 +105,9 @@ public class ConditionEvaluator : IConditionEvaluator
             ConditionOperator.Equals => appCost == threshold,
             ConditionOperator.NotEquals => appCost != threshold,
             ConditionOperator.GreaterThan => appCost > threshold,
-            ConditionOperator.GreaterThanOrEqual => appCost >= threshold,
+            ConditionOperator.GreaterThanOrEquals => appCost >= threshold,
             ConditionOperator.LessThan => appCost < threshold,
-            ConditionOperator.LessThanOrEqual => appCost <= threshold,
+            ConditionOperator.LessThanOrEquals => appCost <= threshold,
             _ => appCost >= threshold // Default behavior for unknown operators
         };
     }

@@ -65,7 +65,7 @@ public class SlaTrackingService : ISlaTrackingService
         report.BreachedSla = slaInfos.Count(s => s.IsBreached);
         report.CurrentlyPending = slaInfos.Count(s => s.Status != SlaStatus.Completed);
         // Includes pending breached requests, while AtRiskRequests below lists only AtRisk ones.
-        report.CurrentlyAtRisk = slaInfos.Count(s => s.Status == SlaStatus.AtRisk || s.Status == SlaStatus.Breached);
+        report.CurrentlyAtRisk = slaInfos.Count(s => s.Status == SlaStatus.Warning || s.Status == SlaStatus.Breached);
 
         // Calculate averages
         var completedRequests = slaInfos.Where(s => s.CompletedDate.HasValue).ToList();
@@ -88,7 +88,7 @@ public class SlaTrackingService : ISlaTrackingService
 
         // Get breached and at-risk requests
         report.BreachedRequests = slaInfos.Where(s => s.IsBreached).ToList();
-        report.AtRiskRequests = slaInfos.Where(s => s.Status == SlaStatus.AtRisk).ToList();
+        report.AtRiskRequests = slaInfos.Where(s => s.Status == SlaStatus.Warning).ToList();
 
         return report;
     }
@@ -105,7 +105,7 @@ public class SlaTrackingService : ISlaTrackingService
 
         return pendingRequests
             .Select(r => CalculateSlaInfo(r, settings))
-            .Where(s => s.Status == SlaStatus.AtRisk)
+            .Where(s => s.Status == SlaStatus.Warning)
             .ToList();
     }
 
@@ -174,7 +174,7 @@ public class SlaTrackingService : ISlaTrackingService
             }
             else if (elapsedHours >= warningHours)
             {
-                info.Status = SlaStatus.AtRisk;
+                info.Status = SlaStatus.Warning;
             }
             else
             {

@@ -89,7 +89,7 @@ public class UpdateDeploymentService
         var hasActiveDeployment = await _dbContext.UpdateDeployments
             .AnyAsync(d =>
                 d.AppId == appId &&
-                (d.Status == UpdateDeploymentStatus.Pending
+                (d.Status == UpdateDeploymentStatus.Packaging
                 || d.Status == UpdateDeploymentStatus.InProgress
                 || d.Status == UpdateDeploymentStatus.Paused));
         if (hasActiveDeployment)
@@ -138,7 +138,7 @@ public class UpdateDeploymentService
             AppId = appId,
             FromVersion = fromVersion,
             ToVersion = toVersion,
-            Status = UpdateDeploymentStatus.Pending,
+            Status = UpdateDeploymentStatus.Packaging,
             InitiatedBy = initiatedBy,
             MinSuccessRatePercent = ringConfig?.Template?.MinSuccessRatePercent ?? 95,
             MaxFailureRatePercent = ringConfig?.Template?.MaxFailureRatePercent ?? 10,
@@ -173,7 +173,7 @@ public class UpdateDeploymentService
                     AllowSnoozeRestart = ringDef.AllowSnoozeRestart,
                     SnoozeDurationMinutes = ringDef.SnoozeDurationMinutes,
                     UseDeviceTimeZone = ringDef.UseDeviceTimeZone,
-                    Status = DeploymentRingStatus.NotStarted
+                    Status = DeploymentRingStatus.Waiting
                 };
 
                 // Copy groups
@@ -217,7 +217,7 @@ public class UpdateDeploymentService
                     AllowSnoozeRestart = ringDef.AllowSnoozeRestart,
                     SnoozeDurationMinutes = ringDef.SnoozeDurationMinutes,
                     UseDeviceTimeZone = ringDef.UseDeviceTimeZone,
-                    Status = DeploymentRingStatus.NotStarted
+                    Status = DeploymentRingStatus.Waiting
                 };
 
                 // Copy groups
@@ -249,7 +249,7 @@ public class UpdateDeploymentService
                 FilterId = ringConfig?.RinglessFilterId,
                 FilterName = ringConfig?.RinglessFilterName,
                 FilterType = string.IsNullOrWhiteSpace(ringConfig?.RinglessFilterType) ? "None" : ringConfig!.RinglessFilterType!,
-                Status = DeploymentRingStatus.NotStarted
+                Status = DeploymentRingStatus.Waiting
             };
             deployment.Rings.Add(singleRing);
         }
@@ -409,7 +409,7 @@ public class UpdateDeploymentService
 
             // Check if all rings are done
             if (!deployment.Rings.Any(r => r.Status == DeploymentRingStatus.Scheduled ||
-                                           r.Status == DeploymentRingStatus.NotStarted))
+                                           r.Status == DeploymentRingStatus.Waiting))
             {
                 var previousCompleteStatus = deployment.Status;
                 deployment.Status = UpdateDeploymentStatus.Completed;
@@ -548,7 +548,7 @@ public class UpdateDeploymentService
         foreach (var ring in deployment.Rings.Where(r =>
             r.Status == DeploymentRingStatus.Active ||
             r.Status == DeploymentRingStatus.Scheduled ||
-            r.Status == DeploymentRingStatus.NotStarted))
+            r.Status == DeploymentRingStatus.Waiting))
         {
             ring.Status = DeploymentRingStatus.Skipped;
         }

@@ -65,7 +65,7 @@ public class VersionHistoryService : IVersionHistoryService
 
         // Mark previous version as not current
         var previousVersions = await _dbContext.AppVersionHistories
-            .Where(v => v.AppId == appId && v.Status == VersionStatus.Active)
+            .Where(v => v.AppId == appId && v.Status == VersionStatus.Current)
             .ToListAsync();
 
         // These rows are only marked Superseded in memory. They are saved together with the new
@@ -73,7 +73,7 @@ public class VersionHistoryService : IVersionHistoryService
         // one Active version.
         foreach (var prev in previousVersions)
         {
-            prev.Status = VersionStatus.Superseded;
+            prev.Status = VersionStatus.Archived;
         }
 
         // Get the app for Intune app ID
@@ -94,7 +94,7 @@ public class VersionHistoryService : IVersionHistoryService
             ReleaseNotes = releaseNotes,
             UpdatedByUserId = updatedByUserId,
             UpdatedByUserName = updatedByUserName,
-            Status = VersionStatus.Active,
+            Status = VersionStatus.Current,
             IsRollbackAvailable = !string.IsNullOrEmpty(installerUrl)
         };
 
@@ -123,8 +123,8 @@ public class VersionHistoryService : IVersionHistoryService
             // that belongs to no row of this app therefore leaves the app with no Active version
             // at all.
             version.Status = version.Id == versionId
-                ? VersionStatus.Active
-                : VersionStatus.Superseded;
+                ? VersionStatus.Current
+                : VersionStatus.Archived;
         }
 
         await _dbContext.SaveChangesAsync();
@@ -249,7 +249,7 @@ public class VersionHistoryService : IVersionHistoryService
                     // Find versions to remove (beyond the newest ones kept, not active, older than maxAgeInDays)
                     var versionsToRemove = versions
                         .Skip(maxVersionsToKeep)
-                        .Where(v => v.Status != VersionStatus.Active)
+                        .Where(v => v.Status != VersionStatus.Current)
                         .Where(v => v.RecordedAt < cutoffDate)
                         .ToList();
 
@@ -310,7 +310,7 @@ public class VersionHistoryService : IVersionHistoryService
         stats.TotalVersionsTracked = allVersions.Count;
         // Only Superseded rows are counted. An Active row is the current version and cannot be a
         // rollback target, even when it has an installer.
-        stats.VersionsAvailableForRollback = allVersions.Count(v => v.IsRollbackAvailable && v.Status == VersionStatus.Superseded);
+        stats.VersionsAvailableForRollback = allVersions.Count(v => v.IsRollbackAvailable && v.Status == VersionStatus.Archived);
         stats.TotalStorageUsedBytes = allVersions.Sum(v => v.InstallerSizeBytes ?? 0);
         stats.OldestVersionDate = allVersions.Min(v => v.RecordedAt);
         stats.NewestVersionDate = allVersions.Max(v => v.RecordedAt);

@@ -101,7 +101,7 @@ public class Win32AppService : IWin32AppService
             Description = request.Description,
             Architecture = request.Architecture,
             Locale = request.Locale,
-            Status = PackagingJobStatus.Queued,
+            Status = PackagingJobStatus.Pending,
             CreatedBy = createdBy,
             CreatedAt = DateTime.UtcNow,
             InstallCommand = $"winget install --id {request.WingetPackageId} --silent --accept-package-agreements --accept-source-agreements",
@@ -789,18 +789,18 @@ public class Win32AppService : IWin32AppService
                 IntuneAppId = previousIntuneAppId,
                 WingetPackageId = parentApp.SourceWingetPackageId,
                 UpdatedByUserName = "System (Auto-Update)",
-                Status = VersionStatus.Superseded,
+                Status = VersionStatus.Archived,
                 ReleaseNotes = $"Superseded by version {job.PackageVersion}"
             };
             _dbContext.Set<AppVersionHistory>().Add(previousVersionEntry);
 
             // Deactivate any other previously active versions (from multiple updates)
             var activeHistories = await _dbContext.Set<AppVersionHistory>()
-                .Where(v => v.AppId == parentApp.Id && v.Status == VersionStatus.Active)
+                .Where(v => v.AppId == parentApp.Id && v.Status == VersionStatus.Current)
                 .ToListAsync();
             foreach (var h in activeHistories)
             {
-                h.Status = VersionStatus.Superseded;
+                h.Status = VersionStatus.Archived;
             }
 
             // Create new version entry for the new app
@@ -811,7 +811,7 @@ public class Win32AppService : IWin32AppService
                 IntuneAppId = newIntuneAppId,
                 WingetPackageId = parentApp.SourceWingetPackageId,
                 UpdatedByUserName = "System (Auto-Update)",
-                Status = VersionStatus.Active,
+                Status = VersionStatus.Current,
                 ReleaseNotes = $"Updated from {previousVersion}"
             };
             _dbContext.Set<AppVersionHistory>().Add(newVersionEntry);
@@ -841,7 +841,7 @@ public class Win32AppService : IWin32AppService
                 // deployment in a state the admin already abandoned.
                 if (deployment.Status == UpdateDeploymentStatus.Cancelled
                     || deployment.Status == UpdateDeploymentStatus.Failed
-                    || deployment.Status == UpdateDeploymentStatus.Rolled_Back)
+                    || deployment.Status == UpdateDeploymentStatus.RolledBack)
                 {
                     _logger.LogInformation(
                         "Skipping Update-app creation for deployment {Id}: terminal status={Status} (admin terminal action — Cancel and Cleanup, Cancel, or Halt rollout)",
@@ -915,7 +915,7 @@ public class Win32AppService : IWin32AppService
                 await _dbContext.Entry(deployment).ReloadAsync();
                 if (deployment.Status == UpdateDeploymentStatus.Cancelled
                     || deployment.Status == UpdateDeploymentStatus.Failed
-                    || deployment.Status == UpdateDeploymentStatus.Rolled_Back)
+                    || deployment.Status == UpdateDeploymentStatus.RolledBack)
                 {
                     if (!string.IsNullOrEmpty(updateAppId))
                     {
@@ -952,7 +952,7 @@ public class Win32AppService : IWin32AppService
                     {
                         // Configure Ring 1
                         var ring1 = rings.First();
-                        ring1.Status = DeploymentRingStatus.BuildingRing;
+                        ring1.Status = DeploymentRingStatus.Active;
                         ring1.ActualStartDate = DateTime.UtcNow;
                         deployment.CurrentRingOrder = ring1.RingOrder;
 
@@ -983,7 +983,7 @@ public class Win32AppService : IWin32AppService
                         foreach (var ring in rings.Skip(1))
                         {
                             currentDate = currentDate.AddDays(ring.DelayDays);
-                            ring.Status = DeploymentRingStatus.Pending;
+                            ring.Status = DeploymentRingStatus.Scheduled;
                             ring.ScheduledStartDate = currentDate;
                         }
 

@@ -132,7 +132,7 @@ public class WingetUpdateService : IWingetUpdateService
 
             // Fetch failures are recorded on the app and return null instead of throwing, so the
             // bulk check counts them as neither updates nor failed checks.
-            app.LastUpdateCheckStatus = WingetUpdateCheckStatus.ApiError;
+            app.LastUpdateCheckStatus = WingetUpdateCheckStatus.FetchFailed;
             app.LastUpdateCheckStatusMessage = wingetEx.Message;
             return null;
         }
@@ -298,7 +298,7 @@ public class WingetUpdateService : IWingetUpdateService
                 JobType = "Update",
                 ParentAppId = app.Id, // Track which app this update is for
                 CreatedBy = "System (Auto-Update)",
-                Status = PackagingJobStatus.Queued,
+                Status = PackagingJobStatus.Pending,
                 StatusMessage = $"Update deployment: {previousVersion} to {targetVersion}"
             };
 

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
-using AppRequestPortal.Core.DTOs;
 using AppRequestPortal.Core.Interfaces;
 using AppRequestPortal.Infrastructure.Services;
 using AppRequestPortal.API.Constants;

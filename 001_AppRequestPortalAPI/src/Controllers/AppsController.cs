@@ -1112,7 +1112,7 @@ public class AppsController : ControllerBase
 
         // Get the previous version from history
         var previousVersion = await _dbContext.Set<AppVersionHistory>()
-            .Where(v => v.AppId == id && v.Status == VersionStatus.Previous && v.IntuneAppId != null)
+            .Where(v => v.AppId == id && v.Status == VersionStatus.Archived && v.IntuneAppId != null)
             .OrderByDescending(v => v.RecordedAt)
             .FirstOrDefaultAsync();
 
@@ -1137,7 +1137,7 @@ public class AppsController : ControllerBase
 
         foreach (var v in allVersions)
         {
-            v.Status = VersionStatus.Previous;
+            v.Status = VersionStatus.Archived;
         }
 
         // Mark the rollback target as current

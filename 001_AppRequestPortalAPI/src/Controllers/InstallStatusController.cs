@@ -1,4 +1,3 @@
-using AppRequestPortal.API.Models;
 using AppRequestPortal.Core.Entities;
 using AppRequestPortal.Infrastructure.Data;
 using Microsoft.AspNetCore.Authorization;

@@ -1,7 +1,9 @@
 using AppRequestPortal.Core;
 using AppRequestPortal.Core.Entities;
+using AppRequestPortal.Core.Interfaces;
 using AppRequestPortal.Core.Models;
 using AppRequestPortal.Infrastructure.Data;
+using AppRequestPortal.API.Constants;
 using AppRequestPortal.Infrastructure.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -20,10 +22,10 @@ namespace AppRequestPortal.API.Controllers;
 [Authorize(Policy = "Helpdesk")]
 public class PackageCatalogController : ControllerBase
 {
-    private readonly ApplicationDbContext _context;
+    private readonly AppDbContext _context;
     private readonly IIntuneService _intuneService;
 
-    public PackageCatalogController(ApplicationDbContext context, IIntuneService intuneService)
+    public PackageCatalogController(AppDbContext context, IIntuneService intuneService)
     {
         _context = context;
         _intuneService = intuneService;

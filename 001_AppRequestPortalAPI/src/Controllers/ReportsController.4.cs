@@ -1,9 +1,7 @@
-using AppRequestPortal.Core.Data;
 using AppRequestPortal.Core.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Identity.Web;
 using System.Security.Claims;
 using System.Text;
 

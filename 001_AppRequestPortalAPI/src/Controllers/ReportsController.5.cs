@@ -1,5 +1,4 @@
 using System.Security.Claims;
-using AppRequestPortal.API.Services;
 using AppRequestPortal.Core.Models;
 using AppRequestPortal.Infrastructure.Data;
 using Microsoft.AspNetCore.Authorization;

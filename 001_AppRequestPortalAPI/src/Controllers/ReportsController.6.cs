@@ -1,19 +1,13 @@
 using System.Security.Claims;
 using Azure.Identity;
-using Azure.ResourceManager;
-using Azure.ResourceManager.AppService;
-using Azure.ResourceManager.AppService.Models;
 using Azure.Core;
-using AppRequestPortal.Core.DTOs;
 using AppRequestPortal.Core.Interfaces;
 using AppRequestPortal.Core.Models;
-using AppRequestPortal.Core.Enums;
 using AppRequestPortal.Infrastructure.Data;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using AppRequestPortal.API.Services;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AppRequestPortal.API.Controllers;
@@ -57,17 +51,17 @@ public partial class ReportsController : ControllerBase
                     r.Status == ApprovalStatus.Completed && r.CompletedDate >= now.AddYears(-1)),
 
                 // Install status breakdown
-                PendingInstall = await query.CountAsync(r => r.InstallStatus == InstallDeploymentStatus.Pending),
-                Installing = await query.CountAsync(r => r.InstallStatus == InstallDeploymentStatus.Installing),
-                Installed = await query.CountAsync(r => r.InstallStatus == InstallDeploymentStatus.Installed),
-                InstallFailed = await query.CountAsync(r => r.InstallStatus == InstallDeploymentStatus.Failed),
+                PendingInstall = await query.CountAsync(r => r.InstallStatus == InstallStatus.PendingInstall),
+                Installing = await query.CountAsync(r => r.InstallStatus == InstallStatus.Installing),
+                Installed = await query.CountAsync(r => r.InstallStatus == InstallStatus.Installed),
+                InstallFailed = await query.CountAsync(r => r.InstallStatus == InstallStatus.InstallFailed),
                 CompletedInstalled = await query.CountAsync(r =>
-                    r.Status == ApprovalStatus.Completed && r.InstallStatus == InstallDeploymentStatus.Installed),
+                    r.Status == ApprovalStatus.Completed && r.InstallStatus == InstallStatus.Installed),
                 CompletedDeploying = await query.CountAsync(r =>
                     r.Status == ApprovalStatus.Completed && 
-                    (r.InstallStatus == InstallDeploymentStatus.Pending || r.InstallStatus == InstallDeploymentStatus.Installing)),
+                    (r.InstallStatus == InstallStatus.PendingInstall || r.InstallStatus == InstallStatus.Installing)),
                 CompletedInstallFailed = await query.CountAsync(r =>
-                    r.Status == ApprovalStatus.Completed && r.InstallStatus == InstallDeploymentStatus.Failed)
+                    r.Status == ApprovalStatus.Completed && r.InstallStatus == InstallStatus.InstallFailed)
             };
 
             return Ok(summary);

@@ -36,9 +36,9 @@ public partial class ReportsController : ControllerBase
         var (isAdmin, _, currentUniqueName) = await GetFilterContextAsync();
 
         var notStarted = await _context.AppRequests.CountAsync(a => a.InstallStatus == InstallStatus.NotStarted);
-        var inProgress = await _context.AppRequests.CountAsync(a => a.InstallStatus == InstallStatus.InProgress);
+        var inProgress = await _context.AppRequests.CountAsync(a => a.InstallStatus == InstallStatus.Installing);
         var installed = await _context.AppRequests.CountAsync(a => a.InstallStatus == InstallStatus.Installed);
-        var failed = await _context.AppRequests.CountAsync(a => a.InstallStatus == InstallStatus.Failed);
+        var failed = await _context.AppRequests.CountAsync(a => a.InstallStatus == InstallStatus.InstallFailed);
 
         return Ok(new
         {

@@ -64,7 +64,7 @@ public partial class ReportsController : ControllerBase
                     Pending = dayRequests.Count(r => r.Status == RequestStatus.Pending),
                     Rejected = dayRequests.Count(r => r.Status == RequestStatus.Rejected),
                     Installed = dayRequests.Count(r => r.InstallStatus == InstallStatus.Installed),
-                    InstallFailed = dayRequests.Count(r => r.InstallStatus == InstallStatus.Failed)
+                    InstallFailed = dayRequests.Count(r => r.InstallStatus == InstallStatus.InstallFailed)
                 });
             }
 
@@ -95,10 +95,10 @@ public partial class ReportsController : ControllerBase
             // Install status distribution
             var installStatusDistribution = new InstallStatusDistributionDto
             {
-                PendingInstall = requests.Count(r => r.InstallStatus == InstallStatus.Pending),
+                PendingInstall = requests.Count(r => r.InstallStatus == InstallStatus.PendingInstall),
                 Installing = requests.Count(r => r.InstallStatus == InstallStatus.Installing),
                 Installed = requests.Count(r => r.InstallStatus == InstallStatus.Installed),
-                InstallFailed = requests.Count(r => r.InstallStatus == InstallStatus.Failed)
+                InstallFailed = requests.Count(r => r.InstallStatus == InstallStatus.InstallFailed)
             };
 
             return Ok(new TrendingReportDto

@@ -146,7 +146,7 @@ public partial class ReportsController : ControllerBase
         {
             var requests = await _dbContext.AppRequests
                 .Include(r => r.App)
-                .Where(r => r.InstallStatus != AppInstallStatus.NotApplicable)
+                .Where(r => r.InstallStatus != InstallStatus.NotApplicable)
                 .OrderByDescending(r => r.InstallStatusLastChecked ?? r.RequestedDate)
                 .Take(100)
                 .Select(r => new InstallStatusItemDto

@@ -1,6 +1,5 @@
 using AppRequestPortal.Core.Interfaces;
 using AppRequestPortal.Core.Models;
-using AppRequestPortal.Core.Utilities;
 using AppRequestPortal.Infrastructure.Data;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -393,7 +392,7 @@ public class RequestsController : ControllerBase
                     // Mark for background processing if Win32 app with group assignment
                     if (success && !string.IsNullOrEmpty(app.IntuneAppId) && !app.IntuneAppId.StartsWith("winget-"))
                     {
-                        appRequest.InstallStatus = InstallStatus.Queued;
+                        appRequest.InstallStatus = InstallStatus.PendingInstall;
                     }
                 }
                 else
@@ -404,7 +403,7 @@ public class RequestsController : ControllerBase
                     // Mark for background processing if Win32 app without group (direct Intune assignment)
                     if (!string.IsNullOrEmpty(app.IntuneAppId) && !app.IntuneAppId.StartsWith("winget-"))
                     {
-                        appRequest.InstallStatus = InstallStatus.Queued;
+                        appRequest.InstallStatus = InstallStatus.PendingInstall;
                     }
                 }
 
@@ -574,7 +573,7 @@ public class RequestsController : ControllerBase
 
                         if (success && !string.IsNullOrEmpty(app.IntuneAppId) && !app.IntuneAppId.StartsWith("winget-"))
                         {
-                            appRequest.InstallStatus = InstallStatus.Queued;
+                            appRequest.InstallStatus = InstallStatus.PendingInstall;
                         }
                     }
                     else
@@ -584,7 +583,7 @@ public class RequestsController : ControllerBase
 
                         if (!string.IsNullOrEmpty(app.IntuneAppId) && !app.IntuneAppId.StartsWith("winget-"))
                         {
-                            appRequest.InstallStatus = InstallStatus.Queued;
+                            appRequest.InstallStatus = InstallStatus.PendingInstall;
                         }
                     }
 
@@ -809,7 +808,7 @@ public class RequestsController : ControllerBase
                 // Mark for background processing if Win32 app without group
                 if (!string.IsNullOrEmpty(app.IntuneAppId) && !app.IntuneAppId.StartsWith("winget-"))
                 {
-                    request.InstallStatus = InstallStatus.Queued;
+                    request.InstallStatus = InstallStatus.PendingInstall;
                 }
 
                 await _dbContext.SaveChangesAsync();
@@ -843,7 +842,7 @@ public class RequestsController : ControllerBase
                 // Mark for background processing if Win32 app
                 if (!string.IsNullOrEmpty(app.IntuneAppId) && !app.IntuneAppId.StartsWith("winget-"))
                 {
-                    request.InstallStatus = InstallStatus.Queued;
+                    request.InstallStatus = InstallStatus.PendingInstall;
                 }
 
                 await _dbContext.SaveChangesAsync();

@@ -471,7 +471,7 @@ public class SettingsController : ControllerBase
 
             // Return as AzureADUser format for compatibility with frontend
             return Ok(new AzureADUser(
-                userDetails.UserId,
+                userDetails.Id,
                 userDetails.DisplayName ?? "Unknown",
                 userDetails.Email,
                 userDetails.Email

@@ -25,3 +25,34 @@ public interface IMetricsService
     /// </summary>
     bool IsConfigured { get; }
 }
+
+/// <summary>
+/// The portal's figures over a time range.
+/// </summary>
+public record AppInsightsMetrics
+{
+    public string TimeRange { get; init; } = string.Empty;
+    public DateTime GeneratedAt { get; init; }
+    public PerformanceMetrics? Performance { get; init; }
+    public ErrorMetrics? Errors { get; init; }
+    public UsageMetrics? Usage { get; init; }
+    public DependencyMetrics? Dependencies { get; init; }
+}
+
+public record PerformanceMetrics
+{
+    public int TotalRequests { get; init; }
+    public int PendingRequests { get; init; }
+    public double SuccessRate { get; init; }
+    public double AverageResponseTimeMs { get; init; }
+    public double P95ResponseTimeMs { get; init; }
+    public double P99ResponseTimeMs { get; init; }
+    public List<EndpointMetric> SlowestEndpoints { get; init; } = new();
+}
+
+public record EndpointMetric
+{
+    public string Path { get; init; } = string.Empty;
+    public int RequestCount { get; init; }
+    public double AverageTimeMs { get; init; }
+}

@@ -148,4 +148,15 @@ namespace AppRequestPortal.Core.Interfaces
         public DateTime LastChecked { get; init; } = DateTime.UtcNow;
         public List<HealthCheck> Checks { get; init; } = new();
     }
+
+    /// <summary>
+    /// One health check and how it went
+    /// </summary>
+    public record HealthCheck
+    {
+        public string Name { get; init; } = string.Empty;
+        public string Status { get; init; } = string.Empty; // Healthy, Degraded, Unhealthy
+        public string? Message { get; init; }
+        public long LatencyMs { get; init; }
+    }
 }

@@ -10,3 +10,5 @@ public interface IMsiMetadataService
     /// <summary>Read metadata from an MSI at the given path.</summary>
     MsiMetadata Read(string msiPath);
 }
+
+public record MsiMetadata(string ProductCode, string ProductName, string ProductVersion, string Manufacturer, bool SuppressesArpEntry);

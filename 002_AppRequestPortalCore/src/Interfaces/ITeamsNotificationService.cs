@@ -37,3 +37,15 @@ public interface ITeamsNotificationService
     /// </summary>
     Task<bool> SendTestNotificationAsync(string userId);
 }
+
+/// <summary>
+/// Who may decide the current stage: one user, or any member of a group when pooled.
+/// </summary>
+public class ApproverInfo
+{
+    public string? UserId { get; set; }
+    public string? Email { get; set; }
+    public string? GroupId { get; set; }
+    public string? GroupName { get; set; }
+    public bool IsPooled { get; set; }
+}

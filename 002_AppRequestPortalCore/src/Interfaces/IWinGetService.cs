@@ -38,3 +38,58 @@ public interface IWingetService
     /// <param name="version">Specific version to check (uses latest if null)</param>
     Task<List<AppsAndFeaturesEntry>> GetAppsAndFeaturesEntriesAsync(string packageId, string? version = null);
 }
+
+public class WingetSearchResult
+{
+    public List<WingetPackage> Packages { get; set; } = new();
+    public int TotalCount { get; set; }
+    public bool HasMore { get; set; }
+    /// <summary>
+    /// True when the results came from the cache alone, without asking the repository.
+    /// </summary>
+    public bool CacheOnly { get; set; }
+}
+
+public class WingetPackage
+{
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string? Publisher { get; set; }
+    public string? Version { get; set; }
+    public string? Description { get; set; }
+    public string? IconUrl { get; set; }
+    public string? Homepage { get; set; }
+    public string? License { get; set; }
+    public List<string> Tags { get; set; } = new();
+    public List<WingetInstaller> Installers { get; set; } = new();
+}
+
+public class WingetInstaller
+{
+    public string? Architecture { get; set; }
+    public string? InstallerType { get; set; }
+    public string InstallerUrl { get; set; } = string.Empty;
+    public string? SilentSwitch { get; set; }
+    public string? NestedInstallerType { get; set; }
+}
+
+public class PublishToIntuneRequest
+{
+    public string PackageId { get; set; } = string.Empty;
+}
+
+public class PublishToIntuneResult
+{
+    public bool Success { get; set; }
+    public string? Message { get; set; }
+}
+
+/// <summary>
+/// How an installed package shows in Apps &amp; Features, used to detect the install.
+/// </summary>
+public class AppsAndFeaturesEntry
+{
+    public string? DisplayName { get; set; }
+    public string? DisplayVersion { get; set; }
+    public string? ProductCode { get; set; }
+}

@@ -1,0 +1,68 @@
+using System.Text.Json.Serialization;
+using AppRequestPortal.Core.Interfaces;
+using AppRequestPortal.Infrastructure.Data;
+using AppRequestPortal.Infrastructure.Services;
+using Azure.Core;
+using Azure.Identity;
+using Microsoft.ApplicationInsights;
+using Microsoft.ApplicationInsights.Extensibility;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Graph;
+
+var builder = WebApplication.CreateBuilder(args);
+var configuration = builder.Configuration;
+
+builder.Services.AddControllers()
+    .AddJsonOptions(options => options.JsonSerializerOptions.ReferenceHandler = ReferenceHandler.IgnoreCycles);
+
+builder.Services.AddDbContext<AppDbContext>(options =>
+    options.UseSqlite(configuration.GetConnectionString("DefaultConnection")));
+
+// Users sign in with Entra ID; the API accepts their bearer tokens for its client id.
+var azureAd = configuration.GetSection("AzureAd");
+builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
+    .AddJwtBearer(options =>
+    {
+        options.Authority = $"{azureAd["Instance"]?.TrimEnd('/')}/{azureAd["TenantId"]}/v2.0";
+        options.RequireHttpsMetadata = azureAd.GetValue("RequireHttpsMetadata", true);
+        options.TokenValidationParameters.ValidAudiences = new[] { azureAd["ClientId"], $"api://{azureAd["ClientId"]}" };
+    });
+builder.Services.AddAuthorization(options =>
+{
+    options.AddPolicy("Helpdesk", policy => policy.RequireRole("Helpdesk"));
+    options.AddPolicy("ITLead", policy => policy.RequireRole("ITLead"));
+});
+
+builder.Services.AddMemoryCache();
+builder.Services.AddHttpClient();
+
+// The app's own identity reaches Microsoft Graph; the base URL is a setting.
+builder.Services.AddSingleton<TokenCredential>(_ => new ManagedIdentityCredential(ManagedIdentityId.SystemAssigned));
+builder.Services.AddSingleton(sp => new GraphServiceClient(
+    sp.GetRequiredService<TokenCredential>(),
+    new[] { "https://graph.microsoft.com/.default" },
+    configuration["Graph:BaseUrl"]));
+builder.Services.AddSingleton(_ => new TelemetryClient(TelemetryConfiguration.CreateDefault()));
+
+builder.Services.AddScoped<IAzureADService, AzureADService>();
+builder.Services.AddScoped<IPortalSettingsService, PortalSettingsService>();
+builder.Services.AddScoped<IConditionEvaluator, ConditionEvaluator>();
+builder.Services.AddScoped<IMetricsService, MetricsService>();
+builder.Services.AddScoped<ISlaTrackingService, SlaTrackingService>();
+builder.Services.AddScoped<ITeamsNotificationService, NoOpTeamsNotificationService>();
+
+var app = builder.Build();
+
+using (var scope = app.Services.CreateScope())
+{
+    scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.EnsureCreated();
+}
+
+app.UseAuthentication();
+app.UseAuthorization();
+app.MapControllers();
+
+app.Run();
+
+public partial class Program { }
