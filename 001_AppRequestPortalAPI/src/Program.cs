@@ -9,6 +9,7 @@ using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Graph;
+using Microsoft.Kiota.Authentication.Azure;
 
 var builder = WebApplication.CreateBuilder(args);
 var configuration = builder.Configuration;
@@ -39,17 +40,24 @@ builder.Services.AddHttpClient();
 
 // The app's own identity reaches Microsoft Graph; the base URL is a setting.
 builder.Services.AddSingleton<TokenCredential>(_ => new ManagedIdentityCredential(ManagedIdentityId.SystemAssigned));
+var graphBaseUrl = configuration["Graph:BaseUrl"]!;
 builder.Services.AddSingleton(sp => new GraphServiceClient(
-    sp.GetRequiredService<TokenCredential>(),
-    new[] { "https://graph.microsoft.com/.default" },
-    configuration["Graph:BaseUrl"]));
+    new AzureIdentityAuthenticationProvider(
+        sp.GetRequiredService<TokenCredential>(),
+        new[] { new Uri(graphBaseUrl).Host },
+        scopes: "https://graph.microsoft.com/.default"),
+    graphBaseUrl));
 builder.Services.AddSingleton(_ => new TelemetryClient(TelemetryConfiguration.CreateDefault()));
 
 builder.Services.AddScoped<IAzureADService, AzureADService>();
 builder.Services.AddScoped<IPortalSettingsService, PortalSettingsService>();
+builder.Services.AddScoped<IAuditService, AuditService>();
+builder.Services.AddScoped<INotificationService, EmailNotificationService>();
+builder.Services.AddScoped<IApprovalService, ApprovalService>();
 builder.Services.AddScoped<IConditionEvaluator, ConditionEvaluator>();
 builder.Services.AddScoped<IMetricsService, MetricsService>();
 builder.Services.AddScoped<ISlaTrackingService, SlaTrackingService>();
+builder.Services.AddScoped<IVersionHistoryService, VersionHistoryService>();
 builder.Services.AddScoped<ITeamsNotificationService, NoOpTeamsNotificationService>();
 
 var app = builder.Build();

@@ -1,0 +1,320 @@
+// Stand-in for the cloud hosts the portal talks to: Entra ID sign-in (OpenID metadata, signing
+// keys, a token endpoint for seeded users), the managed-identity endpoint that gives the app its
+// Graph token, and the Microsoft Graph calls the portal makes. It is not Microsoft's service: it
+// keeps a small directory from seed.json in memory and answers only what the portal calls.
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.IdentityModel.Tokens;
+
+namespace CloudStandIn;
+
+public static class StandIn
+{
+    public static void Main(string[] args) => Build(args).Run();
+
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        var seedPath = builder.Configuration["Seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
+        var state = new State(JsonNode.Parse(File.ReadAllText(seedPath))!.AsObject());
+        builder.Services.AddSingleton(state);
+
+        var app = builder.Build();
+        MapSignIn(app, state);
+        MapGraph(app.MapGroup("/v1.0"), state);
+        app.MapGet("/stand-in/mail", (string? to) =>
+            state.Mails.Where(m => to == null || string.Equals((string?)m["to"], to, StringComparison.OrdinalIgnoreCase)));
+        return app;
+    }
+
+    private static string BaseUrl(HttpRequest request) => $"{request.Scheme}://{request.Host}";
+
+    private static void MapSignIn(WebApplication app, State state)
+    {
+        app.MapGet("/{tenant}/v2.0/.well-known/openid-configuration", (string tenant, HttpRequest request) => new
+        {
+            issuer = $"{BaseUrl(request)}/{tenant}/v2.0",
+            authorization_endpoint = $"{BaseUrl(request)}/{tenant}/oauth2/v2.0/authorize",
+            token_endpoint = $"{BaseUrl(request)}/{tenant}/oauth2/v2.0/token",
+            jwks_uri = $"{BaseUrl(request)}/{tenant}/discovery/v2.0/keys",
+            id_token_signing_alg_values_supported = new[] { "RS256" }
+        });
+
+        app.MapGet("/{tenant}/discovery/v2.0/keys", () =>
+        {
+            var key = JsonWebKeyConverter.ConvertFromRSASecurityKey(state.PublicKey);
+            return new { keys = new[] { new { kty = "RSA", use = "sig", kid = key.Kid, n = key.N, e = key.E } } };
+        });
+
+        // A user's sign-in: the form names a seeded user by id, UPN or mail (username=...).
+        app.MapPost("/{tenant}/oauth2/v2.0/token", async (string tenant, HttpRequest request) =>
+        {
+            var form = await request.ReadFormAsync();
+            var user = state.FindUser(form["username"].ToString());
+            if (user == null)
+            {
+                return Results.BadRequest(new { error = "invalid_grant", error_description = "Unknown user" });
+            }
+
+            var claims = new Dictionary<string, object>
+            {
+                ["oid"] = (string)user["id"]!,
+                ["sub"] = (string)user["id"]!,
+                ["tid"] = state.TenantId,
+                ["name"] = (string?)user["displayName"] ?? "",
+                ["preferred_username"] = (string?)user["userPrincipalName"] ?? "",
+                ["email"] = (string?)user["mail"] ?? "",
+                ["roles"] = user["roles"]?.AsArray().Select(r => (string)r!).ToArray() ?? Array.Empty<string>(),
+                ["ver"] = "2.0"
+            };
+            var token = state.Issue($"{BaseUrl(request)}/{tenant}/v2.0", state.ClientId, claims);
+            return Results.Ok(new { access_token = token, token_type = "Bearer", expires_in = 3600 });
+        });
+
+        // The app's own token, as the App Service managed-identity endpoint hands it out.
+        app.MapGet("/msi/token", (HttpRequest request, string resource) =>
+        {
+            if (request.Headers["X-IDENTITY-HEADER"] != state.IdentityHeader)
+            {
+                return Results.StatusCode(401);
+            }
+
+            var expiresOn = DateTimeOffset.UtcNow.AddHours(1);
+            var token = state.Issue($"{BaseUrl(request)}/{state.TenantId}/v2.0", resource,
+                new Dictionary<string, object> { ["tid"] = state.TenantId, ["idtyp"] = "app" });
+            return Results.Ok(new
+            {
+                access_token = token,
+                expires_on = expiresOn.ToUnixTimeSeconds().ToString(),
+                resource,
+                token_type = "Bearer"
+            });
+        });
+    }
+
+    private static void MapGraph(RouteGroupBuilder graph, State state)
+    {
+        graph.AddEndpointFilter(async (context, next) =>
+            await state.IsAppTokenAsync(context.HttpContext.Request) ? await next(context) : Results.StatusCode(401));
+
+        graph.MapGet("/users", (HttpRequest request) =>
+            Collection(Query(state.Users, request, "displayName", "mail").Select(User)));
+
+        graph.MapGet("/users/{id}", (string id) =>
+            state.FindUser(id) is { } user ? Results.Ok(User(user)) : NotFound($"User '{id}' does not exist"));
+
+        graph.MapGet("/users/{id}/manager", (string id) =>
+            state.FindUser(id) is { } user && state.FindUser((string?)user["managerId"]) is { } manager
+                ? Results.Ok(User(manager))
+                : NotFound("Resource 'manager' does not exist"));
+
+        graph.MapGet("/users/{id}/memberOf", (string id) =>
+            state.FindUser(id) is { } user
+                ? Collection(state.Groups.Where(g => Members(g).Contains((string)user["id"]!)).Select(Group))
+                : NotFound($"User '{id}' does not exist"));
+
+        graph.MapGet("/users/{id}/photo/$value", () => NotFound("The photo wasn't found"));
+
+        graph.MapPost("/users/{id}/sendMail", (string id, JsonObject body) =>
+        {
+            if (state.FindUser(id) is not { } sender)
+            {
+                return NotFound($"User '{id}' does not exist");
+            }
+
+            var message = body["message"]!;
+            foreach (var recipient in message["toRecipients"]!.AsArray())
+            {
+                state.Mails.Add(new JsonObject
+                {
+                    ["from"] = (string?)sender["mail"],
+                    ["to"] = (string?)recipient!["emailAddress"]!["address"],
+                    ["subject"] = (string?)message["subject"],
+                    ["body"] = (string?)message["body"]?["content"],
+                    ["sentAt"] = DateTime.UtcNow
+                });
+            }
+            return Results.Accepted();
+        });
+
+        graph.MapGet("/groups", (HttpRequest request) =>
+            Collection(Query(state.Groups, request, "displayName").Select(Group)));
+
+        graph.MapPost("/groups", (JsonObject body) =>
+        {
+            var group = new JsonObject
+            {
+                ["id"] = Guid.NewGuid().ToString(),
+                ["displayName"] = (string?)body["displayName"],
+                ["description"] = (string?)body["description"],
+                ["mailNickname"] = (string?)body["mailNickname"],
+                ["securityEnabled"] = (bool?)body["securityEnabled"] ?? true,
+                ["mailEnabled"] = (bool?)body["mailEnabled"] ?? false,
+                ["members"] = new JsonArray()
+            };
+            state.Groups.Add(group);
+            return Results.Created($"/v1.0/groups/{group["id"]}", Group(group));
+        });
+
+        graph.MapDelete("/groups/{id}", (string id) =>
+            state.Groups.RemoveAll(g => (string?)g["id"] == id) > 0 ? Results.NoContent() : NotFound($"Group '{id}' does not exist"));
+
+        graph.MapGet("/groups/{id}/members", (string id) =>
+            state.FindGroup(id) is { } group
+                ? Collection(Members(group).Select(m => state.FindUser(m) is { } u ? User(u) : new JsonObject
+                {
+                    ["@odata.type"] = "#microsoft.graph.device",
+                    ["id"] = m
+                }))
+                : NotFound($"Group '{id}' does not exist"));
+
+        graph.MapPost("/groups/{id}/members/$ref", (string id, JsonObject body) =>
+        {
+            if (state.FindGroup(id) is not { } group)
+            {
+                return NotFound($"Group '{id}' does not exist");
+            }
+
+            var memberId = ((string)body["@odata.id"]!).TrimEnd('/').Split('/')[^1];
+            if (Members(group).Contains(memberId))
+            {
+                return Results.BadRequest(Error("Request_BadRequest", "One or more added object references already exist"));
+            }
+            group["members"]!.AsArray().Add(memberId);
+            return Results.NoContent();
+        });
+
+        graph.MapDelete("/groups/{id}/members/{memberId}/$ref", (string id, string memberId) =>
+        {
+            var members = state.FindGroup(id)?["members"]?.AsArray();
+            var member = members?.FirstOrDefault(m => (string?)m == memberId);
+            if (member == null)
+            {
+                return NotFound($"Member '{memberId}' of group '{id}' does not exist");
+            }
+            members!.Remove(member);
+            return Results.NoContent();
+        });
+    }
+
+    /// <summary>
+    /// Applies $filter (prop eq 'value'), $search ("prop:term", joined by OR) and $top.
+    /// </summary>
+    private static IEnumerable<JsonObject> Query(IEnumerable<JsonObject> items, HttpRequest request, params string[] searchable)
+    {
+        var filter = Regex.Match(request.Query["$filter"].ToString(), @"^(\w+) eq '(.*)'$");
+        if (filter.Success)
+        {
+            var value = filter.Groups[2].Value.Replace("''", "'");
+            items = items.Where(i => string.Equals((string?)i[filter.Groups[1].Value], value, StringComparison.OrdinalIgnoreCase));
+        }
+
+        var terms = Regex.Matches(request.Query["$search"].ToString(), "\"(\\w+):([^\"]*)\"")
+            .Where(m => searchable.Contains(m.Groups[1].Value))
+            .ToList();
+        if (terms.Count > 0)
+        {
+            items = items.Where(i => terms.Any(t =>
+                ((string?)i[t.Groups[1].Value])?.Contains(t.Groups[2].Value, StringComparison.OrdinalIgnoreCase) == true));
+        }
+
+        if (request.Query["$orderby"].ToString() == "displayName")
+        {
+            items = items.OrderBy(i => (string?)i["displayName"]);
+        }
+        return int.TryParse(request.Query["$top"], out var top) ? items.Take(top) : items;
+    }
+
+    private static IEnumerable<string> Members(JsonObject group) => group["members"]!.AsArray().Select(m => (string)m!);
+
+    private static IResult Collection(IEnumerable<JsonObject> items)
+    {
+        var value = new JsonArray(items.Select(i => (JsonNode)i).ToArray());
+        return Results.Ok(new JsonObject { ["@odata.count"] = value.Count, ["value"] = value });
+    }
+
+    private static JsonObject User(JsonObject user)
+    {
+        var copy = user.DeepClone().AsObject();
+        copy.Remove("roles");
+        copy.Remove("managerId");
+        copy.Insert(0, "@odata.type", "#microsoft.graph.user");
+        return copy;
+    }
+
+    private static JsonObject Group(JsonObject group)
+    {
+        var copy = group.DeepClone().AsObject();
+        copy.Remove("members");
+        copy.Insert(0, "@odata.type", "#microsoft.graph.group");
+        return copy;
+    }
+
+    private static object Error(string code, string message) => new { error = new { code, message } };
+
+    private static IResult NotFound(string message) => Results.NotFound(Error("Request_ResourceNotFound", message));
+}
+
+/// <summary>
+/// The directory and everything the stand-in was sent, held in memory.
+/// </summary>
+public class State
+{
+    private readonly RSA _rsa = RSA.Create(2048);
+    private readonly JsonWebTokenHandler _tokens = new();
+
+    public State(JsonObject seed)
+    {
+        TenantId = (string)seed["tenantId"]!;
+        ClientId = (string)seed["clientId"]!;
+        Users = seed["users"]!.AsArray().Select(u => u!.AsObject()).ToList();
+        Groups = seed["groups"]!.AsArray().Select(g => g!.AsObject()).ToList();
+        PublicKey = new RsaSecurityKey(_rsa.ExportParameters(false)) { KeyId = "stand-in-key" };
+    }
+
+    public string TenantId { get; }
+    public string ClientId { get; }
+    public string IdentityHeader { get; } = "stand-in-identity";
+    public List<JsonObject> Users { get; }
+    public List<JsonObject> Groups { get; }
+    public List<JsonObject> Mails { get; } = new();
+    public RsaSecurityKey PublicKey { get; }
+
+    public JsonObject? FindUser(string? idOrName) => idOrName == null ? null : Users.FirstOrDefault(u =>
+        new[] { "id", "userPrincipalName", "mail" }.Any(p => string.Equals((string?)u[p], idOrName, StringComparison.OrdinalIgnoreCase)));
+
+    public JsonObject? FindGroup(string id) => Groups.FirstOrDefault(g => (string?)g["id"] == id);
+
+    public string Issue(string issuer, string audience, IDictionary<string, object> claims) => _tokens.CreateToken(new SecurityTokenDescriptor
+    {
+        Issuer = issuer,
+        Audience = audience,
+        Claims = claims,
+        Expires = DateTime.UtcNow.AddHours(1),
+        SigningCredentials = new SigningCredentials(new RsaSecurityKey(_rsa) { KeyId = PublicKey.KeyId }, SecurityAlgorithms.RsaSha256)
+    });
+
+    /// <summary>
+    /// Graph takes only app tokens this stand-in signed.
+    /// </summary>
+    public async Task<bool> IsAppTokenAsync(HttpRequest request)
+    {
+        var header = request.Headers.Authorization.ToString();
+        if (!header.StartsWith("Bearer ", StringComparison.Ordinal))
+        {
+            return false;
+        }
+
+        var result = await _tokens.ValidateTokenAsync(header["Bearer ".Length..], new TokenValidationParameters
+        {
+            IssuerSigningKey = PublicKey,
+            ValidateIssuer = false,
+            ValidateAudience = false
+        });
+        return result.IsValid && result.Claims.TryGetValue("idtyp", out var type) && (string)type == "app";
+    }
+}

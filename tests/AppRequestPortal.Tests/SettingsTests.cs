@@ -1,0 +1,81 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace AppRequestPortal.Tests;
+
+public class SettingsTests : IClassFixture<PortalFactory>
+{
+    private readonly PortalFactory _factory;
+
+    public SettingsTests(PortalFactory factory) => _factory = factory;
+
+    [Fact]
+    public async Task AdminGroupMember_IsLetIn_AndOthersAreForbidden()
+    {
+        var admin = await _factory.CreateClient().SignedIn("alice@contoso.test");
+        var user = await _factory.CreateClient().SignedIn("bob@contoso.test");
+
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/settings")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/api/settings")).StatusCode);
+    }
+
+    [Fact]
+    public async Task WithNoAdminGroupConfigured_AnySignedInUserIsAdmin()
+    {
+        using var factory = new NoAdminGroupFactory();
+        var user = await factory.CreateClient().SignedIn("bob@contoso.test");
+
+        Assert.Equal(HttpStatusCode.OK, (await user.GetAsync("/api/settings")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Settings_RoundTrip()
+    {
+        var admin = await _factory.CreateClient().SignedIn("alice@contoso.test");
+        var settings = await admin.GetFromJsonAsync<Dictionary<string, JsonElement>>("/api/settings");
+        settings!["companyName"] = JsonSerializer.SerializeToElement("Contoso");
+        settings["maxFeaturedApps"] = JsonSerializer.SerializeToElement(7);
+
+        (await admin.PutAsJsonAsync("/api/settings", settings)).EnsureSuccessStatusCode();
+        var saved = await admin.GetFromJsonAsync<JsonElement>("/api/settings");
+
+        Assert.Equal("Contoso", saved.GetProperty("companyName").GetString());
+        Assert.Equal(7, saved.GetProperty("maxFeaturedApps").GetInt32());
+        Assert.Equal(CloudStandInHost.AdminGroupId, saved.GetProperty("adminGroupId").GetString());
+    }
+
+    [Fact]
+    public async Task Directory_IsSearched_AndGroupsAreCreatedThere()
+    {
+        var admin = await _factory.CreateClient().SignedIn("alice@contoso.test");
+
+        var groups = await admin.GetFromJsonAsync<JsonElement>("/api/settings/groups?search=Approvers");
+        Assert.Equal(CloudStandInHost.ApproverGroupId, groups[0].GetProperty("id").GetString());
+        var users = await admin.GetFromJsonAsync<JsonElement>("/api/settings/users?search=bob");
+        Assert.Equal(CloudStandInHost.BobId, Assert.Single(users.EnumerateArray()).GetProperty("id").GetString());
+        var bob = await admin.GetFromJsonAsync<JsonElement>($"/api/settings/users/{CloudStandInHost.BobId}");
+        Assert.Equal("bob@contoso.test", bob.GetProperty("email").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/settings/users/nobody")).StatusCode);
+
+        var created = await admin.PostAsJsonAsync("/api/settings/groups",
+            new { displayName = "Visio Users", description = "Visio", mailEnabled = false, securityEnabled = true });
+        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
+        Assert.Contains(CloudStandInHost.State.Groups, g => (string?)g["id"] == id && (string?)g["displayName"] == "Visio Users");
+    }
+
+    [Fact]
+    public async Task Categories_AreAdded_Listed_AndDeleted()
+    {
+        var admin = await _factory.CreateClient().SignedIn("alice@contoso.test");
+
+        (await admin.PostAsJsonAsync("/api/settings/categories", new[] { new { categoryName = "Design", color = "#f00", icon = "brush" } }))
+            .EnsureSuccessStatusCode();
+        var categories = await admin.GetFromJsonAsync<JsonElement>("/api/settings/categories");
+        Assert.Contains(categories.EnumerateArray(), c => c.GetProperty("categoryName").GetString() == "Design");
+
+        (await admin.DeleteAsync("/api/settings/categories/Design")).EnsureSuccessStatusCode();
+        categories = await admin.GetFromJsonAsync<JsonElement>("/api/settings/categories");
+        Assert.DoesNotContain(categories.EnumerateArray(), c => c.GetProperty("categoryName").GetString() == "Design");
+    }
+}
