@@ -38,9 +38,10 @@ builder.Services.AddAuthorization(options =>
 builder.Services.AddMemoryCache();
 builder.Services.AddHttpClient();
 
-// The app's own identity reaches Microsoft Graph; the base URL is a setting.
+// The app's own identity reaches Microsoft Graph. Graph:BaseUrl is its root: the client uses
+// v1.0 under it, and the services that call the beta endpoints use beta under it.
 builder.Services.AddSingleton<TokenCredential>(_ => new ManagedIdentityCredential(ManagedIdentityId.SystemAssigned));
-var graphBaseUrl = configuration["Graph:BaseUrl"]!;
+var graphBaseUrl = $"{configuration["Graph:BaseUrl"]!.TrimEnd('/')}/v1.0";
 builder.Services.AddSingleton(sp => new GraphServiceClient(
     new AzureIdentityAuthenticationProvider(
         sp.GetRequiredService<TokenCredential>(),
@@ -52,6 +53,8 @@ builder.Services.AddSingleton(_ => new TelemetryClient(TelemetryConfiguration.Cr
 builder.Services.AddScoped<IAzureADService, AzureADService>();
 builder.Services.AddScoped<IPortalSettingsService, PortalSettingsService>();
 builder.Services.AddScoped<IAuditService, AuditService>();
+builder.Services.AddScoped<IIntuneService, IntuneService>();
+builder.Services.AddScoped<ILicenseService, LicenseService>();
 builder.Services.AddScoped<INotificationService, EmailNotificationService>();
 builder.Services.AddScoped<IApprovalService, ApprovalService>();
 builder.Services.AddScoped<IConditionEvaluator, ConditionEvaluator>();

@@ -1,6 +1,7 @@
 // Stand-in for the cloud hosts the portal talks to: Entra ID sign-in (OpenID metadata, signing
 // keys, a token endpoint for seeded users), the managed-identity endpoint that gives the app its
-// Graph token, and the Microsoft Graph calls the portal makes. It is not Microsoft's service: it
+// Graph token, the Microsoft Graph calls the portal makes (directory and mail on v1.0, Intune on
+// beta), and a licence server that refuses every key. It is not Microsoft's service: it
 // keeps a small directory from seed.json in memory and answers only what the portal calls.
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -26,6 +27,10 @@ public static class StandIn
         var app = builder.Build();
         MapSignIn(app, state);
         MapGraph(app.MapGroup("/v1.0"), state);
+        MapIntune(app.MapGroup("/beta"), state);
+        // The licence server: this stand-in recognises no key and refuses every validation.
+        app.MapPost("/licensing/validate", () => Results.Json(
+            new { valid = false, message = "The license key is not recognised" }, statusCode: StatusCodes.Status403Forbidden));
         app.MapGet("/stand-in/mail", (string? to) =>
             state.Mails.Where(m => to == null || string.Equals((string?)m["to"], to, StringComparison.OrdinalIgnoreCase)));
         return app;
@@ -102,7 +107,7 @@ public static class StandIn
             await state.IsAppTokenAsync(context.HttpContext.Request) ? await next(context) : Results.StatusCode(401));
 
         graph.MapGet("/users", (HttpRequest request) =>
-            Collection(Query(state.Users, request, "displayName", "mail").Select(User)));
+            Collection(Query(state.Users, request, "displayName", "mail").Select(User), request));
 
         graph.MapGet("/users/{id}", (string id) =>
             state.FindUser(id) is { } user ? Results.Ok(User(user)) : NotFound($"User '{id}' does not exist"));
@@ -142,7 +147,7 @@ public static class StandIn
         });
 
         graph.MapGet("/groups", (HttpRequest request) =>
-            Collection(Query(state.Groups, request, "displayName").Select(Group)));
+            Collection(Query(state.Groups, request, "displayName").Select(Group), request));
 
         graph.MapPost("/groups", (JsonObject body) =>
         {
@@ -201,8 +206,101 @@ public static class StandIn
         });
     }
 
+    private static void MapIntune(RouteGroupBuilder beta, State state)
+    {
+        beta.AddEndpointFilter(async (context, next) =>
+            await state.IsAppTokenAsync(context.HttpContext.Request) ? await next(context) : Results.StatusCode(401));
+
+        beta.MapGet("/deviceAppManagement/mobileApps", () => Collection(state.MobileApps.Select(MobileApp)));
+
+        beta.MapGet("/deviceAppManagement/mobileApps/{id}", (string id) =>
+            state.FindApp(id) is { } app ? Results.Ok(MobileApp(app)) : NotFound($"Mobile app '{id}' does not exist"));
+
+        beta.MapMethods("/deviceAppManagement/mobileApps/{id}", new[] { "PATCH" }, (string id, JsonObject patch) =>
+        {
+            if (state.FindApp(id) is not { } app)
+            {
+                return NotFound($"Mobile app '{id}' does not exist");
+            }
+            if ((string?)patch["@odata.type"] != (string?)app["@odata.type"])
+            {
+                return Results.BadRequest(Error("BadRequest", "The @odata.type of the update must be the app's type"));
+            }
+            foreach (var (name, value) in patch.Where(p => p.Key != "@odata.type").ToList())
+            {
+                app[name] = value?.DeepClone();
+            }
+            return Results.NoContent();
+        });
+
+        beta.MapDelete("/deviceAppManagement/mobileApps/{id}", (string id) =>
+            state.MobileApps.RemoveAll(a => (string?)a["id"] == id) > 0 ? Results.Ok() : NotFound($"Mobile app '{id}' does not exist"));
+
+        beta.MapGet("/deviceAppManagement/mobileApps/{id}/assignments", (string id) =>
+            state.FindApp(id) is { } app
+                ? Collection(Assignments(app).Select(a => a!.AsObject()))
+                : NotFound($"Mobile app '{id}' does not exist"));
+
+        beta.MapPost("/deviceAppManagement/mobileApps/{id}/assignments", (string id, JsonObject assignment) =>
+        {
+            if (state.FindApp(id) is not { } app)
+            {
+                return NotFound($"Mobile app '{id}' does not exist");
+            }
+            var target = assignment["target"];
+            var groupId = (string?)target?["groupId"];
+            if ((string?)target?["@odata.type"] == "#microsoft.graph.groupAssignmentTarget" && state.FindGroup(groupId ?? "") == null)
+            {
+                return Results.BadRequest(Error("BadRequest", $"Group '{groupId}' does not exist"));
+            }
+            var filterId = (string?)target?["deviceAndAppManagementAssignmentFilterId"];
+            if (filterId != null && state.AssignmentFilters.All(f => (string?)f["id"] != filterId))
+            {
+                return Results.BadRequest(Error("BadRequest", $"Filter '{filterId}' does not exist"));
+            }
+
+            var created = assignment.DeepClone().AsObject();
+            created["id"] = $"{id}_{Guid.NewGuid():N}";
+            Assignments(app).Add(created);
+            return Results.Created($"/beta/deviceAppManagement/mobileApps/{id}/assignments/{created["id"]}", created);
+        });
+
+        beta.MapDelete("/deviceAppManagement/mobileApps/{id}/assignments/{assignmentId}", (string id, string assignmentId) =>
+        {
+            var assignments = state.FindApp(id) is { } app ? Assignments(app) : null;
+            var assignment = assignments?.FirstOrDefault(a => (string?)a!["id"] == assignmentId);
+            if (assignment == null)
+            {
+                return NotFound($"Assignment '{assignmentId}' does not exist");
+            }
+            assignments!.Remove(assignment);
+            return Results.Ok();
+        });
+
+        beta.MapGet("/deviceAppManagement/mobileApps/{id}/deviceStatuses", (string id) =>
+            Collection(state.DeviceStatuses.Where(s => (string?)s["appId"] == id)));
+
+        beta.MapGet("/deviceManagement/assignmentFilters", () => Collection(state.AssignmentFilters));
+
+        beta.MapGet("/deviceManagement/managedDevices", (HttpRequest request) => Collection(state.ManagedDevices, request));
+
+        beta.MapGet("/users/{id}/managedDevices", (string id) =>
+            state.FindUser(id) is { } user
+                ? Collection(state.ManagedDevices.Where(d => (string?)d["userId"] == (string?)user["id"]))
+                : NotFound($"User '{id}' does not exist"));
+    }
+
+    private static JsonArray Assignments(JsonObject app) => (app["assignments"] ??= new JsonArray()).AsArray();
+
+    private static JsonObject MobileApp(JsonObject app)
+    {
+        var copy = app.DeepClone().AsObject();
+        copy.Remove("assignments");
+        return copy;
+    }
+
     /// <summary>
-    /// Applies $filter (prop eq 'value'), $search ("prop:term", joined by OR) and $top.
+    /// Applies $filter (prop eq 'value'), $search ("prop:term", joined by OR) and $orderby=displayName.
     /// </summary>
     private static IEnumerable<JsonObject> Query(IEnumerable<JsonObject> items, HttpRequest request, params string[] searchable)
     {
@@ -226,15 +324,20 @@ public static class StandIn
         {
             items = items.OrderBy(i => (string?)i["displayName"]);
         }
-        return int.TryParse(request.Query["$top"], out var top) ? items.Take(top) : items;
+        return items;
     }
 
     private static IEnumerable<string> Members(JsonObject group) => group["members"]!.AsArray().Select(m => (string)m!);
 
-    private static IResult Collection(IEnumerable<JsonObject> items)
+    /// <summary>
+    /// A page of a collection: @odata.count is the whole count, value holds at most $top items.
+    /// </summary>
+    private static IResult Collection(IEnumerable<JsonObject> items, HttpRequest? request = null)
     {
-        var value = new JsonArray(items.Select(i => (JsonNode)i).ToArray());
-        return Results.Ok(new JsonObject { ["@odata.count"] = value.Count, ["value"] = value });
+        var all = items.ToList();
+        var top = int.TryParse(request?.Query["$top"], out var t) ? t : all.Count;
+        var value = new JsonArray(all.Take(top).Select(i => (JsonNode)i.DeepClone()).ToArray());
+        return Results.Ok(new JsonObject { ["@odata.count"] = all.Count, ["value"] = value });
     }
 
     private static JsonObject User(JsonObject user)
@@ -273,6 +376,10 @@ public class State
         ClientId = (string)seed["clientId"]!;
         Users = seed["users"]!.AsArray().Select(u => u!.AsObject()).ToList();
         Groups = seed["groups"]!.AsArray().Select(g => g!.AsObject()).ToList();
+        MobileApps = List(seed, "mobileApps");
+        AssignmentFilters = List(seed, "assignmentFilters");
+        ManagedDevices = List(seed, "managedDevices");
+        DeviceStatuses = List(seed, "deviceStatuses");
         PublicKey = new RsaSecurityKey(_rsa.ExportParameters(false)) { KeyId = "stand-in-key" };
     }
 
@@ -282,12 +389,21 @@ public class State
     public List<JsonObject> Users { get; }
     public List<JsonObject> Groups { get; }
     public List<JsonObject> Mails { get; } = new();
+    public List<JsonObject> MobileApps { get; }
+    public List<JsonObject> AssignmentFilters { get; }
+    public List<JsonObject> ManagedDevices { get; }
+    public List<JsonObject> DeviceStatuses { get; }
     public RsaSecurityKey PublicKey { get; }
 
     public JsonObject? FindUser(string? idOrName) => idOrName == null ? null : Users.FirstOrDefault(u =>
         new[] { "id", "userPrincipalName", "mail" }.Any(p => string.Equals((string?)u[p], idOrName, StringComparison.OrdinalIgnoreCase)));
 
     public JsonObject? FindGroup(string id) => Groups.FirstOrDefault(g => (string?)g["id"] == id);
+
+    public JsonObject? FindApp(string id) => MobileApps.FirstOrDefault(a => (string?)a["id"] == id);
+
+    private static List<JsonObject> List(JsonObject seed, string name) =>
+        seed[name]?.AsArray().Select(i => i!.AsObject()).ToList() ?? new List<JsonObject>();
 
     public string Issue(string issuer, string audience, IDictionary<string, object> claims) => _tokens.CreateToken(new SecurityTokenDescriptor
     {

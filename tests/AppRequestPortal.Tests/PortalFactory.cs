@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace AppRequestPortal.Tests;
 
@@ -13,6 +14,17 @@ public class PortalFactory : WebApplicationFactory<Program>
 
     protected virtual string AdminGroupId => CloudStandInHost.AdminGroupId;
 
+    protected virtual string LicenseServerUrl => $"{CloudStandInHost.Url}/licensing";
+
+    /// <summary>
+    /// Runs work against the portal's services (its database among them) in a scope of its own.
+    /// </summary>
+    public async Task InScope(Func<IServiceProvider, Task> work)
+    {
+        using var scope = Services.CreateScope();
+        await work(scope.ServiceProvider);
+    }
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("ConnectionStrings:DefaultConnection", $"Data Source={DatabasePath};Pooling=False");
@@ -20,11 +32,12 @@ public class PortalFactory : WebApplicationFactory<Program>
         builder.UseSetting("AzureAd:TenantId", CloudStandInHost.TenantId);
         builder.UseSetting("AzureAd:ClientId", CloudStandInHost.ClientId);
         builder.UseSetting("AzureAd:RequireHttpsMetadata", "false");
-        builder.UseSetting("Graph:BaseUrl", $"{CloudStandInHost.Url}/v1.0");
+        builder.UseSetting("Graph:BaseUrl", CloudStandInHost.Url);
         builder.UseSetting("AppSettings:AdminGroupId", AdminGroupId);
         builder.UseSetting("AppSettings:ApproverGroupId", CloudStandInHost.ApproverGroupId);
         builder.UseSetting("EmailSettings:SendAsUserId", CloudStandInHost.AliceId);
         builder.UseSetting("EmailSettings:PortalUrl", "http://portal.test");
+        builder.UseSetting("License:ServerUrl", LicenseServerUrl);
     }
 
     protected override void Dispose(bool disposing)
@@ -40,4 +53,12 @@ public class PortalFactory : WebApplicationFactory<Program>
 public class NoAdminGroupFactory : PortalFactory
 {
     protected override string AdminGroupId => "";
+}
+
+/// <summary>
+/// A portal whose licence server can't be reached.
+/// </summary>
+public class UnreachableLicenseServerFactory : PortalFactory
+{
+    protected override string LicenseServerUrl => "http://127.0.0.1:9/licensing";
 }

@@ -139,16 +139,12 @@ public class PackageCatalogController : ControllerBase
 
         // This calls the device-management service on every detail request. A null result gives a
         // null intune section instead of an error.
-        var intuneApp = await _intuneService.GetAppAsync(package.IntunePackageId, cancellationToken);
+        var intuneApp = await _intuneService.GetAppByIdAsync(package.IntunePackageId);
         
         object? intuneDetails = intuneApp == null ? null : new
         {
             intuneApp.IconBase64,
-            intuneApp.PublishingState,
-            intuneApp.IsFeatured,
-            intuneApp.PrivacyUrl,
-            intuneApp.InformationUrl,
-            intuneApp.DeveloperDisplayText
+            intuneApp.IsFeatured
         };
 
         return Ok(new
@@ -198,7 +194,7 @@ public class PackageCatalogController : ControllerBase
         // Running.
         await _context.SaveChangesAsync(cancellationToken);
 
-        var intuneApps = await _intuneService.GetManagedAppsAsync(cancellationToken);
+        var intuneApps = (await _intuneService.GetAllAppsAsync()).ToList();
         // This is keyed by IntunePackageId. Two active rows with the same ID make
         // ToDictionaryAsync throw.
         var existingPackages = await _context.PackageCatalog
@@ -216,12 +212,12 @@ public class PackageCatalogController : ControllerBase
             {
                 existing.DisplayName = app.DisplayName;
                 existing.Manufacturer = app.Publisher;
-                existing.Version = app.DisplayVersion;
+                existing.Version = app.Version;
                 existing.Description = app.Description;
                 // A sync overwrites IsFeatured with the service value, replacing any value set
                 // through the metadata endpoint.
                 existing.IsFeatured = app.IsFeatured;
-                existing.MinimumOS = app.MinimumOS;
+                existing.MinimumOS = app.MinimumOsVersion;
                 existing.LastSyncedAt = DateTime.UtcNow;
                 updatedCount++;
             }
@@ -232,10 +228,10 @@ public class PackageCatalogController : ControllerBase
                     IntunePackageId = app.Id,
                     DisplayName = app.DisplayName,
                     Manufacturer = app.Publisher,
-                    Version = app.DisplayVersion,
+                    Version = app.Version,
                     Description = app.Description,
                     IsFeatured = app.IsFeatured,
-                    MinimumOS = app.MinimumOS,
+                    MinimumOS = app.MinimumOsVersion,
                     IsActive = true,
                     LastSyncedAt = DateTime.UtcNow
                 });

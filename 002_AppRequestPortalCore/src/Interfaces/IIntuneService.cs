@@ -19,13 +19,14 @@ public interface IIntuneService
     Task<(IEnumerable<ManagedDevice> Devices, string? Error)> GetUserDevicesWithDetailsAsync(string userId);
     Task<CreateAssignmentResult> CreateAppAssignmentAsync(string intuneAppId, string groupId, AssignmentType assignmentType, App? appSettings = null);
     /// <summary>
-    /// A ring assignment targets the given Entra group and takes effect from startDate.
+    /// A ring assignment targets the given Entra group (none for an all-users or all-devices ring)
+    /// and takes effect from startDate.
     /// </summary>
     Task<CreateAssignmentResult> CreateRingAssignmentAsync(
         string intuneAppId,
         UpdateDeploymentRing ring,
-        string entraGroupId,
-        string entraGroupName,
+        string? entraGroupId,
+        string? entraGroupName,
         DateTime startDate);
     Task<bool> DeleteAppAssignmentAsync(string intuneAppId, string assignmentId);
     Task<bool> DeleteMobileAppAsync(string intuneAppId);

@@ -11,8 +11,9 @@ public interface ILicenseService
     Task<LicenseInfo> ValidateLicenseAsync();
     Task<int> UpdateDeviceCountAsync();
     /// <summary>
-    /// Pass forceApiValidation to validate remotely instead of using stored status.
+    /// Pass forceRefresh to validate remotely instead of using stored status; with
+    /// useSystemFallback a licence never validated yet is validated remotely first.
     /// </summary>
-    Task<LicenseValidationResult> CheckLicenseStatusAsync(bool forceApiValidation = false);
+    Task<LicenseValidationResult> CheckLicenseStatusAsync(bool forceRefresh = false, bool useSystemFallback = false);
     Task<LicenseInfo> SaveAndValidateApiKeyAsync(string apiKey);
 }
