@@ -15,6 +15,7 @@ public class ApprovalService : IApprovalService
     private readonly IAzureADService _azureADService;
     private readonly INotificationService _notificationService;
     private readonly ITeamsNotificationService _teamsNotificationService;
+    private readonly IConditionEvaluator _conditionEvaluator;
     private readonly ILogger<ApprovalService> _logger;
 
     public ApprovalService(
@@ -22,8 +23,10 @@ public class ApprovalService : IApprovalService
         IAzureADService azureADService,
         INotificationService notificationService,
         ITeamsNotificationService teamsNotificationService,
+        IConditionEvaluator conditionEvaluator,
         ILogger<ApprovalService> logger)
     {
+        _conditionEvaluator = conditionEvaluator;
         _dbContext = dbContext;
         _azureADService = azureADService;
         _notificationService = notificationService;
@@ -40,6 +43,7 @@ public class ApprovalService : IApprovalService
         var app = await _dbContext.Apps
             .Include(a => a.ApprovalWorkflow)
                 .ThenInclude(w => w!.Stages)
+                .ThenInclude(s => s.Conditions)
             .FirstOrDefaultAsync(a => a.Id == request.AppId);
 
         if (app == null)
@@ -72,8 +76,22 @@ public class ApprovalService : IApprovalService
         // Add configured workflow stages
         if (app.ApprovalWorkflow?.Stages != null)
         {
+            RequesterInfo? requesterInfo = null;
             foreach (var stage in app.ApprovalWorkflow.Stages.OrderBy(s => s.StageOrder))
             {
+                // A stage whose conditions do not hold for this app and requester is skipped.
+                if (stage.HasConditions)
+                {
+                    requesterInfo ??= new RequesterInfo
+                    {
+                        Department = (await _azureADService.GetUserDetailsAsync(request.UserId))?.Department
+                    };
+                    if (!await _conditionEvaluator.IsStageRequiredAsync(stage, app, requesterInfo))
+                    {
+                        continue;
+                    }
+                }
+
                 var stageType = app.ApprovalWorkflow.WorkflowType == ApprovalWorkflowType.Linear
                     ? ApprovalStageType.Linear
                     : ApprovalStageType.Pooled;

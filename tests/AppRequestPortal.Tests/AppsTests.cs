@@ -64,15 +64,16 @@ public class AppsTests : IClassFixture<PortalFactory>
         var shown = await (await admin.PatchAsJsonAsync($"/api/apps/{CompanyPortal}/visibility", new { isVisible = true }))
             .Content.ReadFromJsonAsync<JsonElement>();
         var groupId = shown.GetProperty("targetGroupId").GetString();
+        var assignmentId = shown.GetProperty("intuneAssignmentId").GetString();
         Assert.NotNull(CloudStandInHost.State.FindGroup(groupId!));
         var assignments = CloudStandInHost.State.FindApp(CompanyPortal)!["assignments"]!.AsArray();
-        Assert.Contains(assignments, a => (string?)a!["target"]!["groupId"] == groupId);
+        Assert.Contains(assignments, a => (string?)a!["id"] == assignmentId && (string?)a["target"]!["groupId"] == groupId);
         Assert.Equal(HttpStatusCode.OK, (await user.GetAsync($"/api/apps/{CompanyPortal}")).StatusCode);
 
         (await admin.PatchAsJsonAsync($"/api/apps/{CompanyPortal}/visibility", new { isVisible = false, deleteDeployment = true }))
             .EnsureSuccessStatusCode();
         Assert.Null(CloudStandInHost.State.FindGroup(groupId!));
-        Assert.Empty(assignments);
+        Assert.DoesNotContain(assignments, a => (string?)a!["id"] == assignmentId);
 
         var refused = await admin.PatchAsJsonAsync($"/api/apps/{Office}/visibility", new { isVisible = true });
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);

@@ -1,11 +1,12 @@
 namespace AppRequestPortal.Core.Models;
 
 /// <summary>
-/// A condition on an approval stage; the stage applies only when its conditions hold.
+/// A condition on an approval stage; the stage applies only when its conditions hold. Ids grow
+/// in the order the conditions were added, which is the order they are chained in.
 /// </summary>
 public class WorkflowCondition
 {
-    public string Id { get; set; } = Guid.NewGuid().ToString();
+    public int Id { get; set; }
     public string StageId { get; set; } = string.Empty;
     public ConditionType Type { get; set; }
     public ConditionOperator Operator { get; set; }
