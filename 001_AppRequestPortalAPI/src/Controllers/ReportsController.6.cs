@@ -17,6 +17,7 @@ public partial class ReportsController : ControllerBase
     /// <summary>
     ///       Gets summary counts of app requests by status (admin only)
     /// </summary>
+    [HttpGet("summary")]
     public async Task<IActionResult> GetSummary()
     {
         // Checked before any query runs, so non-admins never reach the database.
@@ -37,18 +38,19 @@ public partial class ReportsController : ControllerBase
             var summary = new ReportsSummaryDto
             {
                 TotalRequests = await query.CountAsync(),
-                PendingRequests = await query.CountAsync(r => r.Status == ApprovalStatus.Pending),
-                ApprovedRequests = await query.CountAsync(r => r.Status == ApprovalStatus.Approved),
-                RejectedRequests = await query.CountAsync(r => r.Status == ApprovalStatus.Rejected),
-                CompletedRequests = await query.CountAsync(r => r.Status == ApprovalStatus.Completed),
-                FailedRequests = await query.CountAsync(r => r.Status == ApprovalStatus.Failed),
+                PendingRequests = await query.CountAsync(r => r.Status == RequestStatus.Pending),
+                ProcessingRequests = await query.CountAsync(r => r.Status == RequestStatus.Processing),
+                ApprovedRequests = await query.CountAsync(r => r.Status == RequestStatus.Approved),
+                RejectedRequests = await query.CountAsync(r => r.Status == RequestStatus.Rejected),
+                CompletedRequests = await query.CountAsync(r => r.Status == RequestStatus.Completed),
+                FailedRequests = await query.CountAsync(r => r.Status == RequestStatus.Failed),
 
                 Last30DaysCompleted = await query.CountAsync(r =>
-                    r.Status == ApprovalStatus.Completed && r.CompletedDate >= now.AddDays(-30)),
+                    r.Status == RequestStatus.Completed && r.CompletedDate >= now.AddDays(-30)),
                 Last90DaysCompleted = await query.CountAsync(r =>
-                    r.Status == ApprovalStatus.Completed && r.CompletedDate >= now.AddDays(-90)),
+                    r.Status == RequestStatus.Completed && r.CompletedDate >= now.AddDays(-90)),
                 LastYearCompleted = await query.CountAsync(r =>
-                    r.Status == ApprovalStatus.Completed && r.CompletedDate >= now.AddYears(-1)),
+                    r.Status == RequestStatus.Completed && r.CompletedDate >= now.AddYears(-1)),
 
                 // Install status breakdown
                 PendingInstall = await query.CountAsync(r => r.InstallStatus == InstallStatus.PendingInstall),
@@ -56,12 +58,13 @@ public partial class ReportsController : ControllerBase
                 Installed = await query.CountAsync(r => r.InstallStatus == InstallStatus.Installed),
                 InstallFailed = await query.CountAsync(r => r.InstallStatus == InstallStatus.InstallFailed),
                 CompletedInstalled = await query.CountAsync(r =>
-                    r.Status == ApprovalStatus.Completed && r.InstallStatus == InstallStatus.Installed),
+                    r.Status == RequestStatus.Completed && r.InstallStatus == InstallStatus.Installed),
                 CompletedDeploying = await query.CountAsync(r =>
-                    r.Status == ApprovalStatus.Completed && 
+                    r.Status == RequestStatus.Completed && 
                     (r.InstallStatus == InstallStatus.PendingInstall || r.InstallStatus == InstallStatus.Installing)),
                 CompletedInstallFailed = await query.CountAsync(r =>
-                    r.Status == ApprovalStatus.Completed && r.InstallStatus == InstallStatus.InstallFailed)
+                    r.Status == RequestStatus.Completed && r.InstallStatus == InstallStatus.InstallFailed),
+                DailyRequests = await GetDailyRequestsAsync(now.AddDays(-30))
             };
 
             return Ok(summary);
@@ -72,5 +75,25 @@ public partial class ReportsController : ControllerBase
             _logger.LogError(ex, "Error retrieving reports summary");
             return StatusCode(500, new { message = "Error retrieving reports summary" });
         }
+    }
+
+    /// <summary>
+    /// Requests per day since the cutoff, with a zero for each day without any.
+    /// </summary>
+    private async Task<List<object>> GetDailyRequestsAsync(DateTime cutoff)
+    {
+        var dailyCounts = await _dbContext.AppRequests
+            .Where(r => r.RequestedDate >= cutoff)
+            .GroupBy(r => r.RequestedDate.Date)
+            .Select(g => new { Date = g.Key, Count = g.Count() })
+            .ToListAsync();
+
+        var dailyData = new List<object>();
+        for (var date = cutoff.Date; date <= DateTime.UtcNow.Date; date = date.AddDays(1))
+        {
+            var dayData = dailyCounts.FirstOrDefault(d => d.Date == date);
+            dailyData.Add(new { date = date.ToString("yyyy-MM-dd"), count = dayData?.Count ?? 0 });
+        }
+        return dailyData;
     }
 }

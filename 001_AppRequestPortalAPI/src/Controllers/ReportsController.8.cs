@@ -8,9 +8,6 @@ using Systemi = System;
 
 namespace AppRequestPortal.API.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
-[Authorize]
 public partial class ReportsController : ControllerBase
 {
     /// <summary>

@@ -69,6 +69,7 @@ namespace AppRequestPortal.API.Controllers
     {
         public int TotalRequests { get; init; }
         public int PendingRequests { get; init; }
+        public int ProcessingRequests { get; init; }
         public int ApprovedRequests { get; init; }
         public int RejectedRequests { get; init; }
         public int CompletedRequests { get; init; }
@@ -83,6 +84,7 @@ namespace AppRequestPortal.API.Controllers
         public int CompletedInstalled { get; init; }
         public int CompletedDeploying { get; init; }
         public int CompletedInstallFailed { get; init; }
+        public List<object> DailyRequests { get; init; } = new();
     }
 
     public record RoiReportDto
@@ -98,6 +100,64 @@ namespace AppRequestPortal.API.Controllers
     public record AppSummaryDto
     {
         public string Id { get; init; } = string.Empty;
+        public string DisplayName { get; init; } = string.Empty;
+        public int RequestCount { get; init; }
+    }
+
+    public record AppReportDto
+    {
+        public string AppId { get; init; } = string.Empty;
+        public string AppName { get; init; } = string.Empty;
+        public int TotalRequests { get; init; }
+        public int Completed { get; init; }
+        public int Pending { get; init; }
+        public int Rejected { get; init; }
+        public List<AppRequestSummaryDto> Requests { get; init; } = new();
+    }
+
+    public record AppRequestSummaryDto
+    {
+        public string RequestId { get; init; } = string.Empty;
+        public string UserId { get; init; } = string.Empty;
+        public string UserEmail { get; init; } = string.Empty;
+        public string UserDisplayName { get; init; } = string.Empty;
+        public string Status { get; init; } = string.Empty;
+        public string InstallStatus { get; init; } = string.Empty;
+        public DateTime RequestedDate { get; init; }
+        public DateTime? CompletedDate { get; init; }
+    }
+
+    public record UserReportDto
+    {
+        public string UserId { get; init; } = string.Empty;
+        public string UserEmail { get; init; } = string.Empty;
+        public string UserDisplayName { get; init; } = string.Empty;
+        public int TotalRequests { get; init; }
+        public List<UserAppRequestDto> Requests { get; init; } = new();
+        public string? Department { get; init; }
+        public string? OfficeLocation { get; init; }
+        public string? JobTitle { get; init; }
+        public string? MobilePhone { get; init; }
+        public string? BusinessPhone { get; init; }
+        public string? ManagerDisplayName { get; init; }
+        public string? ManagerEmail { get; init; }
+    }
+
+    public record UserAppRequestDto
+    {
+        public string RequestId { get; init; } = string.Empty;
+        public string AppId { get; init; } = string.Empty;
+        public string AppName { get; init; } = string.Empty;
+        public string Status { get; init; } = string.Empty;
+        public string InstallStatus { get; init; } = string.Empty;
+        public DateTime RequestedDate { get; init; }
+        public DateTime? CompletedDate { get; init; }
+    }
+
+    public record UserSearchResultDto
+    {
+        public string UserId { get; init; } = string.Empty;
+        public string Email { get; init; } = string.Empty;
         public string DisplayName { get; init; } = string.Empty;
         public int RequestCount { get; init; }
     }

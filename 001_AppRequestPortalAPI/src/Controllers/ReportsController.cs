@@ -57,85 +57,6 @@ public partial class ReportsController : ControllerBase
         return await _azureADService.IsUserInGroupAsync(userId, adminGroupId);
     }
 
-    [HttpGet("summary")]
-    public async Task<IActionResult> GetSummary()
-    {
-        try
-        {
-            var counts = await _dbContext.AppRequests
-                .GroupBy(r => r.Status)
-                .Select(g => new { Status = g.Key, Count = g.Count() })
-                .ToListAsync();
-
-            var totalRequests = counts.Sum(c => c.Count);
-            var pendingRequests = counts.FirstOrDefault(c => c.Status == RequestStatus.Pending)?.Count ?? 0;
-            var processingRequests = counts.FirstOrDefault(c => c.Status == RequestStatus.Processing)?.Count ?? 0;
-            var completedRequests = counts.FirstOrDefault(c => c.Status == RequestStatus.Completed)?.Count ?? 0;
-            var rejectedRequests = counts.FirstOrDefault(c => c.Status == RequestStatus.Rejected)?.Count ?? 0;
-            var failedRequests = counts.FirstOrDefault(c => c.Status == RequestStatus.Failed)?.Count ?? 0;
-            var requiresManualInstallRequests = counts.FirstOrDefault(c => c.Status == RequestStatus.RequiresManualInstall)?.Count ?? 0;
-
-            var cutoff = DateTime.UtcNow.AddDays(-30);
-            var dailyCounts = await _dbContext.AppRequests
-                .Where(r => r.RequestedDate >= cutoff)
-                .GroupBy(r => r.RequestedDate.Date)
-                .Select(g => new { Date = g.Key, Count = g.Count() })
-                .ToListAsync();
-
-            var dailyData = new List<object>();
-            for (var date = cutoff.Date; date <= DateTime.UtcNow.Date; date = date.AddDays(1))
-            {
-                var dayData = dailyCounts.FirstOrDefault(d => d.Date == date);
-                dailyData.Add(new { date = date.ToString("yyyy-MM-dd"), count = dayData?.Count ?? 0 });
-            }
-
-            return Ok(new
-            {
-                totalRequests,
-                pendingRequests,
-                processingRequests,
-                completedRequests,
-                rejectedRequests,
-                failedRequests,
-                requiresManualInstallRequests,
-                dailyRequests = dailyData
-            });
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error retrieving summary");
-            return StatusCode(500, new { error = "Error retrieving summary" });
-        }
-    }
-
-    [HttpGet("trending")]
-    public async Task<IActionResult> GetTrending([FromQuery] int days = 30)
-    {
-        try
-        {
-            var cutoff = DateTime.UtcNow.AddDays(-days);
-            var dailyCounts = await _dbContext.AppRequests
-                .Where(r => r.RequestedDate >= cutoff)
-                .GroupBy(r => r.RequestedDate.Date)
-                .Select(g => new { Date = g.Key, Count = g.Count() })
-                .ToListAsync();
-
-            var result = new List<object>();
-            for (var date = cutoff.Date; date <= DateTime.UtcNow.Date; date = date.AddDays(1))
-            {
-                var dayData = dailyCounts.FirstOrDefault(d => d.Date == date);
-                result.Add(new { date = date.ToString("yyyy-MM-dd"), count = dayData?.Count ?? 0 });
-            }
-
-            return Ok(result);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error retrieving trending data");
-            return StatusCode(500, new { error = "Error retrieving trending data" });
-        }
-    }
-
     [HttpGet("install-status")]
     public async Task<IActionResult> GetInstallStatusSummary()
     {
@@ -418,7 +339,7 @@ public partial class ReportsController : ControllerBase
                     CompletedDate = r.CompletedDate
                 }).ToList(),
                 Department = userDetails?.Department,
-                OfficeLocation = userDetails?.OfficeLocation,
+                OfficeLocation = userDetails?.Office,
                 JobTitle = userDetails?.JobTitle,
                 MobilePhone = userDetails?.MobilePhone,
                 BusinessPhone = userDetails?.BusinessPhone,
@@ -432,55 +353,6 @@ public partial class ReportsController : ControllerBase
         {
             _logger.LogError(ex, "Error retrieving user report for {UserId}", userId);
             return StatusCode(500, new { error = "Error retrieving user report" });
-        }
-    }
-
-    [HttpGet("approvals")]
-    public async Task<IActionResult> GetApprovalReport()
-    {
-        if (!await IsAdminAsync())
-            return StatusCode(403, new { error = "Admin access required" });
-
-        try
-        {
-            var approvalRequests = await _dbContext.AppRequests
-                .Include(r => r.App)
-                .Where(r => r.RequiresApproval)
-                .OrderByDescending(r => r.RequestedDate)
-                .Select(r => new
-                {
-                    requestId = r.Id,
-                    userId = r.UserId,
-                    userEmail = r.UserEmail,
-                    userDisplayName = r.UserDisplayName,
-                    appId = r.AppId,
-                    appName = r.App.DisplayName,
-                    status = r.Status.ToString(),
-                    installStatus = r.InstallStatus.ToString(),
-                    approvalStatus = r.ApprovalStatus != null ? r.ApprovalStatus.Result.ToString() : "Pending",
-                    highRisk = r.ApprovalStatus != null ? r.ApprovalStatus.HighRisk : false,
-                    requestedDate = r.RequestedDate,
-                    completedDate = r.CompletedDate,
-                    completedBy = r.CompletedBy
-                })
-                .ToListAsync();
-
-            var summary = new
-            {
-                total = approvalRequests.Count,
-                pending = approvalRequests.Count(r => r.status == "Pending"),
-                approved = approvalRequests.Count(r => r.approvalStatus == "Approved"),
-                rejected = approvalRequests.Count(r => r.approvalStatus == "Rejected"),
-                highRisk = approvalRequests.Count(r => r.highRisk),
-                requests = approvalRequests
-            };
-
-            return Ok(summary);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error retrieving approval report");
-            return StatusCode(500, new { error = "Error retrieving approval report" });
         }
     }
 
@@ -498,11 +370,11 @@ public partial class ReportsController : ControllerBase
                 .ToListAsync();
 
             var csv = new System.Text.StringBuilder();
-            csv.AppendLine("Request ID,User ID,User Email,User Display Name,App ID,App Name,Status,Install Status,Error Message,Requested Date,Completed Date,Completed By");
+            csv.AppendLine("Request ID,User ID,User Email,User Display Name,App ID,App Name,Status,Install Status,Error Message,Requested Date,Completed Date,Completed By,Justification,Rejection Reason");
             
             foreach (var r in requests)
             {
-                csv.AppendLine($"\"{r.Id}\",\"{r.UserId}\",{CsvEscape(r.UserEmail)},{CsvEscape(r.UserDisplayName)},\"{r.AppId}\",{CsvEscape(r.App?.DisplayName)},\"{r.Status}\",\"{r.InstallStatus}\",{CsvEscape(r.InstallStatusErrorMessage)},\"{r.RequestedDate:yyyy-MM-dd HH:mm:ss}\",\"{r.CompletedDate:yyyy-MM-dd HH:mm:ss}\",{CsvEscape(r.CompletedBy)}");
+                csv.AppendLine($"\"{r.Id}\",\"{r.UserId}\",{CsvEscape(r.UserEmail)},{CsvEscape(r.UserDisplayName)},\"{r.AppId}\",{CsvEscape(r.App?.DisplayName ?? "Unknown")},\"{r.Status}\",\"{r.InstallStatus}\",{CsvEscape(r.InstallStatusErrorMessage)},\"{r.RequestedDate:yyyy-MM-dd HH:mm:ss}\",\"{r.CompletedDate:yyyy-MM-dd HH:mm:ss}\",{CsvEscape(r.ReviewedBy)},{CsvEscape(r.Justification)},{CsvEscape(r.RejectedReason)}");
             }
 
             return File(System.Text.Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", $"all-requests-{DateTime.UtcNow:yyyyMMdd}.csv");
@@ -537,7 +409,7 @@ public partial class ReportsController : ControllerBase
             
             foreach (var r in app.AppRequests.OrderByDescending(r => r.RequestedDate))
             {
-                csv.AppendLine($"\"{r.Id}\",\"{r.UserId}\",{CsvEscape(r.UserEmail)},{CsvEscape(r.UserDisplayName)},{CsvEscape(r.DeviceName)},\"{r.Status}\",\"{r.InstallStatus}\",{CsvEscape(r.InstallStatusErrorMessage)},\"{r.RequestedDate:yyyy-MM-dd HH:mm:ss}\",\"{r.CompletedDate:yyyy-MM-dd HH:mm:ss}\",{CsvEscape(r.CompletedBy)}");
+                csv.AppendLine($"\"{r.Id}\",\"{r.UserId}\",{CsvEscape(r.UserEmail)},{CsvEscape(r.UserDisplayName)},{CsvEscape(r.DeviceName)},\"{r.Status}\",\"{r.InstallStatus}\",{CsvEscape(r.InstallStatusErrorMessage)},\"{r.RequestedDate:yyyy-MM-dd HH:mm:ss}\",\"{r.CompletedDate:yyyy-MM-dd HH:mm:ss}\",{CsvEscape(r.ReviewedBy)}");
             }
 
             return File(System.Text.Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", $"app-report-{app.DisplayName}-{DateTime.UtcNow:yyyyMMdd}.csv");
@@ -550,6 +422,7 @@ public partial class ReportsController : ControllerBase
     }
 
     [HttpGet("export/by-user/{userId}")]
+    [HttpGet("export/user/{userId}")]
     public async Task<IActionResult> ExportUserReport(string userId)
     {
         if (!await IsAdminAsync())
@@ -575,11 +448,11 @@ public partial class ReportsController : ControllerBase
             csv.AppendLine($"Total Requests: {requests.Count}");
             csv.AppendLine($"Exported: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}");
             csv.AppendLine();
-            csv.AppendLine("Request ID,App ID,App Name,Device Name,Status,Install Status,Error Message,Requested Date,Completed Date");
+            csv.AppendLine("Request ID,App ID,App Name,Device Name,Status,Install Status,Error Message,Requested Date,Completed Date,Justification");
             
             foreach (var r in requests)
             {
-                csv.AppendLine($"\"{r.Id}\",\"{r.AppId}\",{CsvEscape(r.App?.DisplayName)},{CsvEscape(r.DeviceName)},\"{r.Status}\",\"{r.InstallStatus}\",{CsvEscape(r.InstallStatusErrorMessage)},\"{r.RequestedDate:yyyy-MM-dd HH:mm:ss}\",\"{r.CompletedDate:yyyy-MM-dd HH:mm:ss}\"");
+                csv.AppendLine($"\"{r.Id}\",\"{r.AppId}\",{CsvEscape(r.App?.DisplayName ?? "Unknown")},{CsvEscape(r.DeviceName)},\"{r.Status}\",\"{r.InstallStatus}\",{CsvEscape(r.InstallStatusErrorMessage)},\"{r.RequestedDate:yyyy-MM-dd HH:mm:ss}\",\"{r.CompletedDate:yyyy-MM-dd HH:mm:ss}\",{CsvEscape(r.Justification)}");
             }
 
             return File(System.Text.Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", $"user-report-{userId[..8]}-{DateTime.UtcNow:yyyyMMdd}.csv");
@@ -599,10 +472,14 @@ public partial class ReportsController : ControllerBase
 
         try
         {
-            var approvalRequests = await _dbContext.AppRequests
+            // Requests that went through approval are those with approval stages; the approval
+            // status is the latest decided stage's, and Pending while none is decided.
+            var approvalRequests = (await _dbContext.AppRequests
                 .Include(r => r.App)
-                .Where(r => r.RequiresApproval)
+                .Include(r => r.Approvals)
+                .Where(r => r.Approvals.Any())
                 .OrderByDescending(r => r.RequestedDate)
+                .ToListAsync())
                 .Select(r => new
                 {
                     r.Id,
@@ -612,22 +489,22 @@ public partial class ReportsController : ControllerBase
                     r.AppId,
                     AppName = r.App.DisplayName,
                     Status = r.Status.ToString(),
-                    ApprovalStatus = r.ApprovalStatus != null ? r.ApprovalStatus.Result.ToString() : "Pending",
-                    HighRisk = r.ApprovalStatus != null ? r.ApprovalStatus.HighRisk : false,
+                    ApprovalStatus = r.Approvals.Where(a => a.Status != ApprovalStatus.Pending)
+                        .OrderByDescending(a => a.StageOrder).Select(a => a.Status.ToString()).FirstOrDefault() ?? "Pending",
                     r.RequestedDate,
                     r.CompletedDate,
-                    r.CompletedBy,
-                    r.ApprovalStatus.ApproverNotes,
-                    r.ApprovalStatus.BusinessJustification
+                    CompletedBy = r.ReviewedBy,
+                    ApproverNotes = r.ReviewComments,
+                    BusinessJustification = r.Justification
                 })
-                .ToListAsync();
+                .ToList();
 
             var csv = new System.Text.StringBuilder();
-            csv.AppendLine("Request ID,User ID,User Email,User Display Name,App ID,App Name,Status,Approval Status,High Risk,Requested Date,Completed Date,Completed By,Approver Notes,Business Justification");
+            csv.AppendLine("Request ID,User ID,User Email,User Display Name,App ID,App Name,Status,Approval Status,Requested Date,Completed Date,Completed By,Approver Notes,Business Justification");
             
             foreach (var r in approvalRequests)
             {
-                csv.AppendLine($"\"{r.Id}\",\"{r.UserId}\",{CsvEscape(r.UserEmail)},{CsvEscape(r.UserDisplayName)},\"{r.AppId}\",{CsvEscape(r.AppName)},\"{r.Status}\",\"{r.ApprovalStatus}\",\"{r.HighRisk}\",\"{r.RequestedDate:yyyy-MM-dd HH:mm:ss}\",\"{r.CompletedDate:yyyy-MM-dd HH:mm:ss}\",{CsvEscape(r.CompletedBy)},{CsvEscape(r.ApproverNotes)},{CsvEscape(r.BusinessJustification)}");
+                csv.AppendLine($"\"{r.Id}\",\"{r.UserId}\",{CsvEscape(r.UserEmail)},{CsvEscape(r.UserDisplayName)},\"{r.AppId}\",{CsvEscape(r.AppName)},\"{r.Status}\",\"{r.ApprovalStatus}\",\"{r.RequestedDate:yyyy-MM-dd HH:mm:ss}\",\"{r.CompletedDate:yyyy-MM-dd HH:mm:ss}\",{CsvEscape(r.CompletedBy)},{CsvEscape(r.ApproverNotes)},{CsvEscape(r.BusinessJustification)}");
             }
 
             return File(System.Text.Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", $"approval-report-{DateTime.UtcNow:yyyyMMdd}.csv");
@@ -640,6 +517,7 @@ public partial class ReportsController : ControllerBase
     }
 
     [HttpGet("export/apps-summary")]
+    [HttpGet("export/apps")]
     public async Task<IActionResult> ExportAppsSummary()
     {
         if (!await IsAdminAsync())
@@ -652,22 +530,24 @@ public partial class ReportsController : ControllerBase
                 {
                     a.Id,
                     a.DisplayName,
+                    a.Publisher,
                     RequestCount = a.AppRequests.Count,
                     CompletedCount = a.AppRequests.Count(r => r.Status == RequestStatus.Completed),
                     PendingCount = a.AppRequests.Count(r => r.Status == RequestStatus.Pending),
                     RejectedCount = a.AppRequests.Count(r => r.Status == RequestStatus.Rejected),
+                    FailedCount = a.AppRequests.Count(r => r.Status == RequestStatus.Failed),
                     RequiresApproval = a.RequiresApproval
                 })
                 .OrderByDescending(a => a.RequestCount)
                 .ToListAsync();
 
             var csv = new System.Text.StringBuilder();
-            csv.AppendLine("App ID,App Name,Requires Approval,Total Requests,Completed,Pending,Rejected,Completion Rate");
+            csv.AppendLine("App ID,App Name,Publisher,Requires Approval,Total Requests,Completed,Pending,Rejected,Failed,Completion Rate");
             
             foreach (var a in apps)
             {
                 var completionRate = a.RequestCount > 0 ? (int)((double)a.CompletedCount / a.RequestCount * 100) : 0;
-                csv.AppendLine($"\"{a.Id}\",{CsvEscape(a.DisplayName)},\"{a.RequiresApproval}\",\"{a.RequestCount}\",\"{a.CompletedCount}\",\"{a.PendingCount}\",\"{a.RejectedCount}\",\"{completionRate}%\"");
+                csv.AppendLine($"\"{a.Id}\",{CsvEscape(a.DisplayName)},{CsvEscape(a.Publisher)},\"{a.RequiresApproval}\",\"{a.RequestCount}\",\"{a.CompletedCount}\",\"{a.PendingCount}\",\"{a.RejectedCount}\",\"{a.FailedCount}\",\"{completionRate}%\"");
             }
 
             return File(System.Text.Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", $"apps-summary-{DateTime.UtcNow:yyyyMMdd}.csv");
