@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 using AppRequestPortal.Core.Interfaces;
 using AppRequestPortal.Infrastructure.Data;
@@ -62,12 +63,34 @@ builder.Services.AddScoped<IMetricsService, MetricsService>();
 builder.Services.AddScoped<ISlaTrackingService, SlaTrackingService>();
 builder.Services.AddScoped<IVersionHistoryService, VersionHistoryService>();
 builder.Services.AddScoped<ITeamsNotificationService, NoOpTeamsNotificationService>();
+builder.Services.AddScoped<IWin32AppService, Win32AppService>();
+builder.Services.AddScoped<UpdateDeploymentService>();
+builder.Services.AddScoped<IWingetUpdateService, WingetUpdateService>();
+builder.Services.AddScoped<IWingetService, WingetService>();
+builder.Services.AddScoped<WingetCacheService>();
+builder.Services.AddScoped<GitHubWingetService>();
+builder.Services.AddScoped<IconResolutionService>();
+builder.Services.AddScoped<PsadtService>();
+builder.Services.AddSingleton<IWingetIndexService, WingetIndexService>();
+// One streaming service: the hosted background sync is the instance WingetController is given.
+builder.Services.AddSingleton<WingetCacheStreamingService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<WingetCacheStreamingService>());
 
 var app = builder.Build();
 
 using (var scope = app.Services.CreateScope())
 {
     scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.EnsureCreated();
+
+    // An empty winget cache is filled from the seed file shipped with the API, which gives the
+    // popular packages their ranks and the background sync its packages to refresh.
+    var cache = scope.ServiceProvider.GetRequiredService<WingetCacheService>();
+    var seedFile = Path.Combine(app.Environment.ContentRootPath, "winget-seed.json");
+    if (await cache.IsCacheEmptyAsync() && File.Exists(seedFile))
+    {
+        var seed = JsonSerializer.Deserialize<List<WingetManifestData>>(await File.ReadAllTextAsync(seedFile));
+        await cache.ImportSeedDataAsync(seed!);
+    }
 }
 
 app.UseAuthentication();

@@ -674,9 +674,9 @@ public class UpdateDeploymentService
                 var result = await _intuneService.CreateRingAssignmentAsync(
                     deployment.UpdateIntuneAppId,
                     ring,
-                    targetGroupId: null,
-                    targetGroupName: ring.RingName,
-                    installDeadline: ring.ActualStartDate!.Value);
+                    entraGroupId: null,
+                    entraGroupName: ring.RingName,
+                    startDate: ring.ActualStartDate!.Value);
 
                 if (!result.Success)
                 {

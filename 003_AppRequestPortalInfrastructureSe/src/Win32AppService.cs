@@ -276,7 +276,7 @@ public class Win32AppService : IWin32AppService
 
         job.IntunewinBlobUrl = blobUrl;
         job.PackageSize = packageSize;
-        job.Status = PackagingJobStatus.Packaged;
+        job.Status = PackagingJobStatus.Uploading;
         job.StatusMessage = "Package ready, uploading to Intune...";
 
         await _dbContext.SaveChangesAsync();
@@ -452,7 +452,7 @@ public class Win32AppService : IWin32AppService
 
         try
         {
-            await foreach (var blob in _blobContainerClient.GetBlobsAsync(prefix: prefix))
+            await foreach (var blob in _blobContainerClient.GetBlobsAsync(Azure.Storage.Blobs.Models.BlobTraits.None, Azure.Storage.Blobs.Models.BlobStates.None, prefix, default))
             {
                 try
                 {

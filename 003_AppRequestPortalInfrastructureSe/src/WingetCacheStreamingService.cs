@@ -161,9 +161,9 @@ public class WingetCacheStreamingService : BackgroundService
                 latestManifests.Count, cachedPackageIds.Count);
 
             int batchNumber = 0;
-            // Batches run one after another, each followed by a fixed pause. With 100 per batch
+            // Batches run one after another with a fixed pause between them. With 100 per batch
             // and 10 minutes between batches, 1,000 matched packages take 10 batches and roughly
-            // 100 minutes, plus fetch time.
+            // 90 minutes, plus fetch time.
             foreach (var batch in latestManifests.Chunk(BATCH_SIZE))
             {
                 batchNumber++;
@@ -173,8 +173,9 @@ public class WingetCacheStreamingService : BackgroundService
                 _processedPackages += batch.Length;
                 _logger.LogInformation("Batch {Batch} complete. Progress: {Processed}/{Total} cached packages refreshed", batchNumber, _processedPackages, _totalPackages);
 
-                // Wait between batches
-                if (!cancellationToken.IsCancellationRequested)
+                // Wait between batches; none follows the last one, so the run ends (and a manual
+                // sync can start) as soon as it is done.
+                if (_processedPackages < _totalPackages && !cancellationToken.IsCancellationRequested)
                 {
                     await Task.Delay(TimeSpan.FromMinutes(DELAY_BETWEEN_BATCHES_MINUTES), cancellationToken);
                 }

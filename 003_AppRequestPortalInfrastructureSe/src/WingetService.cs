@@ -144,7 +144,7 @@ public class WingetService : IWingetService
 
             // First: search cache for locally-matched results (filtered to supported installers)
             // Fetch the full match set once to avoid per-page DB hits when combining with GitHub results
-            var cachedRaw = await _cacheService.SearchCacheAllAsync(query, maxFetch: 200);
+            var cachedRaw = await _cacheService.SearchCacheAllAsync(query, maxResults: 200);
             var allFiltered = cachedRaw
                 .Select(MapCacheToWingetPackage)
                 .Where(FilterToSupportedInstallers)

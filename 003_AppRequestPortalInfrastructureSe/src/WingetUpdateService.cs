@@ -382,7 +382,7 @@ public class WingetUpdateService : IWingetUpdateService
     /// Compares two version strings to determine if the new version is newer.
     /// Handles common version formats like "1.2.3", "v2.0", "1.0.0-beta", etc.
     /// </summary>
-    private static bool IsNewerVersion(string newVersion, string currentVersion)
+    internal static bool IsNewerVersion(string newVersion, string currentVersion)
     {
         // Clean up versions (remove 'v' prefix)
         newVersion = CleanVersionString(newVersion);

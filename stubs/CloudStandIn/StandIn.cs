@@ -1,8 +1,10 @@
 // Stand-in for the cloud hosts the portal talks to: Entra ID sign-in (OpenID metadata, signing
 // keys, a token endpoint for seeded users), the managed-identity endpoint that gives the app its
 // Graph token, the Microsoft Graph calls the portal makes (directory and mail on v1.0, Intune on
-// beta), and a licence server that refuses every key. It is not Microsoft's service: it
-// keeps a small directory from seed.json in memory and answers only what the portal calls.
+// beta), a licence server that refuses every key, and GitHub's tree, contents, code search and
+// raw files for a winget-pkgs repository made of the sample manifests in winget-pkgs/. It is not
+// any of those services: it keeps its data (seed.json, the manifests) in memory and answers only
+// what the portal calls.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -21,13 +23,15 @@ public static class StandIn
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var seedPath = builder.Configuration["Seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
-        var state = new State(JsonNode.Parse(File.ReadAllText(seedPath))!.AsObject());
+        var repoPath = builder.Configuration["WingetRepo"] ?? Path.Combine(AppContext.BaseDirectory, "winget-pkgs");
+        var state = new State(JsonNode.Parse(File.ReadAllText(seedPath))!.AsObject(), repoPath);
         builder.Services.AddSingleton(state);
 
         var app = builder.Build();
         MapSignIn(app, state);
         MapGraph(app.MapGroup("/v1.0"), state);
         MapIntune(app.MapGroup("/beta"), state);
+        MapGitHub(app, state);
         // The licence server: this stand-in recognises no key and refuses every validation.
         app.MapPost("/licensing/validate", () => Results.Json(
             new { valid = false, message = "The license key is not recognised" }, statusCode: StatusCodes.Status403Forbidden));
@@ -290,6 +294,49 @@ public static class StandIn
                 : NotFound($"User '{id}' does not exist"));
     }
 
+    private static void MapGitHub(WebApplication app, State state)
+    {
+        app.MapGet("/github-api/repos/{owner}/{repo}/git/trees/{sha}", () => new
+        {
+            sha = "stand-in",
+            truncated = false,
+            tree = state.RepoFiles.Keys.OrderBy(p => p, StringComparer.Ordinal).Select(p => new { path = p, type = "blob" })
+        });
+
+        app.MapGet("/github-api/repos/{owner}/{repo}/contents/{**path}", (string path) =>
+        {
+            var prefix = path.TrimEnd('/') + "/";
+            var entries = state.RepoFiles.Keys.Where(p => p.StartsWith(prefix, StringComparison.Ordinal))
+                .Select(p => p[prefix.Length..].Split('/'))
+                .GroupBy(rest => rest[0])
+                .Select(g => new { name = g.Key, path = prefix + g.Key, type = g.First().Length > 1 ? "dir" : "file" })
+                .ToList();
+            return entries.Count > 0 ? Results.Ok(entries) : Results.NotFound(new { message = "Not Found" });
+        });
+
+        app.MapGet("/github-api/search/code", (string q) =>
+        {
+            var term = q.Split(' ')[0];
+            return new { items = state.RepoFiles.Keys.Where(p => p.Contains(term, StringComparison.OrdinalIgnoreCase)).Select(p => new { path = p }) };
+        });
+
+        // Raw files; manifests name their sites as http://stand-in/..., which is this server.
+        app.MapGet("/github-raw/{owner}/{repo}/{branch}/{**path}", (string path, HttpRequest request) =>
+            state.RepoFiles.TryGetValue(path, out var text)
+                ? Results.Text(text.Replace("http://stand-in", BaseUrl(request)), "text/plain")
+                : Results.NotFound());
+
+        // A try or a test changes the repository here, e.g. to publish a new version.
+        app.MapPut("/stand-in/github/{**path}", async (string path, HttpRequest request) =>
+        {
+            state.RepoFiles[path] = await new StreamReader(request.Body).ReadToEndAsync();
+            return Results.NoContent();
+        });
+
+        app.MapGet("/favicon.ico", () => Results.File(Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg=="), "image/png"));
+    }
+
     private static JsonArray Assignments(JsonObject app) => (app["assignments"] ??= new JsonArray()).AsArray();
 
     private static JsonObject MobileApp(JsonObject app)
@@ -370,8 +417,10 @@ public class State
     private readonly RSA _rsa = RSA.Create(2048);
     private readonly JsonWebTokenHandler _tokens = new();
 
-    public State(JsonObject seed)
+    public State(JsonObject seed, string repoPath)
     {
+        RepoFiles = Directory.GetFiles(repoPath, "*", SearchOption.AllDirectories).ToDictionary(
+            f => Path.GetRelativePath(repoPath, f).Replace('\\', '/'), File.ReadAllText);
         TenantId = (string)seed["tenantId"]!;
         ClientId = (string)seed["clientId"]!;
         Users = seed["users"]!.AsArray().Select(u => u!.AsObject()).ToList();
@@ -393,6 +442,7 @@ public class State
     public List<JsonObject> AssignmentFilters { get; }
     public List<JsonObject> ManagedDevices { get; }
     public List<JsonObject> DeviceStatuses { get; }
+    public Dictionary<string, string> RepoFiles { get; }
     public RsaSecurityKey PublicKey { get; }
 
     public JsonObject? FindUser(string? idOrName) => idOrName == null ? null : Users.FirstOrDefault(u =>

@@ -38,6 +38,8 @@ public class PortalFactory : WebApplicationFactory<Program>
         builder.UseSetting("EmailSettings:SendAsUserId", CloudStandInHost.AliceId);
         builder.UseSetting("EmailSettings:PortalUrl", "http://portal.test");
         builder.UseSetting("License:ServerUrl", LicenseServerUrl);
+        builder.UseSetting("GitHub:ApiBaseUrl", $"{CloudStandInHost.Url}/github-api");
+        builder.UseSetting("GitHub:RawBaseUrl", $"{CloudStandInHost.Url}/github-raw");
     }
 
     protected override void Dispose(bool disposing)

@@ -343,3 +343,36 @@ public class AppUpdateRingConfigDto
     /// <summary>Custom rings (only used when TemplateId is null).</summary>
     public List<RingDto>? CustomRings { get; set; }
 }
+
+/// <summary>One custom ring; optional fields left empty keep the ring's defaults.</summary>
+public class RingDto
+{
+    public int RingOrder { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public int DelayDays { get; set; }
+    public int? AvailableAfterDays { get; set; }
+    public string? AvailableAtTime { get; set; }
+    public int? DeadlineAfterDays { get; set; }
+    public string? DeadlineAtTime { get; set; }
+    public bool? UseDeviceTimeZone { get; set; }
+    public string? InstallBehavior { get; set; }
+    public string? DeviceRestartBehavior { get; set; }
+    public string? EndUserNotification { get; set; }
+    public string? DeliveryOptimizationPriority { get; set; }
+    public bool? RestartGracePeriodEnabled { get; set; }
+    public int? RestartGracePeriodMinutes { get; set; }
+    public int? RestartCountdownMinutes { get; set; }
+    public bool? AllowSnoozeRestart { get; set; }
+    public int? SnoozeDurationMinutes { get; set; }
+    public string? FilterId { get; set; }
+    public string? FilterName { get; set; }
+    public string? FilterType { get; set; }
+    public List<RingGroupDto>? Groups { get; set; }
+}
+
+/// <summary>An Entra group a ring targets.</summary>
+public class RingGroupDto
+{
+    public string EntraGroupId { get; set; } = string.Empty;
+    public string EntraGroupName { get; set; } = string.Empty;
+}

@@ -429,7 +429,7 @@ public class PackagingController : ControllerBase
                 return StatusCode(403, new { message = "You do not have permission to cancel packaging jobs. Admin access is required." });
             }
 
-            var cancelled = await _win32AppService.CancelPackagingJobAsync(jobId);
+            var cancelled = await _win32AppService.CancelAndCleanupAsync(jobId, "Cancelled by administrator");
             if (!cancelled)
             {
                 return NotFound(new { message = $"Packaging job {jobId} not found" });

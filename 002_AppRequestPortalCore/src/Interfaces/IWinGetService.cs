@@ -90,6 +90,7 @@ public class PublishToIntuneResult
 public class AppsAndFeaturesEntry
 {
     public string? DisplayName { get; set; }
+    public string? Publisher { get; set; }
     public string? DisplayVersion { get; set; }
     public string? ProductCode { get; set; }
 }

@@ -21,6 +21,7 @@ public class UpdateDeployment
     public DateTime? PausedAt { get; set; }
     public string? PausedBy { get; set; }
     public string? PauseReason { get; set; }
+    public string? ErrorMessage { get; set; }
     public DateTime? CompletedAt { get; set; }
 
     // Navigation properties
