@@ -64,6 +64,7 @@ builder.Services.AddScoped<ISlaTrackingService, SlaTrackingService>();
 builder.Services.AddScoped<IVersionHistoryService, VersionHistoryService>();
 builder.Services.AddScoped<ITeamsNotificationService, NoOpTeamsNotificationService>();
 builder.Services.AddScoped<IWin32AppService, Win32AppService>();
+builder.Services.AddScoped<IMsiMetadataService, MsiMetadataService>();
 builder.Services.AddScoped<UpdateDeploymentService>();
 builder.Services.AddScoped<IWingetUpdateService, WingetUpdateService>();
 builder.Services.AddScoped<IWingetService, WingetService>();

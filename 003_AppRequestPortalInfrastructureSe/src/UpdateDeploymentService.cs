@@ -579,7 +579,8 @@ public class UpdateDeploymentService
                 return new RingHealthResult(0, 0, 0, 0, 100, 0);
 
             // Query device install statuses for the update app
-            var requestUrl = $"https://graph.microsoft.com/beta/deviceAppManagement/mobileApps/{deployment.UpdateIntuneAppId}/deviceStatuses?$top=1000&$select=installState";
+            var graphBetaUrl = _graphClient.RequestAdapter.BaseUrl!.Replace("/v1.0", "/beta");
+            var requestUrl = $"{graphBetaUrl}/deviceAppManagement/mobileApps/{deployment.UpdateIntuneAppId}/deviceStatuses?$top=1000&$select=installState";
             var request = new Microsoft.Kiota.Abstractions.RequestInformation
             {
                 HttpMethod = Microsoft.Kiota.Abstractions.Method.GET,

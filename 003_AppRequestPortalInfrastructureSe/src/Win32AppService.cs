@@ -29,6 +29,7 @@ public class Win32AppService : IWin32AppService
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly IIntuneService _intuneService;
     private readonly TokenCredential _tokenCredential;
+    private readonly string _graphBetaUrl;
     private readonly QueueClient? _queueClient;
     private readonly BlobContainerClient? _blobContainerClient;
     private readonly TelemetryClient? _telemetryClient;
@@ -49,6 +50,7 @@ public class Win32AppService : IWin32AppService
         _dbContext = dbContext;
         _graphClient = graphClient;
         _configuration = configuration;
+        _graphBetaUrl = $"{(configuration["Graph:BaseUrl"] ?? "https://graph.microsoft.com").TrimEnd('/')}/beta";
         _logger = logger;
         _notificationService = notificationService;
         _teamsNotificationService = teamsNotificationService;
@@ -643,7 +645,7 @@ public class Win32AppService : IWin32AppService
             var requestInfo = new Microsoft.Kiota.Abstractions.RequestInformation
             {
                 HttpMethod = Microsoft.Kiota.Abstractions.Method.POST,
-                URI = new Uri("https://graph.microsoft.com/beta/deviceAppManagement/mobileApps")
+                URI = new Uri($"{_graphBetaUrl}/deviceAppManagement/mobileApps")
             };
 
             var nativeRequest = await _graphClient.RequestAdapter.ConvertToNativeRequestAsync<HttpRequestMessage>(requestInfo);
@@ -655,7 +657,7 @@ public class Win32AppService : IWin32AppService
             }
 
             var request = new HttpRequestMessage(HttpMethod.Post,
-                "https://graph.microsoft.com/beta/deviceAppManagement/mobileApps");
+                $"{_graphBetaUrl}/deviceAppManagement/mobileApps");
             request.Content = httpContent;
             if (nativeRequest?.Headers.Authorization != null)
             {
@@ -742,7 +744,7 @@ public class Win32AppService : IWin32AppService
             httpClient.DefaultRequestHeaders.Authorization =
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 
-            var response = await httpClient.DeleteAsync($"https://graph.microsoft.com/beta/deviceAppManagement/mobileApps/{appId}");
+            var response = await httpClient.DeleteAsync($"{_graphBetaUrl}/deviceAppManagement/mobileApps/{appId}");
             if (response.IsSuccessStatusCode)
             {
                 _logger.LogInformation("Successfully deleted orphaned Intune app {AppId}", appId);
@@ -1312,7 +1314,7 @@ public class Win32AppService : IWin32AppService
         httpClient.DefaultRequestHeaders.Authorization =
             new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
         var response = await httpClient.PostAsync(
-            "https://graph.microsoft.com/beta/deviceAppManagement/mobileApps",
+            $"{_graphBetaUrl}/deviceAppManagement/mobileApps",
             new StringContent(json, System.Text.Encoding.UTF8, "application/json"));
 
         var responseContent = await response.Content.ReadAsStringAsync();
@@ -1389,7 +1391,7 @@ public class Win32AppService : IWin32AppService
         httpClient.DefaultRequestHeaders.Authorization =
             new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
         var response = await httpClient.PostAsync(
-            $"https://graph.microsoft.com/beta/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions",
+            $"{_graphBetaUrl}/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions",
             new StringContent("{}", System.Text.Encoding.UTF8, "application/json"));
 
         var responseContent = await response.Content.ReadAsStringAsync();
@@ -1445,7 +1447,7 @@ public class Win32AppService : IWin32AppService
         httpClient.DefaultRequestHeaders.Authorization =
             new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
         var response = await httpClient.PostAsync(
-            $"https://graph.microsoft.com/beta/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files",
+            $"{_graphBetaUrl}/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files",
             new StringContent(json, System.Text.Encoding.UTF8, "application/json"));
 
         var responseContent = await response.Content.ReadAsStringAsync();
@@ -1490,7 +1492,7 @@ public class Win32AppService : IWin32AppService
 
         while (attempt < maxAttempts)
         {
-            var getFileUrl = $"https://graph.microsoft.com/beta/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files/{fileId}";
+            var getFileUrl = $"{_graphBetaUrl}/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files/{fileId}";
             var response = await httpClient.GetAsync(getFileUrl);
 
             var responseContent = await response.Content.ReadAsStringAsync();
@@ -1532,7 +1534,7 @@ public class Win32AppService : IWin32AppService
 
                 try
                 {
-                    var renewUrl = $"https://graph.microsoft.com/beta/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files/{fileId}/renewUpload";
+                    var renewUrl = $"{_graphBetaUrl}/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files/{fileId}/renewUpload";
                     var renewResponse = await httpClient.PostAsync(renewUrl, null);
                     _logger.LogInformation("renewUpload response: {StatusCode}", renewResponse.StatusCode);
                 }
@@ -2184,7 +2186,7 @@ if ($found) {{
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 
             // Call renewUpload to transition the file state
-            var renewUrl = $"https://graph.microsoft.com/beta/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files/{fileId}/renewUpload";
+            var renewUrl = $"{_graphBetaUrl}/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files/{fileId}/renewUpload";
             var renewResponse = await httpClient.PostAsync(renewUrl, null);
             _logger.LogInformation("renewUpload for URI renewal: {StatusCode}", renewResponse.StatusCode);
 
@@ -2194,7 +2196,7 @@ if ($found) {{
             const int maxAttempts = 20;
             for (int attempt = 0; attempt < maxAttempts; attempt++)
             {
-                var getFileUrl = $"https://graph.microsoft.com/beta/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files/{fileId}";
+                var getFileUrl = $"{_graphBetaUrl}/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files/{fileId}";
                 var response = await httpClient.GetAsync(getFileUrl);
                 var responseContent = await response.Content.ReadAsStringAsync();
 
@@ -2271,7 +2273,7 @@ if ($found) {{
         var token = await GetAccessTokenAsync();
         httpClient.DefaultRequestHeaders.Authorization =
             new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-        var commitUrl = $"https://graph.microsoft.com/beta/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files/{fileId}/commit";
+        var commitUrl = $"{_graphBetaUrl}/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files/{fileId}/commit";
         _logger.LogInformation("Sending commit request to: {Url}", commitUrl);
         var response = await httpClient.PostAsync(commitUrl, new StringContent(json, System.Text.Encoding.UTF8, "application/json"));
 
@@ -2307,7 +2309,7 @@ if ($found) {{
 
         while (attempt < maxAttempts)
         {
-            var getFileUrl = $"https://graph.microsoft.com/beta/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files/{fileId}";
+            var getFileUrl = $"{_graphBetaUrl}/deviceAppManagement/mobileApps/{appId}/microsoft.graph.win32LobApp/contentVersions/{contentVersionId}/files/{fileId}";
             var response = await httpClient.GetAsync(getFileUrl);
 
             var responseContent = await response.Content.ReadAsStringAsync();
@@ -2377,7 +2379,7 @@ if ($found) {{
         httpClient.DefaultRequestHeaders.Authorization =
             new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
         var response = await httpClient.PatchAsync(
-            $"https://graph.microsoft.com/beta/deviceAppManagement/mobileApps/{appId}",
+            $"{_graphBetaUrl}/deviceAppManagement/mobileApps/{appId}",
             new StringContent(json, System.Text.Encoding.UTF8, "application/json"));
 
         if (!response.IsSuccessStatusCode)

@@ -1,10 +1,10 @@
 // Stand-in for the cloud hosts the portal talks to: Entra ID sign-in (OpenID metadata, signing
 // keys, a token endpoint for seeded users), the managed-identity endpoint that gives the app its
 // Graph token, the Microsoft Graph calls the portal makes (directory and mail on v1.0, Intune on
-// beta), a licence server that refuses every key, and GitHub's tree, contents, code search and
-// raw files for a winget-pkgs repository made of the sample manifests in winget-pkgs/. It is not
-// any of those services: it keeps its data (seed.json, the manifests) in memory and answers only
-// what the portal calls.
+// beta, with the Win32 app content upload), a licence server that refuses every key, and GitHub's
+// tree, contents, code search and raw files for a winget-pkgs repository made of the sample
+// manifests in winget-pkgs/. It is not any of those services: it keeps its data (seed.json, the
+// manifests) in memory and answers only what the portal calls.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -32,6 +32,7 @@ public static class StandIn
         MapGraph(app.MapGroup("/v1.0"), state);
         MapIntune(app.MapGroup("/beta"), state);
         MapGitHub(app, state);
+        MapUploads(app, state);
         // The licence server: this stand-in recognises no key and refuses every validation.
         app.MapPost("/licensing/validate", () => Results.Json(
             new { valid = false, message = "The license key is not recognised" }, statusCode: StatusCodes.Status403Forbidden));
@@ -281,6 +282,69 @@ public static class StandIn
             return Results.Ok();
         });
 
+        // Win32 app creation: the app, a content version, its file (uploaded in blocks to the
+        // file's storage URI below), the commit, and the PATCH that makes the version current.
+        beta.MapPost("/deviceAppManagement/mobileApps", (JsonObject app) =>
+        {
+            app["id"] = Guid.NewGuid().ToString();
+            app["createdDateTime"] = DateTime.UtcNow;
+            state.MobileApps.Add(app);
+            return Results.Created($"/beta/deviceAppManagement/mobileApps/{app["id"]}", MobileApp(app));
+        });
+
+        const string versions = "/deviceAppManagement/mobileApps/{id}/microsoft.graph.win32LobApp/contentVersions";
+        beta.MapPost(versions, (string id) =>
+        {
+            if (state.FindApp(id) is not { } app)
+            {
+                return NotFound($"Mobile app '{id}' does not exist");
+            }
+            var list = (app["contentVersions"] ??= new JsonArray()).AsArray();
+            var version = new JsonObject { ["id"] = (list.Count + 1).ToString(), ["files"] = new JsonArray() };
+            list.Add(version);
+            return Results.Created("", new JsonObject { ["id"] = (string?)version["id"] });
+        });
+
+        beta.MapPost(versions + "/{versionId}/files", (string id, string versionId, JsonObject file, HttpRequest request) =>
+        {
+            if (ContentVersion(state, id, versionId) is not { } version)
+            {
+                return NotFound("Content version does not exist");
+            }
+            file["id"] = Guid.NewGuid().ToString();
+            file["uploadState"] = "azureStorageUriRequestSuccess";
+            file["azureStorageUri"] = $"{BaseUrl(request)}/stand-in/blob/{file["id"]}?sv=stand-in";
+            version["files"]!.AsArray().Add(file);
+            return Results.Created("", file.DeepClone());
+        });
+
+        beta.MapGet(versions + "/{versionId}/files/{fileId}", (string id, string versionId, string fileId) =>
+            ContentFile(state, id, versionId, fileId) is { } file ? Results.Ok(file.DeepClone()) : NotFound("Content file does not exist"));
+
+        beta.MapPost(versions + "/{versionId}/files/{fileId}/renewUpload", (string id, string versionId, string fileId) =>
+        {
+            if (ContentFile(state, id, versionId, fileId) is not { } file)
+            {
+                return NotFound("Content file does not exist");
+            }
+            file["uploadState"] = "azureStorageUriRenewalSuccess";
+            return Results.NoContent();
+        });
+
+        // The commit succeeds when the uploaded blob has the encrypted size and encryption info is given.
+        beta.MapPost(versions + "/{versionId}/files/{fileId}/commit", (string id, string versionId, string fileId, JsonObject body) =>
+        {
+            if (ContentFile(state, id, versionId, fileId) is not { } file)
+            {
+                return NotFound("Content file does not exist");
+            }
+            var uploaded = state.Blobs.TryGetValue(fileId, out var blob) ? blob.Committed?.Length : null;
+            var complete = uploaded == (long?)file["sizeEncrypted"] && !string.IsNullOrEmpty((string?)body["fileEncryptionInfo"]?["encryptionKey"]);
+            file["uploadState"] = complete ? "commitFileSuccess" : "commitFileFailed";
+            file["isCommitted"] = complete;
+            return Results.Ok();
+        });
+
         beta.MapGet("/deviceAppManagement/mobileApps/{id}/deviceStatuses", (string id) =>
             Collection(state.DeviceStatuses.Where(s => (string?)s["appId"] == id)));
 
@@ -337,12 +401,49 @@ public static class StandIn
             "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg=="), "image/png"));
     }
 
+    /// <summary>
+    /// The storage side of a content file upload: blocks, then the block list that makes the blob.
+    /// </summary>
+    private static void MapUploads(WebApplication app, State state)
+    {
+        app.MapPut("/stand-in/blob/{fileId}", async (string fileId, string comp, string? blockid, HttpRequest request) =>
+        {
+            var blob = state.Blobs.GetOrAdd(fileId, _ => new UploadedBlob());
+            using var body = new MemoryStream();
+            await request.Body.CopyToAsync(body);
+            if (comp == "block" && blockid != null)
+            {
+                blob.Blocks[blockid] = body.ToArray();
+                return Results.StatusCode(StatusCodes.Status201Created);
+            }
+            if (comp == "blocklist")
+            {
+                var ids = System.Xml.Linq.XDocument.Parse(System.Text.Encoding.UTF8.GetString(body.ToArray()))
+                    .Root!.Elements().Select(e => e.Value).ToList();
+                if (ids.Any(i => !blob.Blocks.ContainsKey(i)))
+                {
+                    return Results.BadRequest("InvalidBlockList");
+                }
+                blob.Committed = ids.SelectMany(i => blob.Blocks[i]).ToArray();
+                return Results.StatusCode(StatusCodes.Status201Created);
+            }
+            return Results.BadRequest("Unsupported comp");
+        });
+    }
+
+    private static JsonObject? ContentVersion(State state, string appId, string versionId) =>
+        state.FindApp(appId)?["contentVersions"]?.AsArray().FirstOrDefault(v => (string?)v!["id"] == versionId)?.AsObject();
+
+    private static JsonObject? ContentFile(State state, string appId, string versionId, string fileId) =>
+        ContentVersion(state, appId, versionId)?["files"]!.AsArray().FirstOrDefault(f => (string?)f!["id"] == fileId)?.AsObject();
+
     private static JsonArray Assignments(JsonObject app) => (app["assignments"] ??= new JsonArray()).AsArray();
 
     private static JsonObject MobileApp(JsonObject app)
     {
         var copy = app.DeepClone().AsObject();
         copy.Remove("assignments");
+        copy.Remove("contentVersions");
         return copy;
     }
 
@@ -443,6 +544,7 @@ public class State
     public List<JsonObject> ManagedDevices { get; }
     public List<JsonObject> DeviceStatuses { get; }
     public Dictionary<string, string> RepoFiles { get; }
+    public System.Collections.Concurrent.ConcurrentDictionary<string, UploadedBlob> Blobs { get; } = new();
     public RsaSecurityKey PublicKey { get; }
 
     public JsonObject? FindUser(string? idOrName) => idOrName == null ? null : Users.FirstOrDefault(u =>
@@ -483,4 +585,10 @@ public class State
         });
         return result.IsValid && result.Claims.TryGetValue("idtyp", out var type) && (string)type == "app";
     }
+}
+
+public class UploadedBlob
+{
+    public System.Collections.Concurrent.ConcurrentDictionary<string, byte[]> Blocks { get; } = new();
+    public byte[]? Committed { get; set; }
 }
