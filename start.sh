@@ -12,7 +12,7 @@ command -v msiinfo >/dev/null || { apt-get update -qq && apt-get install -y -qq 
 azurite=$(bash tools/azurite.sh)
 dotnet run --no-build --project stubs/CloudStandIn/CloudStandIn.csproj --urls http://127.0.0.1:5099 &
 standin=$!
-trap 'kill $standin $azurite 2>/dev/null' EXIT
+trap 'kill $standin $azurite 2>/dev/null || true' EXIT
 
 export ASPNETCORE_ENVIRONMENT=Local
 export IDENTITY_ENDPOINT=http://127.0.0.1:5099/msi/token

@@ -5,5 +5,5 @@ set -euo pipefail
 cd "$(dirname "$0")"
 command -v msiinfo >/dev/null || { apt-get update -qq && apt-get install -y -qq msitools >/dev/null; }
 azurite=$(bash tools/azurite.sh)
-trap 'kill $azurite 2>/dev/null' EXIT
+trap 'kill $azurite 2>/dev/null || true' EXIT
 dotnet test AppRequestPortal.sln

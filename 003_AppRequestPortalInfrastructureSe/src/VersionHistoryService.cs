@@ -192,7 +192,6 @@ public class VersionHistoryService : IVersionHistoryService
                 "VersionRollback",
                 "App",
                 appId,
-                null,
                 $"Rolled back from version {result.PreviousVersion} to {result.RestoredVersion}");
 
             result.Success = true;

@@ -525,6 +525,15 @@ public class Win32AppService : IWin32AppService
 
             _logger.LogInformation("Processing .intunewin file: {Size} bytes (streaming mode)", intunewinStream.Length);
 
+            // The package is kept under the job's blob folder, where an update job's deployment
+            // reads it to create its Update app, and where cancel-and-cleanup deletes it.
+            if (_blobContainerClient != null)
+            {
+                var packageBlob = _blobContainerClient.GetBlobClient($"{jobId}/{jobId}.intunewin");
+                await packageBlob.UploadAsync(intunewinStream, overwrite: true);
+                await CompletePackagingAsync(jobId, packageBlob.Uri.ToString(), intunewinStream.Length);
+            }
+
             // Parse .intunewin structure for metadata only (streams inner content later)
             var (metadata, innerContentSize) = await ParseIntunewinMetadataAsync(intunewinStream);
             _logger.LogInformation("Inner encrypted content size: {InnerSize} bytes (UnencryptedSize: {UnencryptedSize}, outer ZIP: {OuterSize} bytes)",
