@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using AppRequestPortal.API.Bot;
 using AppRequestPortal.Core.Interfaces;
 using AppRequestPortal.Infrastructure.Data;
 using AppRequestPortal.Infrastructure.Services;
@@ -8,6 +9,9 @@ using Azure.Identity;
 using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.Bot.Builder;
+using Microsoft.Bot.Builder.Integration.AspNet.Core;
+using Microsoft.Bot.Connector.Authentication;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Graph;
 using Microsoft.Kiota.Authentication.Azure;
@@ -62,7 +66,21 @@ builder.Services.AddScoped<IConditionEvaluator, ConditionEvaluator>();
 builder.Services.AddScoped<IMetricsService, MetricsService>();
 builder.Services.AddScoped<ISlaTrackingService, SlaTrackingService>();
 builder.Services.AddScoped<IVersionHistoryService, VersionHistoryService>();
-builder.Services.AddScoped<ITeamsNotificationService, NoOpTeamsNotificationService>();
+// The Teams bot: the adapter takes what Teams posts to api/messages and sends the bot's
+// messages. Notifications go through it when the bot is configured (a TeamsBot section).
+builder.Services.AddSingleton<BotFrameworkAuthentication, ConfigurationBotFrameworkAuthentication>();
+builder.Services.AddSingleton<AdapterWithErrorHandler>();
+builder.Services.AddSingleton<IBotFrameworkHttpAdapter>(sp => sp.GetRequiredService<AdapterWithErrorHandler>());
+builder.Services.AddSingleton<BotAdapter>(sp => sp.GetRequiredService<AdapterWithErrorHandler>());
+builder.Services.AddTransient<IBot, AppRequestBot>();
+if (configuration.GetSection("TeamsBot").Exists())
+{
+    builder.Services.AddScoped<ITeamsNotificationService, TeamsBotService>();
+}
+else
+{
+    builder.Services.AddScoped<ITeamsNotificationService, NoOpTeamsNotificationService>();
+}
 builder.Services.AddScoped<IWin32AppService, Win32AppService>();
 builder.Services.AddScoped<IMsiMetadataService, MsiMetadataService>();
 builder.Services.AddScoped<UpdateDeploymentService>();

@@ -433,7 +433,7 @@ public class TeamsBotService : ITeamsNotificationService
             var anyServiceUrl = await _dbContext.BotConversationReferences
                 .Where(r => !string.IsNullOrEmpty(r.ServiceUrl))
                 .Select(r => r.ServiceUrl)
-                .FirstOrDefaultAsync() ?? "https://smba.trafficmanager.net/amer/";
+                .FirstOrDefaultAsync() ?? _configuration["TeamsBot:DefaultServiceUrl"] ?? "https://smba.trafficmanager.net/amer/";
 
             var conversationParameters = new ConversationParameters
             {

@@ -1,10 +1,11 @@
 // Stand-in for the cloud hosts the portal talks to: Entra ID sign-in (OpenID metadata, signing
 // keys, a token endpoint for seeded users), the managed-identity endpoint that gives the app its
 // Graph token, the Microsoft Graph calls the portal makes (directory and mail on v1.0, Intune on
-// beta, with the Win32 app content upload), a licence server that refuses every key, and GitHub's
+// beta, with the Win32 app content upload), a licence server that refuses every key, GitHub's
 // tree, contents, code search and raw files for a winget-pkgs repository made of the sample
-// manifests in winget-pkgs/. It is not any of those services: it keeps its data (seed.json, the
-// manifests) in memory and answers only what the portal calls.
+// manifests in winget-pkgs/, and the Bot Connector the Teams bot posts to. It is not any of those
+// services: it keeps its data (seed.json, the manifests) in memory and answers only what the
+// portal calls.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -33,6 +34,7 @@ public static class StandIn
         MapIntune(app.MapGroup("/beta"), state);
         MapGitHub(app, state);
         MapUploads(app, state);
+        MapBotConnector(app, state);
         // The licence server: this stand-in recognises no key and refuses every validation.
         app.MapPost("/licensing/validate", () => Results.Json(
             new { valid = false, message = "The license key is not recognised" }, statusCode: StatusCodes.Status403Forbidden));
@@ -437,6 +439,29 @@ public static class StandIn
     private static JsonObject? ContentFile(State state, string appId, string versionId, string fileId) =>
         ContentVersion(state, appId, versionId)?["files"]!.AsArray().FirstOrDefault(f => (string?)f!["id"] == fileId)?.AsObject();
 
+    /// <summary>
+    /// The Bot Connector: conversations the bot creates and the activities it posts into them,
+    /// which a try reads back at /stand-in/bot/activities.
+    /// </summary>
+    private static void MapBotConnector(WebApplication app, State state)
+    {
+        app.MapPost("/botconnector/v3/conversations", (JsonObject parameters) =>
+        {
+            var id = $"a:{Guid.NewGuid():N}";
+            state.BotConversations[id] = parameters;
+            return Results.Ok(new { id });
+        });
+
+        app.MapPost("/botconnector/v3/conversations/{conversationId}/activities", (string conversationId, JsonObject activity) =>
+        {
+            var id = Guid.NewGuid().ToString("N");
+            state.BotActivities.Add(new JsonObject { ["conversationId"] = conversationId, ["id"] = id, ["activity"] = activity });
+            return Results.Ok(new { id });
+        });
+
+        app.MapGet("/stand-in/bot/activities", () => state.BotActivities);
+    }
+
     private static JsonArray Assignments(JsonObject app) => (app["assignments"] ??= new JsonArray()).AsArray();
 
     private static JsonObject MobileApp(JsonObject app)
@@ -545,6 +570,8 @@ public class State
     public List<JsonObject> DeviceStatuses { get; }
     public Dictionary<string, string> RepoFiles { get; }
     public System.Collections.Concurrent.ConcurrentDictionary<string, UploadedBlob> Blobs { get; } = new();
+    public System.Collections.Concurrent.ConcurrentDictionary<string, JsonObject> BotConversations { get; } = new();
+    public List<JsonObject> BotActivities { get; } = new();
     public RsaSecurityKey PublicKey { get; }
 
     public JsonObject? FindUser(string? idOrName) => idOrName == null ? null : Users.FirstOrDefault(u =>

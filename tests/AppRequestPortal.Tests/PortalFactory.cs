@@ -1,3 +1,7 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using AppRequestPortal.Core.Interfaces;
+using AppRequestPortal.Infrastructure.Data;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -23,6 +27,36 @@ public class PortalFactory : WebApplicationFactory<Program>
     {
         using var scope = Services.CreateScope();
         await work(scope.ServiceProvider);
+    }
+
+    /// <summary>
+    /// A synced, visible app with its own group and the approval workflow given, behind a licence
+    /// the test stores itself.
+    /// </summary>
+    public async Task<(HttpClient Admin, string AppId, string GroupId)> AppWithWorkflow(string appId, object? workflow)
+    {
+        var admin = await CreateClient().SignedIn("alice@contoso.test");
+        (await admin.PostAsync("/api/apps/sync", null)).EnsureSuccessStatusCode();
+        var app = await admin.GetFromJsonAsync<JsonElement>($"/api/apps/{appId}");
+        if (!app.GetProperty("isVisible").GetBoolean())
+        {
+            app = await (await admin.PatchAsJsonAsync($"/api/apps/{appId}/visibility", new { isVisible = true })).Content.ReadFromJsonAsync<JsonElement>();
+        }
+        await admin.PatchAsJsonAsync($"/api/apps/{appId}", new { requiresApproval = workflow != null });
+        await admin.DeleteAsync($"/api/apps/{appId}/approval-workflow");
+        if (workflow != null)
+        {
+            (await admin.PostAsJsonAsync($"/api/apps/{appId}/approval-workflow", workflow)).EnsureSuccessStatusCode();
+        }
+
+        // Syncing validates the licence, which the stand-in refuses; the test stores its own.
+        await InScope(async services =>
+        {
+            var info = await services.GetRequiredService<ILicenseService>().GetLicenseInfoAsync();
+            (info.Enabled, info.Status, info.LastValidated, info.IsTenantAuthorized, info.IsWithinDeviceLimit) = (true, "active", DateTime.UtcNow, true, true);
+            await services.GetRequiredService<AppDbContext>().SaveChangesAsync();
+        });
+        return (admin, appId, app.GetProperty("targetGroupId").GetString()!);
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)

@@ -41,35 +41,8 @@ public class RequestsTests : IClassFixture<PortalFactory>
 
     public RequestsTests(PortalFactory factory) => _factory = factory;
 
-    /// <summary>
-    /// A synced, visible app with its own group and the approval workflow given, behind a licence
-    /// the test stores itself.
-    /// </summary>
-    private async Task<(HttpClient Admin, string AppId, string GroupId)> AppWithWorkflow(string appId, object? workflow)
-    {
-        var admin = await _factory.CreateClient().SignedIn("alice@contoso.test");
-        (await admin.PostAsync("/api/apps/sync", null)).EnsureSuccessStatusCode();
-        var app = await admin.GetFromJsonAsync<JsonElement>($"/api/apps/{appId}");
-        if (!app.GetProperty("isVisible").GetBoolean())
-        {
-            app = await (await admin.PatchAsJsonAsync($"/api/apps/{appId}/visibility", new { isVisible = true })).Content.ReadFromJsonAsync<JsonElement>();
-        }
-        await admin.PatchAsJsonAsync($"/api/apps/{appId}", new { requiresApproval = workflow != null });
-        await admin.DeleteAsync($"/api/apps/{appId}/approval-workflow");
-        if (workflow != null)
-        {
-            (await admin.PostAsJsonAsync($"/api/apps/{appId}/approval-workflow", workflow)).EnsureSuccessStatusCode();
-        }
-
-        // Syncing validates the licence, which the stand-in refuses; the test stores its own.
-        await _factory.InScope(async services =>
-        {
-            var info = await services.GetRequiredService<ILicenseService>().GetLicenseInfoAsync();
-            (info.Enabled, info.Status, info.LastValidated, info.IsTenantAuthorized, info.IsWithinDeviceLimit) = (true, "active", DateTime.UtcNow, true, true);
-            await services.GetRequiredService<AppDbContext>().SaveChangesAsync();
-        });
-        return (admin, appId, app.GetProperty("targetGroupId").GetString()!);
-    }
+    private Task<(HttpClient Admin, string AppId, string GroupId)> AppWithWorkflow(string appId, object? workflow) =>
+        _factory.AppWithWorkflow(appId, workflow);
 
     private async Task<JsonElement> Request(HttpClient user, string appId) =>
         await (await user.PostAsJsonAsync("/api/requests", new { appId, justification = "work" })).Content.ReadFromJsonAsync<JsonElement>();
