@@ -81,7 +81,12 @@ public class BotTests : IClassFixture<BotFactory>
     [Fact]
     public async Task ApprovalCards_GoToApprovers_AndTheRequester_InConversationsCreatedForThem()
     {
-        var (admin, appId, _) = await _factory.AppWithWorkflow("m0000000-0000-0000-0000-000000000002", new
+        // An Intune app of this test's own, so its group (named after the app) is no other test's.
+        CloudStandInHost.State.MobileApps.Add(new JsonObject
+        {
+            ["@odata.type"] = "#microsoft.graph.webApp", ["id"] = "bot-test-app", ["displayName"] = "Bot Test App", ["appUrl"] = "https://app.test"
+        });
+        var (admin, appId, _) = await _factory.AppWithWorkflow("bot-test-app", new
         {
             requireManagerApproval = false, workflowType = "Pooled",
             stages = new[] { new { approverGroupId = CloudStandInHost.ApproverGroupId } }

@@ -20,7 +20,7 @@ public class PackageCatalogTests : IClassFixture<PortalFactory>
         var sync = await (await helpdesk.PostAsync("/api/packages/sync", null)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(CloudStandInHost.State.MobileApps.Count, sync.GetProperty("totalPackages").GetInt32());
         var packages = await helpdesk.GetFromJsonAsync<JsonElement>("/api/packages");
-        var sevenZip = packages.EnumerateArray().Single(p => p.GetProperty("displayName").GetString() == "7-Zip");
+        var sevenZip = packages.EnumerateArray().Single(p => p.GetProperty("intunePackageId").GetString() == "m0000000-0000-0000-0000-000000000001");
         var id = sevenZip.GetProperty("id").GetInt32();
         Assert.Equal("1607", sevenZip.GetProperty("minimumOS").GetString());
         var status = await helpdesk.GetFromJsonAsync<JsonElement>("/api/packages/sync-status");
