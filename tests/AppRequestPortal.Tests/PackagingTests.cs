@@ -47,7 +47,7 @@ public class PackagingTests : IClassFixture<StorageFactory>
     /// <summary>
     /// A .intunewin as the packaging tool makes it: Detection.xml and the encrypted inner package.
     /// </summary>
-    private static byte[] Intunewin(string setupFile, int contentSize)
+    internal static byte[] Intunewin(string setupFile, int contentSize)
     {
         using var buffer = new MemoryStream();
         using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -75,7 +74,7 @@ public class UpdatesTests : IClassFixture<StorageFactory>
 
         var agent = _factory.CreateClient();
         agent.DefaultRequestHeaders.Add("X-Api-Key", StorageFactory.AgentKey);
-        var package = new ByteArrayContent(Intunewin());
+        var package = new ByteArrayContent(PackagingTests.Intunewin("7z2408-x64.exe", 148));
         package.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
         (await agent.PostAsync($"/api/packaging/jobs/{job.JobId}/complete", package)).EnsureSuccessStatusCode();
 
@@ -153,22 +152,5 @@ public class UpdatesTests : IClassFixture<StorageFactory>
                     break;
             }
         });
-    }
-
-    private static byte[] Intunewin()
-    {
-        using var buffer = new MemoryStream();
-        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
-        {
-            using (var writer = new StreamWriter(zip.CreateEntry("IntuneWinPackage/Metadata/Detection.xml").Open()))
-            {
-                writer.Write("<ApplicationInfo><UnencryptedContentSize>100</UnencryptedContentSize><FileName>IntunePackage.intunewin</FileName>" +
-                    "<SetupFile>7z2408-x64.exe</SetupFile><EncryptionInfo><EncryptionKey>a2V5</EncryptionKey><MacKey>bWFj</MacKey>" +
-                    "<InitializationVector>aXY=</InitializationVector><Mac>bWFj</Mac><FileDigest>ZGln</FileDigest></EncryptionInfo></ApplicationInfo>");
-            }
-            using var content = zip.CreateEntry("IntuneWinPackage/Contents/IntunePackage.intunewin", CompressionLevel.NoCompression).Open();
-            content.Write(new byte[148]);
-        }
-        return buffer.ToArray();
     }
 }
