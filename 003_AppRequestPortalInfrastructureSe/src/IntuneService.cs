@@ -62,16 +62,24 @@ public class IntuneService : IIntuneService
     {
         var result = new IntuneAppSyncResult { IsFullSync = forceFullSync };
         var intuneApps = (await GetAllAppsAsync()).ToList();
-        var existing = await _dbContext.Apps.ToDictionaryAsync(a => a.IntuneAppId);
+        var apps = await _dbContext.Apps.ToListAsync();
+        var existing = apps.ToLookup(a => a.IntuneAppId);
+        // Intune apps a portal app holds or has held: its recorded versions, its update jobs' apps
+        // and the Update apps of its update deployments.
+        var held = (await _dbContext.AppVersionHistories.Select(v => v.IntuneAppId).ToListAsync())
+            .Concat(await _dbContext.PackagingJobs.Where(j => j.ParentAppId != null).Select(j => j.IntuneAppId).ToListAsync())
+            .Concat(await _dbContext.UpdateDeployments.Select(d => d.UpdateIntuneAppId).ToListAsync())
+            .ToHashSet();
 
         foreach (var intuneApp in intuneApps)
         {
-            if (existing.TryGetValue(intuneApp.IntuneAppId, out var app))
+            var app = existing[intuneApp.IntuneAppId].FirstOrDefault();
+            if (app != null)
             {
                 app.DisplayName = intuneApp.DisplayName;
                 app.Description = intuneApp.Description;
                 app.Publisher = intuneApp.Publisher;
-                app.Version = intuneApp.Version;
+                app.Version = intuneApp.Version ?? app.Version;
                 app.Category ??= intuneApp.Category;
                 app.IconBase64 ??= intuneApp.IconBase64;
                 app.IconContentType ??= intuneApp.IconContentType;
@@ -84,16 +92,22 @@ public class IntuneService : IIntuneService
                 app.LastSyncDate = DateTime.UtcNow;
                 result.Updated++;
             }
-            else if (await _dbContext.Apps.FindAsync(intuneApp.Id) != null)
+            else if (held.Contains(intuneApp.IntuneAppId) || await _dbContext.Apps.FindAsync(intuneApp.Id) != null)
             {
-                // A portal app that began as this Intune app but now points at another version of
-                // it (after an update or a rollback) is left as it is.
+                // Another version of a portal app that now points elsewhere (after an update or a
+                // rollback) belongs to that app and gets no row of its own.
                 continue;
             }
             else
             {
                 app = intuneApp;
                 app.IsVisible = false;
+                // An app published by a packaging job is tracked for Winget updates from that job's
+                // package (custom MSI uploads have none) and keeps the job's version.
+                var job = await _dbContext.PackagingJobs.FirstOrDefaultAsync(j =>
+                    j.IntuneAppId == app.IntuneAppId && j.Status == PackagingJobStatus.Completed);
+                app.SourceWingetPackageId = job?.UploadedMsiBlobUrl == null ? job?.WingetPackageId : null;
+                app.Version ??= job?.PackageVersion;
                 _dbContext.Apps.Add(app);
                 result.Added++;
             }
@@ -103,7 +117,7 @@ public class IntuneService : IIntuneService
         if (forceFullSync)
         {
             var intuneIds = intuneApps.Select(a => a.IntuneAppId).ToHashSet();
-            var gone = existing.Values.Where(a => !intuneIds.Contains(a.IntuneAppId)).ToList();
+            var gone = apps.Where(a => !intuneIds.Contains(a.IntuneAppId)).ToList();
             _dbContext.Apps.RemoveRange(gone);
             result.Removed = gone.Count;
         }

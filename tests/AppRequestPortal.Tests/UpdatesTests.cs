@@ -97,6 +97,48 @@ public class UpdatesTests : IClassFixture<StorageFactory>
         });
     }
 
+    [Fact]
+    public async Task PublishedPackage_IsTracked_AndUpdatesAndRollbacks_SyncIntoOneRow()
+    {
+        var admin = await _factory.CreateClient().SignedIn("alice@contoso.test");
+        var agent = _factory.CreateClient();
+        agent.DefaultRequestHeaders.Add("X-Api-Key", StorageFactory.AgentKey);
+        async Task<string> Complete(string jobId)
+        {
+            var package = new ByteArrayContent(PackagingTests.Intunewin("zipper.exe", 100));
+            package.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+            var completed = await agent.PostAsync($"/api/packaging/jobs/{jobId}/complete", package);
+            return (await completed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("intuneAppId").GetString()!;
+        }
+
+        var job = await (await admin.PostAsJsonAsync("/api/packaging/jobs", new { wingetPackageId = "Contoso.Tools.Zipper", packageName = "Zipper", packageVersion = "1.9.0" }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        var appId = await Complete(job.GetProperty("jobId").GetString()!);
+        (await admin.PostAsync("/api/apps/sync", null)).EnsureSuccessStatusCode();
+        var tracked = (await admin.GetFromJsonAsync<JsonElement>("/api/winget/updates/tracked")).EnumerateArray()
+            .Single(a => a.GetProperty("appId").GetString() == appId);
+        Assert.Equal(("Contoso.Tools.Zipper", "1.9.0"), (tracked.GetProperty("wingetPackageId").GetString(), tracked.GetProperty("currentVersion").GetString()));
+        var update = (await (await admin.PostAsync("/api/winget/updates/check", null)).Content.ReadFromJsonAsync<JsonElement>())
+            .GetProperty("appsWithUpdates").EnumerateArray().Single(a => a.GetProperty("appId").GetString() == appId);
+        Assert.Equal(("1.9.0", "1.10.0"), (update.GetProperty("currentVersion").GetString(), update.GetProperty("latestVersion").GetString()));
+
+        (await admin.PostAsync($"/api/winget/updates/apply/{appId}", null)).EnsureSuccessStatusCode();
+        string updateJobId = null!;
+        await _factory.InScope(async services => updateJobId = (await services.GetRequiredService<AppDbContext>().PackagingJobs
+            .SingleAsync(j => j.ParentAppId == appId)).JobId);
+        var updatedId = await Complete(updateJobId);
+        foreach (var route in new[] { "sync", $"{appId}/rollback", "sync", $"{appId}/rollback", "sync" })
+        {
+            (await admin.PostAsync($"/api/apps/{route}", null)).EnsureSuccessStatusCode();
+        }
+
+        await _factory.InScope(async services =>
+        {
+            var app = await services.GetRequiredService<AppDbContext>().Apps.SingleAsync(a => a.DisplayName.StartsWith("Zipper"));
+            Assert.Equal((appId, updatedId, "1.10.0"), (app.Id, app.IntuneAppId, app.Version));
+        });
+    }
+
     [Theory]
     [InlineData("evaluating", 0, 0)]
     [InlineData("failing", 1, 3)]
