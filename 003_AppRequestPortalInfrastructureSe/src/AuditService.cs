@@ -38,7 +38,7 @@ public class AuditService : IAuditService
         var logs = _dbContext.AuditLogs.AsNoTracking();
 
         if (!string.IsNullOrEmpty(query.UserId)) logs = logs.Where(l => l.UserId == query.UserId);
-        if (!string.IsNullOrEmpty(query.UserEmail)) logs = logs.Where(l => l.UserEmail == query.UserEmail);
+        if (!string.IsNullOrEmpty(query.UserEmail)) logs = logs.Where(l => l.UserEmail.ToLower() == query.UserEmail.ToLower());
         if (!string.IsNullOrEmpty(query.Action)) logs = logs.Where(l => l.Action == query.Action);
         if (!string.IsNullOrEmpty(query.EntityType)) logs = logs.Where(l => l.EntityType == query.EntityType);
         if (!string.IsNullOrEmpty(query.EntityId)) logs = logs.Where(l => l.EntityId == query.EntityId);
@@ -46,10 +46,12 @@ public class AuditService : IAuditService
         if (query.ToDate.HasValue) logs = logs.Where(l => l.Timestamp <= query.ToDate.Value);
         if (!string.IsNullOrEmpty(query.SearchTerm))
         {
-            logs = logs.Where(l => l.UserEmail.Contains(query.SearchTerm)
-                || l.Action.Contains(query.SearchTerm)
-                || (l.EntityId != null && l.EntityId.Contains(query.SearchTerm))
-                || (l.Details != null && l.Details.Contains(query.SearchTerm)));
+            // Compared in lower case: SQLite matches text by case.
+            var search = query.SearchTerm.ToLower();
+            logs = logs.Where(l => l.UserEmail.ToLower().Contains(search)
+                || l.Action.ToLower().Contains(search)
+                || (l.EntityId != null && l.EntityId.ToLower().Contains(search))
+                || (l.Details != null && l.Details.ToLower().Contains(search)));
         }
 
         var page = Math.Max(1, query.Page);

@@ -21,7 +21,7 @@ public class AuditTests : IClassFixture<PortalFactory>
 
         Assert.Contains(CloudStandInHost.State.Mails, m => (string?)m["to"] == "alice@contoso.test" && ((string?)m["subject"])!.Contains("Inkscape"));
 
-        var logs = await admin.GetFromJsonAsync<JsonElement>("/api/audit?action=App.Suggested&search=Inkscape");
+        var logs = await admin.GetFromJsonAsync<JsonElement>("/api/audit?action=App.Suggested&search=inkscape&userEmail=BOB@contoso.test");
         var entry = Assert.Single(logs.GetProperty("logs").EnumerateArray());
         Assert.Equal("bob@contoso.test", entry.GetProperty("userEmail").GetString());
         Assert.Empty((await admin.GetFromJsonAsync<JsonElement>("/api/audit?action=Request.Created")).GetProperty("logs").EnumerateArray());

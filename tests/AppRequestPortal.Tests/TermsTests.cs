@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using AppRequestPortal.Infrastructure.Data;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace AppRequestPortal.Tests;
 
@@ -13,7 +11,7 @@ public class TermsTests : IClassFixture<PortalFactory>
     public TermsTests(PortalFactory factory) => _factory = factory;
 
     [Fact]
-    public async Task Terms_AreWritten_Edited_Accepted_AndDeletedWhenInactive()
+    public async Task Terms_AreWritten_Edited_Published_Accepted_AndDeletedWhenInactive()
     {
         var admin = await _factory.CreateClient().SignedIn("alice@contoso.test");
         var user = await _factory.CreateClient().SignedIn("bob@contoso.test");
@@ -26,13 +24,9 @@ public class TermsTests : IClassFixture<PortalFactory>
         Assert.Equal("Be very nice.", edited.GetProperty("content").GetString());
         Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/api/terms")).StatusCode);
 
-        // No endpoint activates a version; the row is switched on in the database.
-        using (var scope = _factory.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-            (await db.TermsOfService.FindAsync(id))!.IsActive = true;
-            await db.SaveChangesAsync();
-        }
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync($"/api/terms/{id}/publish", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsync("/api/terms/none/publish", null)).StatusCode);
+        (await admin.PostAsync($"/api/terms/{id}/publish", null)).EnsureSuccessStatusCode();
 
         var status = await user.GetFromJsonAsync<JsonElement>("/api/terms/status");
         Assert.True(status.GetProperty("requiresAcceptance").GetBoolean());
@@ -48,7 +42,12 @@ public class TermsTests : IClassFixture<PortalFactory>
         var draft = await (await admin.PostAsJsonAsync("/api/terms", new { version = "3.0", content = "Draft" }))
             .Content.ReadFromJsonAsync<JsonElement>();
         (await admin.DeleteAsync($"/api/terms/{draft.GetProperty("id").GetString()}")).EnsureSuccessStatusCode();
-        Assert.Single((await admin.GetFromJsonAsync<JsonElement>("/api/terms")).EnumerateArray());
+        var next = await (await admin.PostAsJsonAsync("/api/terms", new { version = "4.0", content = "Be kind." }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        (await admin.PostAsync($"/api/terms/{next.GetProperty("id").GetString()}/publish", null)).EnsureSuccessStatusCode();
+        var all = (await admin.GetFromJsonAsync<JsonElement>("/api/terms")).EnumerateArray().ToList();
+        Assert.Equal(2, all.Count);
+        Assert.Equal(next.GetProperty("id").GetString(), all.Single(t => t.GetProperty("isActive").GetBoolean()).GetProperty("id").GetString());
     }
 
     [Fact]

@@ -446,6 +446,53 @@ namespace AppRequestPortal.API.Controllers
         }
 
         /// <summary>
+        /// Publish a Terms of Service version, making it the only active one (admin)
+        /// </summary>
+        [HttpPost("{id}/publish")]
+        public async Task<IActionResult> PublishTerms(string id)
+        {
+            var isAdmin = await IsAdminAsync();
+            if (!isAdmin)
+            {
+                return StatusCode(403, new { message = "Admin access required" });
+            }
+
+            try
+            {
+                var terms = await _dbContext.TermsOfService.FindAsync(id);
+                if (terms == null)
+                {
+                    return NotFound(new { message = "Terms of Service not found" });
+                }
+
+                var userEmail = GetUserEmail();
+
+                foreach (var active in await _dbContext.TermsOfService.Where(t => t.IsActive && t.Id != id).ToListAsync())
+                {
+                    active.IsActive = false;
+                }
+
+                terms.IsActive = true;
+                terms.PublishedDate = DateTime.UtcNow;
+                terms.ModifiedDate = DateTime.UtcNow;
+                terms.ModifiedBy = userEmail;
+
+                await _dbContext.SaveChangesAsync();
+
+                _logger.LogInformation(
+                    "User {UserEmail} published Terms of Service version {Version}",
+                    userEmail, terms.Version);
+
+                return Ok(new { message = "Terms of Service published", publishedDate = terms.PublishedDate });
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error publishing Terms of Service {Id}", id);
+                return StatusCode(500, new { message = "Error publishing Terms of Service" });
+            }
+        }
+
+        /// <summary>
         /// Delete a Terms of Service version (admin, only for inactive versions without acceptances)
         /// </summary>
         [HttpDelete("{id}")]
