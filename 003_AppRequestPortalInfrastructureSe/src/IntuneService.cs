@@ -64,10 +64,11 @@ public class IntuneService : IIntuneService
         var intuneApps = (await GetAllAppsAsync()).ToList();
         var apps = await _dbContext.Apps.ToListAsync();
         var existing = apps.ToLookup(a => a.IntuneAppId);
+        var jobs = await _dbContext.PackagingJobs.AsNoTracking().Where(j => j.IntuneAppId != null).ToListAsync();
         // Intune apps a portal app holds or has held: its recorded versions, its update jobs' apps
         // and the Update apps of its update deployments.
         var held = (await _dbContext.AppVersionHistories.Select(v => v.IntuneAppId).ToListAsync())
-            .Concat(await _dbContext.PackagingJobs.Where(j => j.ParentAppId != null).Select(j => j.IntuneAppId).ToListAsync())
+            .Concat(jobs.Where(j => j.ParentAppId != null).Select(j => j.IntuneAppId))
             .Concat(await _dbContext.UpdateDeployments.Select(d => d.UpdateIntuneAppId).ToListAsync())
             .ToHashSet();
 
@@ -104,8 +105,7 @@ public class IntuneService : IIntuneService
                 app.IsVisible = false;
                 // An app published by a packaging job is tracked for Winget updates from that job's
                 // package (custom MSI uploads have none) and keeps the job's version.
-                var job = await _dbContext.PackagingJobs.FirstOrDefaultAsync(j =>
-                    j.IntuneAppId == app.IntuneAppId && j.Status == PackagingJobStatus.Completed);
+                var job = jobs.FirstOrDefault(j => j.IntuneAppId == app.IntuneAppId && j.Status == PackagingJobStatus.Completed);
                 app.SourceWingetPackageId = job?.UploadedMsiBlobUrl == null ? job?.WingetPackageId : null;
                 app.Version ??= job?.PackageVersion;
                 _dbContext.Apps.Add(app);
