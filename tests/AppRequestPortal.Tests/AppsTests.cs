@@ -69,6 +69,9 @@ public class AppsTests : IClassFixture<PortalFactory>
         var assignments = CloudStandInHost.State.FindApp(CompanyPortal)!["assignments"]!.AsArray();
         Assert.Contains(assignments, a => (string?)a!["id"] == assignmentId && (string?)a["target"]!["groupId"] == groupId);
         Assert.Equal(HttpStatusCode.OK, (await user.GetAsync($"/api/apps/{CompanyPortal}")).StatusCode);
+        await admin.PatchAsJsonAsync($"/api/apps/{CompanyPortal}", new { requiresApproval = true });
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PatchAsJsonAsync($"/api/apps/{CompanyPortal}", new { isVisible = false })).StatusCode);
+        await admin.PatchAsJsonAsync($"/api/apps/{CompanyPortal}", new { requiresApproval = false });
 
         (await admin.PatchAsJsonAsync($"/api/apps/{CompanyPortal}/visibility", new { isVisible = false, deleteDeployment = true }))
             .EnsureSuccessStatusCode();
@@ -139,6 +142,9 @@ public class AppsTests : IClassFixture<PortalFactory>
         Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/api/apps/filters")).StatusCode);
         var devices = await user.GetFromJsonAsync<JsonElement>($"/api/apps/user/{CloudStandInHost.BobId}/devices");
         Assert.Equal(2, devices.GetProperty("devices").GetArrayLength());
+        var dave = await _factory.CreateClient().SignedIn("dave@contoso.test");
+        Assert.Equal(HttpStatusCode.Forbidden, (await dave.GetAsync($"/api/apps/user/{CloudStandInHost.BobId}/devices")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync($"/api/apps/user/{CloudStandInHost.BobId}/devices")).StatusCode);
         Assert.Contains("Productivity", await user.GetStringAsync("/api/apps/categories"));
         var access = await user.GetFromJsonAsync<JsonElement>($"/api/apps/{SevenZip}/check-access");
         Assert.False(access.GetProperty("hasAccess").GetBoolean());

@@ -40,5 +40,18 @@ public class PackageCatalogTests : IClassFixture<PortalFactory>
         var updated = await (await itLead.PutAsJsonAsync($"/api/packages/{id}/deployment-options", options)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(2, updated.GetProperty("deviceRestartBehavior").GetInt32());
         Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/api/packages")).StatusCode);
+
+        // A package the service drops is deactivated, and when it comes back the same row is
+        // active again with its metadata.
+        var app = CloudStandInHost.State.FindApp("m0000000-0000-0000-0000-000000000001")!;
+        var index = CloudStandInHost.State.MobileApps.IndexOf(app);
+        CloudStandInHost.State.MobileApps.Remove(app);
+        var dropped = await (await helpdesk.PostAsync("/api/packages/sync", null)).Content.ReadFromJsonAsync<JsonElement>();
+        CloudStandInHost.State.MobileApps.Insert(index, app);
+        Assert.Equal(1, dropped.GetProperty("deactivatedPackages").GetInt32());
+        var back = await (await helpdesk.PostAsync("/api/packages/sync", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(0, back.GetProperty("newPackages").GetInt32());
+        packages = await helpdesk.GetFromJsonAsync<JsonElement>("/api/packages");
+        Assert.Equal("Tools", packages.EnumerateArray().Single(p => p.GetProperty("id").GetInt32() == id).GetProperty("category").GetString());
     }
 }

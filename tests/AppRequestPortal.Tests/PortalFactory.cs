@@ -18,6 +18,8 @@ public class PortalFactory : WebApplicationFactory<Program>
 
     protected virtual string AdminGroupId => CloudStandInHost.AdminGroupId;
 
+    protected virtual string ApproverGroupId => CloudStandInHost.ApproverGroupId;
+
     protected virtual string LicenseServerUrl => $"{CloudStandInHost.Url}/licensing";
 
     /// <summary>
@@ -68,7 +70,7 @@ public class PortalFactory : WebApplicationFactory<Program>
         builder.UseSetting("AzureAd:RequireHttpsMetadata", "false");
         builder.UseSetting("Graph:BaseUrl", CloudStandInHost.Url);
         builder.UseSetting("AppSettings:AdminGroupId", AdminGroupId);
-        builder.UseSetting("AppSettings:ApproverGroupId", CloudStandInHost.ApproverGroupId);
+        builder.UseSetting("AppSettings:ApproverGroupId", ApproverGroupId);
         builder.UseSetting("EmailSettings:SendAsUserId", CloudStandInHost.AliceId);
         builder.UseSetting("EmailSettings:PortalUrl", "http://portal.test");
         builder.UseSetting("License:ServerUrl", LicenseServerUrl);
@@ -84,11 +86,13 @@ public class PortalFactory : WebApplicationFactory<Program>
 }
 
 /// <summary>
-/// A portal whose settings name no admin group.
+/// A portal whose settings name no admin group and no approver group.
 /// </summary>
 public class NoAdminGroupFactory : PortalFactory
 {
     protected override string AdminGroupId => "";
+
+    protected override string ApproverGroupId => "";
 }
 
 /// <summary>

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using AppRequestPortal.Core.Interfaces;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace AppRequestPortal.Tests;
 
@@ -21,12 +23,23 @@ public class SettingsTests : IClassFixture<PortalFactory>
     }
 
     [Fact]
-    public async Task WithNoAdminGroupConfigured_AnySignedInUserIsAdmin()
+    public async Task WithNoAdminGroupOrAgentKeyConfigured_OnlySettingsAreOpenToAnySignedInUser()
     {
         using var factory = new NoAdminGroupFactory();
         var user = await factory.CreateClient().SignedIn("bob@contoso.test");
 
         Assert.Equal(HttpStatusCode.OK, (await user.GetAsync("/api/settings")).StatusCode);
+        foreach (var adminOnly in new[] { "/api/terms", "/api/reports/summary", "/api/apps/admin", "/api/packaging/jobs", "/api/winget/updates/tracked" })
+        {
+            Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync(adminOnly)).StatusCode);
+        }
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync("/api/requests/any/retry", null)).StatusCode);
+        var msi = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1 }), "file", "x.msi" } };
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync("/api/admin/app-upload/inspect", msi)).StatusCode);
+
+        var anonymous = factory.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PutAsJsonAsync("/api/packaging/jobs/any/status", new { status = "Packaging" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync("/api/packaging/jobs/any/complete", new ByteArrayContent(new byte[] { 1 }))).StatusCode);
     }
 
     [Fact]
@@ -36,9 +49,15 @@ public class SettingsTests : IClassFixture<PortalFactory>
         var settings = await admin.GetFromJsonAsync<Dictionary<string, JsonElement>>("/api/settings");
         settings!["companyName"] = JsonSerializer.SerializeToElement("Contoso");
         settings["maxFeaturedApps"] = JsonSerializer.SerializeToElement(7);
+        settings["gitHubPersonalAccessToken"] = JsonSerializer.SerializeToElement("ghp_secret");
 
         (await admin.PutAsJsonAsync("/api/settings", settings)).EnsureSuccessStatusCode();
         var saved = await admin.GetFromJsonAsync<JsonElement>("/api/settings");
+        // The token is stored but never sent back, and sending back what came keeps it.
+        Assert.DoesNotContain("ghp_secret", saved.GetRawText());
+        (await admin.PutAsJsonAsync("/api/settings", saved)).EnsureSuccessStatusCode();
+        await _factory.InScope(async services =>
+            Assert.Equal("ghp_secret", (await services.GetRequiredService<IPortalSettingsService>().GetSettingsAsync()).GitHubPersonalAccessToken));
 
         Assert.Equal("Contoso", saved.GetProperty("companyName").GetString());
         Assert.Equal(7, saved.GetProperty("maxFeaturedApps").GetInt32());

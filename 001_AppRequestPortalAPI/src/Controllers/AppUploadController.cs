@@ -74,9 +74,10 @@ public class AppUploadController : ControllerBase
             adminGroupId = _configuration["AppSettings:AdminGroupId"];
         }
 
+        // With no admin group set in either place, nobody is an admin.
         if (string.IsNullOrEmpty(adminGroupId))
         {
-            return true;
+            return false;
         }
 
         var userId = GetUserId();

@@ -59,10 +59,10 @@ public class AppsController : ControllerBase
             adminGroupId = _configuration["AppSettings:AdminGroupId"];
         }
 
-        // If no admin group is configured, allow all authenticated users as admins (backward compatibility)
+        // If no admin group is configured, nobody is an admin
         if (string.IsNullOrEmpty(adminGroupId))
         {
-            return true;
+            return false;
         }
 
         var userId = GetUserId();
@@ -704,6 +704,12 @@ public class AppsController : ControllerBase
             // Update visibility if provided
             if (request.IsVisible.HasValue)
             {
+                // As in the visibility endpoint, an app that requires approval can't be hidden
+                // unless this request also turns approval off
+                if (!request.IsVisible.Value && app.IsVisible && app.RequiresApproval && request.RequiresApproval != false)
+                {
+                    return BadRequest(new { message = "Cannot hide an app that requires approval. Please disable approval first." });
+                }
                 app.IsVisible = request.IsVisible.Value;
             }
 
@@ -898,6 +904,19 @@ public class AppsController : ControllerBase
     {
         try
         {
+            // Another user's devices are shown only to those who may request apps on that user's
+            // behalf: admins and members of the request-on-behalf group.
+            var currentUserId = GetUserId();
+            if (userId != currentUserId && !await IsAdminAsync())
+            {
+                var onBehalfGroupId = (await _settingsService.GetSettingsAsync()).RequestOnBehalfGroupId;
+                if (string.IsNullOrEmpty(currentUserId) || string.IsNullOrEmpty(onBehalfGroupId) ||
+                    !await _azureADService.IsUserInGroupAsync(currentUserId, onBehalfGroupId))
+                {
+                    return StatusCode(403, new { message = "You do not have permission to view this user's devices." });
+                }
+            }
+
             var (devices, userName) = await _intuneService.GetUserDevicesWithDetailsAsync(userId);
             return Ok(new { devices, userName });
         }

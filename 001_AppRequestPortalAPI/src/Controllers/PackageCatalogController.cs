@@ -195,10 +195,10 @@ public class PackageCatalogController : ControllerBase
         await _context.SaveChangesAsync(cancellationToken);
 
         var intuneApps = (await _intuneService.GetAllAppsAsync()).ToList();
-        // This is keyed by IntunePackageId. Two active rows with the same ID make
+        // This is keyed by IntunePackageId and holds deactivated rows too, so a package that
+        // comes back is reactivated rather than added again. Two rows with the same ID make
         // ToDictionaryAsync throw.
         var existingPackages = await _context.PackageCatalog
-            .Where(p => p.IsActive)
             .ToDictionaryAsync(p => p.IntunePackageId, cancellationToken);
 
         var seenIds = new HashSet<string>();
@@ -210,6 +210,7 @@ public class PackageCatalogController : ControllerBase
 
             if (existingPackages.TryGetValue(app.Id, out var existing))
             {
+                existing.IsActive = true;
                 existing.DisplayName = app.DisplayName;
                 existing.Manufacturer = app.Publisher;
                 existing.Version = app.Version;
@@ -243,7 +244,7 @@ public class PackageCatalogController : ControllerBase
         // rather than deleted. For example, 10 active rows and a feed with 8 of them plus 3 new
         // gives updated 8, new 3, deactivated 2 and total 11.
         var stalePackages = existingPackages.Values
-            .Where(p => !seenIds.Contains(p.IntunePackageId))
+            .Where(p => p.IsActive && !seenIds.Contains(p.IntunePackageId))
             .ToList();
         foreach (var stale in stalePackages)
         {

@@ -61,8 +61,8 @@ public class PackagingController : ControllerBase
 
         if (string.IsNullOrEmpty(adminGroupId))
         {
-            // No admin group configured, allow all authenticated users
-            return true;
+            // No admin group configured, nobody is an admin
+            return false;
         }
 
         var userId = GetUserId();
@@ -274,18 +274,15 @@ public class PackagingController : ControllerBase
     {
         try
         {
-            // Validate API key for packaging agent authentication
+            // Validate API key for packaging agent authentication; with no key configured, no
+            // caller is the agent
             var configuredApiKey = _configuration["PackagingAgent:ApiKey"];
-            if (!string.IsNullOrEmpty(configuredApiKey))
+            if (string.IsNullOrEmpty(configuredApiKey) || string.IsNullOrEmpty(apiKey) ||
+                !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
+                    System.Text.Encoding.UTF8.GetBytes(apiKey),
+                    System.Text.Encoding.UTF8.GetBytes(configuredApiKey)))
             {
-                // API key is configured, validate it
-                if (string.IsNullOrEmpty(apiKey) ||
-                    !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
-                        System.Text.Encoding.UTF8.GetBytes(apiKey),
-                        System.Text.Encoding.UTF8.GetBytes(configuredApiKey)))
-                {
-                    return Unauthorized(new { message = "Invalid API key" });
-                }
+                return Unauthorized(new { message = "Invalid API key" });
             }
 
             if (!Enum.TryParse<PackagingJobStatus>(request.Status, true, out var status))
@@ -334,18 +331,15 @@ public class PackagingController : ControllerBase
     {
         try
         {
-            // Validate API key for packaging agent authentication
+            // Validate API key for packaging agent authentication; with no key configured, no
+            // caller is the agent
             var configuredApiKey = _configuration["PackagingAgent:ApiKey"];
-            if (!string.IsNullOrEmpty(configuredApiKey))
+            if (string.IsNullOrEmpty(configuredApiKey) || string.IsNullOrEmpty(apiKey) ||
+                !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
+                    System.Text.Encoding.UTF8.GetBytes(apiKey),
+                    System.Text.Encoding.UTF8.GetBytes(configuredApiKey)))
             {
-                // API key is configured, validate it
-                if (string.IsNullOrEmpty(apiKey) ||
-                    !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
-                        System.Text.Encoding.UTF8.GetBytes(apiKey),
-                        System.Text.Encoding.UTF8.GetBytes(configuredApiKey)))
-                {
-                    return Unauthorized(new { message = "Invalid API key" });
-                }
+                return Unauthorized(new { message = "Invalid API key" });
             }
 
             // Check if there's content in the request body
@@ -625,17 +619,14 @@ public class PackagingController : ControllerBase
     {
         try
         {
-            // Validate API key when one is configured
+            // Validate API key; with no key configured, no caller is the agent
             var configuredApiKey = _configuration["PackagingAgent:ApiKey"];
-            if (!string.IsNullOrEmpty(configuredApiKey))
+            if (string.IsNullOrEmpty(configuredApiKey) || string.IsNullOrEmpty(apiKey) ||
+                !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
+                    System.Text.Encoding.UTF8.GetBytes(apiKey),
+                    System.Text.Encoding.UTF8.GetBytes(configuredApiKey)))
             {
-                if (string.IsNullOrEmpty(apiKey) ||
-                    !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
-                        System.Text.Encoding.UTF8.GetBytes(apiKey),
-                        System.Text.Encoding.UTF8.GetBytes(configuredApiKey)))
-                {
-                    return Unauthorized(new { message = "Invalid API key" });
-                }
+                return Unauthorized(new { message = "Invalid API key" });
             }
 
             // Check if there's content in the request body

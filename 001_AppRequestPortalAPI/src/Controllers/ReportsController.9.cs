@@ -23,15 +23,15 @@ namespace AppRequestPortal.API.Controllers
 
             try
             {
-                // Grouping on all three fields means one user whose email or display name changed
-                // appears as separate rows, each with its own count.
+                // Grouping on the user id alone gives one row per user with all of their
+                // requests, even when their email or display name changed between requests.
                 var query = _dbContext.AppRequests
-                    .GroupBy(r => new { r.UserId, r.UserEmail, r.UserDisplayName })
+                    .GroupBy(r => r.UserId)
                     .Select(g => new UserSearchResultDto
                     {
-                        UserId = g.Key.UserId,
-                        Email = g.Key.UserEmail,
-                        DisplayName = g.Key.UserDisplayName,
+                        UserId = g.Key,
+                        Email = g.Max(r => r.UserEmail)!,
+                        DisplayName = g.Max(r => r.UserDisplayName)!,
                         RequestCount = g.Count()
                     });
 

@@ -47,8 +47,9 @@ public partial class ReportsController : ControllerBase
         if (string.IsNullOrEmpty(adminGroupId))
             adminGroupId = _configuration["AppSettings:AdminGroupId"];
         
+        // With no admin group set in either place, nobody is an admin.
         if (string.IsNullOrEmpty(adminGroupId))
-            return true;
+            return false;
 
         var userId = GetUserId();
         if (string.IsNullOrEmpty(userId))
@@ -87,10 +88,11 @@ public partial class ReportsController : ControllerBase
 
             var summary = new InstallStatusSummaryDto
             {
-                PendingInstall = requests.Count(r => r.InstallStatus == "PendingInstall"),
-                Installing = requests.Count(r => r.InstallStatus == "Installing"),
-                Installed = requests.Count(r => r.InstallStatus == "Installed"),
-                InstallFailed = requests.Count(r => r.InstallStatus == "InstallFailed"),
+                // The counts cover every request, not only the newest 100 listed above
+                PendingInstall = await _dbContext.AppRequests.CountAsync(r => r.InstallStatus == InstallStatus.PendingInstall),
+                Installing = await _dbContext.AppRequests.CountAsync(r => r.InstallStatus == InstallStatus.Installing),
+                Installed = await _dbContext.AppRequests.CountAsync(r => r.InstallStatus == InstallStatus.Installed),
+                InstallFailed = await _dbContext.AppRequests.CountAsync(r => r.InstallStatus == InstallStatus.InstallFailed),
                 RecentItems = requests.Take(20).ToList()
             };
 

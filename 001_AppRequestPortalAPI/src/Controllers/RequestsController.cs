@@ -96,10 +96,10 @@ public class RequestsController : ControllerBase
         if (string.IsNullOrEmpty(approverGroupId))
             approverGroupId = _configuration["AppSettings:ApproverGroupId"];
 
-        // If no groups configured, allow admin access (initial setup)
+        // If no groups configured, nobody is an admin or approver
         if (string.IsNullOrEmpty(adminGroupId) && string.IsNullOrEmpty(approverGroupId))
         {
-            return true;
+            return false;
         }
 
         if (!string.IsNullOrEmpty(adminGroupId) &&
@@ -124,7 +124,7 @@ public class RequestsController : ControllerBase
         var settings = await _settingsService.GetSettingsAsync();
 
         // Admins can always request on behalf
-        var adminGroupId = settings.AdminGroupId ?? _configuration["AppSettings:AdminGroupId"];
+        var adminGroupId = string.IsNullOrEmpty(settings.AdminGroupId) ? _configuration["AppSettings:AdminGroupId"] : settings.AdminGroupId;
         if (!string.IsNullOrEmpty(adminGroupId))
         {
             if (await _azureADService.IsUserInGroupAsync(userId, adminGroupId))

@@ -22,6 +22,12 @@ public class SettingsController : ControllerBase
     private readonly ILogger<SettingsController> _logger;
     private readonly AppDbContext _dbContext;
 
+    /// <summary>
+    /// Stands in the responses for a stored GitHub token, which never leaves the server; sent back
+    /// unchanged, it keeps the stored token.
+    /// </summary>
+    private const string StoredTokenMask = "********";
+
     public SettingsController(
         IPortalSettingsService settingsService,
         IAzureADService azureADService,
@@ -171,7 +177,7 @@ public class SettingsController : ControllerBase
                 HeroAppId = settings.HeroAppId,
                 // Winget Repository Settings
                 WingetRepoUrl = settings.WingetRepoUrl,
-                GitHubPersonalAccessToken = settings.GitHubPersonalAccessToken,
+                GitHubPersonalAccessToken = string.IsNullOrEmpty(settings.GitHubPersonalAccessToken) ? settings.GitHubPersonalAccessToken : StoredTokenMask,
                 WingetUpdateCheckEnabled = settings.WingetUpdateCheckEnabled,
                 WingetUpdateCheckIntervalHours = settings.WingetUpdateCheckIntervalHours,
                 WingetUpdateNotificationsEnabled = settings.WingetUpdateNotificationsEnabled,
@@ -280,7 +286,9 @@ public class SettingsController : ControllerBase
                 HeroAppId = request.HeroAppId,
                 // Winget Repository Settings
                 WingetRepoUrl = request.WingetRepoUrl,
-                GitHubPersonalAccessToken = request.GitHubPersonalAccessToken,
+                GitHubPersonalAccessToken = request.GitHubPersonalAccessToken == StoredTokenMask
+                    ? (await _settingsService.GetSettingsAsync()).GitHubPersonalAccessToken
+                    : request.GitHubPersonalAccessToken,
                 WingetUpdateCheckEnabled = request.WingetUpdateCheckEnabled,
                 WingetUpdateCheckIntervalHours = request.WingetUpdateCheckIntervalHours,
                 WingetUpdateNotificationsEnabled = request.WingetUpdateNotificationsEnabled,
@@ -356,7 +364,7 @@ public class SettingsController : ControllerBase
                 HeroAppId = updated.HeroAppId,
                 // Winget Repository Settings
                 WingetRepoUrl = updated.WingetRepoUrl,
-                GitHubPersonalAccessToken = updated.GitHubPersonalAccessToken,
+                GitHubPersonalAccessToken = string.IsNullOrEmpty(updated.GitHubPersonalAccessToken) ? updated.GitHubPersonalAccessToken : StoredTokenMask,
                 WingetUpdateCheckEnabled = updated.WingetUpdateCheckEnabled,
                 WingetUpdateCheckIntervalHours = updated.WingetUpdateCheckIntervalHours,
                 WingetUpdateNotificationsEnabled = updated.WingetUpdateNotificationsEnabled,

@@ -108,11 +108,11 @@ namespace AppRequestPortal.API.Controllers
         private async Task<bool> IsAdminAsync()
         {
             var settings = await _settingsService.GetSettingsAsync();
-            var adminGroupId = settings.AdminGroupId ?? _configuration["AppSettings:AdminGroupId"];
+            var adminGroupId = string.IsNullOrEmpty(settings.AdminGroupId) ? _configuration["AppSettings:AdminGroupId"] : settings.AdminGroupId;
 
             if (string.IsNullOrEmpty(adminGroupId))
             {
-                return true; // No admin group configured, allow access
+                return false; // No admin group configured, nobody is an admin
             }
 
             var userId = GetUserId();

@@ -55,9 +55,9 @@ public class WingetController : ControllerBase
         if (string.IsNullOrEmpty(adminGroupId))
             adminGroupId = _configuration["AppSettings:AdminGroupId"];
 
-        // If no admin group configured, allow all authenticated users (backward compatible)
+        // If no admin group configured, nobody is an admin
         if (string.IsNullOrEmpty(adminGroupId))
-            return true;
+            return false;
 
         var userId = GetUserId();
         if (string.IsNullOrEmpty(userId))
