@@ -161,8 +161,7 @@ public class AzureADService : IAzureADService
 
         try
         {
-            // Only the first page of memberOf is read, so a user in many groups may be reported as
-            // not a member of one on a later page.
+            // memberOf comes in pages; later pages are read until the group is found.
             var memberOf = await _graphClient.Users[userId].MemberOf.GetAsync();
             if (memberOf?.Value == null)
             {
@@ -174,6 +173,11 @@ public class AzureADService : IAzureADService
             // memberOf holds direct memberships only; membership through a nested group is not
             // seen here.
             var isMember = memberOf.Value.Any(g => g.Id == groupId);
+            while (!isMember && memberOf?.OdataNextLink != null)
+            {
+                memberOf = await _graphClient.Users[userId].MemberOf.WithUrl(memberOf.OdataNextLink).GetAsync();
+                isMember = memberOf?.Value?.Any(g => g.Id == groupId) == true;
+            }
             
             // Cache the result for 5 minutes
             _cache.Set(cacheKey, isMember, TimeSpan.FromMinutes(5));
@@ -415,7 +419,7 @@ public class AzureADService : IAzureADService
         {
             // Graph returns the photo bytes as a stream; a user without a photo usually raises an
             // error, handled below.
-            var photoStream = await _graphClient.Users[userId].Photo.Content.GetAsync();
+            using var photoStream = await _graphClient.Users[userId].Photo.Content.GetAsync();
             
             if (photoStream == null)
             {

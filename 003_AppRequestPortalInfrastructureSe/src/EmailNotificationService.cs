@@ -233,9 +233,9 @@ public class EmailNotificationService : INotificationService
             // Send to each approver
             foreach (var approverEmail in approverEmails)
             {
-                // Sends run one at a time in recipient order. A failure leaves the later approvers
-                // unsent, because the exception ends the loop.
-                await SendEmailAsync(approverEmail, subject, htmlBody, actionableCardJson);
+                // Sends run one at a time in recipient order. A failure, which SendEmailAsync has
+                // logged, doesn't keep the later approvers from theirs.
+                try { await SendEmailAsync(approverEmail, subject, htmlBody, actionableCardJson); } catch { }
             }
         }
         catch (Exception ex)
@@ -292,7 +292,7 @@ public class EmailNotificationService : INotificationService
 
             foreach (var approverEmail in approverEmails)
             {
-                await SendEmailAsync(approverEmail, subject, htmlBody);
+                try { await SendEmailAsync(approverEmail, subject, htmlBody); } catch { } // logged there
             }
 
             // Count() walks approverEmails a second time after the loop, so a lazily computed
@@ -354,7 +354,7 @@ public class EmailNotificationService : INotificationService
 
             foreach (var email in recipientEmails)
             {
-                await SendEmailAsync(email, subject, htmlBody);
+                try { await SendEmailAsync(email, subject, htmlBody); } catch { } // logged there
             }
 
             _logger.LogInformation(
@@ -432,7 +432,7 @@ public class EmailNotificationService : INotificationService
 
             foreach (var adminEmail in adminEmails)
             {
-                await SendEmailAsync(adminEmail, subject, htmlBody);
+                try { await SendEmailAsync(adminEmail, subject, htmlBody); } catch { } // logged there
             }
 
             _logger.LogInformation("Sent Winget update notification for {Count} apps to {AdminCount} admins",
@@ -639,9 +639,8 @@ public class EmailNotificationService : INotificationService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to send email to {Email}: {Subject}", toEmail, subject);
-            // Rethrowing hands the failure to the calling notification method, so it is logged
-            // twice, once here and once there. When the caller is looping over recipients, the
-            // first failure stops the loop and the remaining recipients get no message.
+            // Rethrowing hands the failure to the calling notification method. Callers that loop
+            // over recipients catch it per recipient, so the remaining recipients still get theirs.
             throw;
         }
     }

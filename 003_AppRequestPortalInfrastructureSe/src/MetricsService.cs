@@ -189,7 +189,7 @@ public class MetricsService : IMetricsService
                     Message = "App deployment failed",
                     Count = failedRequestsForRate,
                     LastOccurred = await _dbContext.AppRequests
-                        .Where(r => (int)r.Status == 5) // Failed
+                        .Where(r => r.RequestedDate >= since && (int)r.Status == 5) // Failed
                         .OrderByDescending(r => r.RequestedDate)
                         .Select(r => (DateTime?)r.RequestedDate)
                         .FirstOrDefaultAsync()
@@ -294,7 +294,7 @@ public class MetricsService : IMetricsService
         try
         {
             // Simple connectivity check
-            await _dbContext.Database.CanConnectAsync();
+            var connected = await _dbContext.Database.CanConnectAsync();
             // The stopwatch is stopped on both paths so LatencyMs covers only the connection
             // attempt.
             sw.Stop();
@@ -302,8 +302,8 @@ public class MetricsService : IMetricsService
             return new HealthCheck
             {
                 Name = "Database",
-                Status = "Healthy",
-                Message = "Connected successfully",
+                Status = connected ? "Healthy" : "Unhealthy",
+                Message = connected ? "Connected successfully" : "Cannot connect to the database",
                 LatencyMs = sw.ElapsedMilliseconds
             };
         }

@@ -298,6 +298,15 @@ public class UpdateDeploymentService
         // CurrentRingOrder tracks the ring most recently activated, and
         // ProcessRingProgressionAsync moves it forward.
         deployment.CurrentRingOrder = ring1.RingOrder;
+
+        // A single ring has no ring to advance to, so it completes at once
+        if (subsequentRings.Count == 0)
+        {
+            ring1.Status = DeploymentRingStatus.Completed;
+            ring1.CompletedDate = DateTime.UtcNow;
+            deployment.Status = UpdateDeploymentStatus.Completed;
+            deployment.CompletedAt = DateTime.UtcNow;
+        }
         await _dbContext.SaveChangesAsync();
 
         _logger.LogInformation(
@@ -498,6 +507,10 @@ public class UpdateDeploymentService
         // Process immediately
         await ProcessRingProgressionAsync();
 
+        // The health gate may hold the ring back; it then starts on a later run once it passes
+        if (nextRing.Status != DeploymentRingStatus.Active)
+            throw new InvalidOperationException($"Ring {nextRing.RingOrder} was not started: the current ring has not passed its health check.");
+
         _logger.LogInformation("Deployment {DeploymentId} manually advanced to ring {RingOrder}", deploymentId, nextRing.RingOrder);
     }
 
@@ -588,13 +601,13 @@ public class UpdateDeploymentService
             };
 
             var nativeRequest = await _graphClient.RequestAdapter.ConvertToNativeRequestAsync<HttpRequestMessage>(request);
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             if (nativeRequest?.Headers.Authorization != null)
             {
                 httpClient.DefaultRequestHeaders.Authorization = nativeRequest.Headers.Authorization;
             }
 
-            var response = await httpClient.SendAsync(nativeRequest ?? new HttpRequestMessage(HttpMethod.Get, requestUrl));
+            using var response = await httpClient.SendAsync(nativeRequest ?? new HttpRequestMessage(HttpMethod.Get, requestUrl));
             if (!response.IsSuccessStatusCode)
             {
                 _logger.LogWarning("Health check Graph API call failed with status {Status} for deployment {DeploymentId}",
@@ -679,7 +692,11 @@ public class UpdateDeploymentService
                     entraGroupName: ring.RingName,
                     startDate: ring.ActualStartDate!.Value);
 
-                if (!result.Success)
+                if (result.Success)
+                {
+                    ring.IntuneAssignmentId = result.AssignmentId;
+                }
+                else
                 {
                     _logger.LogWarning(
                         "Failed to create {Target} assignment for ringless deployment {DeploymentId}: {Error}",
@@ -740,11 +757,11 @@ public class UpdateDeploymentService
         if (string.IsNullOrEmpty(deployment.UpdateIntuneAppId))
             return;
 
-        // Only groups of Active rings that hold a stored assignment ID are removed. Completed
-        // rings keep their assignments.
+        // Only Active rings' assignments with a stored ID are removed: those of their groups,
+        // and the ring's own for an AllDevices or AllUsers ring. Completed rings keep theirs.
         var assignedGroups = deployment.Rings
             .Where(r => r.Status == DeploymentRingStatus.Active)
-            .SelectMany(r => r.Groups)
+            .SelectMany(r => r.Groups.Append(new UpdateDeploymentRingGroup { EntraGroupName = r.RingName, IntuneAssignmentId = r.IntuneAssignmentId }))
             .Where(g => !string.IsNullOrEmpty(g.IntuneAssignmentId));
 
         foreach (var group in assignedGroups)

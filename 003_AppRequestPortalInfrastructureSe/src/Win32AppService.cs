@@ -971,7 +971,9 @@ public class Win32AppService : IWin32AppService
                         {
                             var allResult = await _intuneService.CreateRingAssignmentAsync(
                                 updateAppId, ring1, null, ring1.RingName, ring1.ActualStartDate.Value);
-                            if (!allResult.Success)
+                            if (allResult.Success)
+                                ring1.IntuneAssignmentId = allResult.AssignmentId;
+                            else
                                 _logger.LogWarning("Ring 1: failed to create {Target} assignment: {Error}",
                                     ring1.TargetType, allResult.ErrorMessage);
                         }
@@ -1693,13 +1695,20 @@ public class Win32AppService : IWin32AppService
     }
 
     /// <summary>
+    /// Prepare text for a PowerShell single-quoted string: every character PowerShell takes as a
+    /// single quote (the ASCII one and the typographic ones) is doubled.
+    /// </summary>
+    internal static string EscapeForSingleQuotedString(string value)
+        => System.Text.RegularExpressions.Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0");
+
+    /// <summary>
     /// Generate a registry-based detection script.
     /// Optionally accepts minVersion (major.minor.patch) with build agnostic matching.
     /// </summary>
     private static string GenerateRegistryDetectionScript(string displayName, string? publisher = null, string? minVersion = null)
     {
-        var escapedName = displayName.Replace("'", "''");
-        var escapedPublisher = publisher?.Replace("'", "''") ?? "";
+        var escapedName = EscapeForSingleQuotedString(displayName);
+        var escapedPublisher = publisher == null ? "" : EscapeForSingleQuotedString(publisher);
 
         // Build filter conditions
         var conditions = new List<string>
@@ -1719,7 +1728,7 @@ public class Win32AppService : IWin32AppService
             // Build agnostic: 1.2.3 matches 1.2.3, 1.2.3.0, 1.2.3.1234, 1.2.3.5678
             versionCheck = $@"
 # Minimum version required (update this value for version bumps)
-[version]$minRequired = '{minVersion.Replace("'", "''")}'
+[version]$minRequired = '{EscapeForSingleQuotedString(minVersion)}'
 ";
             conditions.Add("$versionMatch");
         }
@@ -1797,7 +1806,7 @@ else {{
         var bestEntry = entries.FirstOrDefault(e => !string.IsNullOrEmpty(e.ProductCode));
         if (bestEntry != null)
         {
-            var productCode = bestEntry.ProductCode?.Replace("'", "''");
+            var productCode = EscapeForSingleQuotedString(bestEntry.ProductCode!);
             var displayName = bestEntry.DisplayName ?? fallbackDisplayName;
 
             // If we have a version requirement, add version check
@@ -1809,7 +1818,7 @@ else {{
                 versionLabel = primaryVersion;
                 versionCheck = $@"
 # Minimum version required
-$MinVersion = '{primaryVersion.Replace("'", "''")}'
+$MinVersion = '{EscapeForSingleQuotedString(primaryVersion)}'
 ";
                 versionMatchClause = @"
         # Version check
@@ -1859,7 +1868,7 @@ $regpath = @(
 )
 
 $Software = Get-ItemProperty $regpath -ErrorAction SilentlyContinue | Where-Object {{
-    $_.DisplayName -like '*{displayName.Replace("'", "''")}*'
+    $_.DisplayName -like '*{EscapeForSingleQuotedString(displayName)}*'
 }}
 
 if ($Software) {{
@@ -1964,7 +1973,8 @@ exit 1
                 {
                     win32LobApp["largeIcon"] = new Dictionary<string, object>
                     {
-                        ["type"] = "image/png",
+                        // A fetched icon may be a JPEG; its base64 starts with "/9j/"
+                        ["type"] = job.IconBase64.StartsWith("/9j/") ? "image/jpeg" : "image/png",
                         ["value"] = job.IconBase64
                     };
                 }
@@ -1983,7 +1993,7 @@ exit 1
         var bestEntry = entries?.FirstOrDefault(e => !string.IsNullOrEmpty(e.ProductCode));
         var fallbackEntry = entries?.FirstOrDefault(e => !string.IsNullOrEmpty(e.DisplayName));
         var displayName = fallbackEntry?.DisplayName ?? fallbackDisplayName;
-        var escapedName = displayName.Replace("'", "''");
+        var escapedName = EscapeForSingleQuotedString(displayName);
 
         var productCode = bestEntry?.ProductCode;
         var productCodeCheck = "";
@@ -1991,9 +2001,10 @@ exit 1
         {
             productCodeCheck = $@"
 # Check by ProductCode (MSI GUID) first -- most reliable
+$ProductCode = '{EscapeForSingleQuotedString(productCode)}'
 $regPaths = @(
-    ""HKLM:\Software\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}"",
-    ""HKLM:\Software\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}""
+    ""HKLM:\Software\Microsoft\Windows\CurrentVersion\Uninstall\$ProductCode"",
+    ""HKLM:\Software\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\$ProductCode""
 )
 foreach ($path in $regPaths) {{
     if (Test-Path $path) {{

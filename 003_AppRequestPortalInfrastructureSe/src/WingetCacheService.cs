@@ -365,10 +365,9 @@ public class WingetCacheService
     /// </summary>
     public async Task<int> CleanExpiredEntriesAsync()
     {
-        // The cutoff is thirty days before now, and ExpiresAt is already set thirty days ahead on
-        // every write, so an entry is only deleted about sixty days after its last write. Written
-        // on day 0, it expires on day 30 and is removed on a run after day 60.
-        var expiredDate = DateTime.UtcNow.AddDays(-30);
+        // ExpiresAt is set thirty days ahead on every write, so an entry written on day 0 expires
+        // on day 30 and is removed on the first run after that.
+        var expiredDate = DateTime.UtcNow;
         
         var expired = await _dbContext.WingetPackageCache
             .Where(p => p.ExpiresAt < expiredDate)

@@ -72,6 +72,8 @@ public class WingetIndexService : IWingetIndexService
         {
             DataSource = dbPath,
             Mode = SqliteOpenMode.ReadOnly,
+            // No pooled connection keeps the file open after a lookup, so a refresh can replace it
+            Pooling = false,
         }.ToString();
 
         try
@@ -127,6 +129,11 @@ public class WingetIndexService : IWingetIndexService
         // The freshness check is repeated inside the lock. A caller that waited while another
         // caller refreshed then reuses the new files instead of downloading again.
         await _refreshLock.WaitAsync(cancellationToken);
+        // The cache folder is shared by every instance and process on the machine, so each
+        // refresh writes files of its own and then moves them into place: a reader or another
+        // refresh never sees a partly written file.
+        var newMsixPath = Path.Combine(_cacheDir, $"{Guid.NewGuid():N}.msix");
+        var newDbPath = Path.Combine(_cacheDir, $"{Guid.NewGuid():N}.db");
         try
         {
             if (IsCacheFresh(msixPath, dbPath))
@@ -136,15 +143,14 @@ public class WingetIndexService : IWingetIndexService
 
             _logger.LogInformation("Downloading WinGet community index from {Url}", IndexUrl);
 
-            // The download overwrites the previous MSIX in place. If it fails, the catch returns
-            // null, and the partly written file can still be picked up by a later freshness check.
+            // If the download fails, the catch returns null and the previous files stay as they were.
             await using (var response = await _httpClient.GetStreamAsync(IndexUrl, cancellationToken))
-            await using (var msix = File.Create(msixPath))
+            await using (var msix = File.Create(newMsixPath))
             {
                 await response.CopyToAsync(msix, cancellationToken);
             }
 
-            using (var archive = ZipFile.OpenRead(msixPath))
+            using (var archive = ZipFile.OpenRead(newMsixPath))
             {
                 var entry = archive.GetEntry(IndexDbEntryName);
                 if (entry is null)
@@ -153,15 +159,14 @@ public class WingetIndexService : IWingetIndexService
                     return null;
                 }
 
-                // ExtractToFile without overwrite throws if the file exists, so the old index.db
-                // is deleted first.
-                if (File.Exists(dbPath))
-                {
-                    File.Delete(dbPath);
-                }
-
-                entry.ExtractToFile(dbPath);
+                entry.ExtractToFile(newDbPath);
             }
+
+            // Extraction stamps the archive entry's own time; freshness is read from the file's
+            // write time after a restart, so it is set to the time of this refresh.
+            File.SetLastWriteTimeUtc(newDbPath, DateTime.UtcNow);
+            File.Move(newMsixPath, msixPath, overwrite: true);
+            File.Move(newDbPath, dbPath, overwrite: true);
 
             // The timestamp is set and the invalidation flag cleared only after extraction
             // succeeds. A failed refresh leaves the cache marked stale.
@@ -170,13 +175,16 @@ public class WingetIndexService : IWingetIndexService
             _logger.LogInformation("WinGet community index refreshed (cached at {CachedAt:O})", _cachedAt);
             return dbPath;
         }
-        catch (Exception ex)
+        // A cancelled refresh passes the cancellation on to the caller.
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.LogError(ex, "Failed to refresh WinGet community index");
             return null;
         }
         finally
         {
+            File.Delete(newMsixPath);
+            File.Delete(newDbPath);
             _refreshLock.Release();
         }
     }

@@ -124,9 +124,9 @@ public static class StandIn
                 ? Results.Ok(User(manager))
                 : NotFound("Resource 'manager' does not exist"));
 
-        graph.MapGet("/users/{id}/memberOf", (string id) =>
+        graph.MapGet("/users/{id}/memberOf", (string id, HttpRequest request) =>
             state.FindUser(id) is { } user
-                ? Collection(state.Groups.Where(g => Members(g).Contains((string)user["id"]!)).Select(Group))
+                ? Page(state.Groups.Where(g => Members(g).Contains((string)user["id"]!)).Select(Group), request, 100)
                 : NotFound($"User '{id}' does not exist"));
 
         graph.MapGet("/users/{id}/photo/$value", () => NotFound("The photo wasn't found"));
@@ -139,6 +139,10 @@ public static class StandIn
             }
 
             var message = body["message"]!;
+            if (message["toRecipients"]!.AsArray().Any(r => !((string?)r!["emailAddress"]!["address"] ?? "").Contains('@')))
+            {
+                return Results.BadRequest(Error("ErrorInvalidRecipients", "At least one recipient isn't valid."));
+            }
             foreach (var recipient in message["toRecipients"]!.AsArray())
             {
                 state.Mails.Add(new JsonObject
@@ -511,6 +515,22 @@ public static class StandIn
         var top = int.TryParse(request?.Query["$top"], out var t) ? t : all.Count;
         var value = new JsonArray(all.Take(top).Select(i => (JsonNode)i.DeepClone()).ToArray());
         return Results.Ok(new JsonObject { ["@odata.count"] = all.Count, ["value"] = value });
+    }
+
+    /// <summary>
+    /// One page of a collection that Graph pages by itself: pageSize items from $skiptoken on,
+    /// with @odata.nextLink to the next page while there is one.
+    /// </summary>
+    private static IResult Page(IEnumerable<JsonObject> items, HttpRequest request, int pageSize)
+    {
+        var all = items.ToList();
+        var skip = int.TryParse(request.Query["$skiptoken"], out var s) ? s : 0;
+        var page = new JsonObject { ["value"] = new JsonArray(all.Skip(skip).Take(pageSize).Select(i => (JsonNode)i.DeepClone()).ToArray()) };
+        if (skip + pageSize < all.Count)
+        {
+            page["@odata.nextLink"] = $"{request.Scheme}://{request.Host}{request.Path}?$skiptoken={skip + pageSize}";
+        }
+        return Results.Ok(page);
     }
 
     private static JsonObject User(JsonObject user)

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using AppRequestPortal.Core.Models;
 using AppRequestPortal.Infrastructure.Data;
 using Microsoft.Extensions.DependencyInjection;
@@ -144,6 +145,15 @@ public class AppsTests : IClassFixture<PortalFactory>
         Assert.Equal(2, devices.GetProperty("devices").GetArrayLength());
         var dave = await _factory.CreateClient().SignedIn("dave@contoso.test");
         Assert.Equal(HttpStatusCode.Forbidden, (await dave.GetAsync($"/api/apps/user/{CloudStandInHost.BobId}/devices")).StatusCode);
+        // Dave joins the on-behalf group, which lands on the second page of his memberships.
+        var daveGroups = Enumerable.Range(0, 101)
+            .Select(i => new JsonObject { ["id"] = $"g-dave-{i}", ["displayName"] = $"Dave {i}", ["members"] = new JsonArray("a0000000-0000-0000-0000-000000000004") }).ToList();
+        CloudStandInHost.State.Groups.AddRange(daveGroups);
+        var settings = await admin.GetFromJsonAsync<Dictionary<string, JsonElement>>("/api/settings");
+        settings!["requestOnBehalfGroupId"] = JsonSerializer.SerializeToElement("g-dave-100");
+        (await admin.PutAsJsonAsync("/api/settings", settings)).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.OK, (await dave.GetAsync($"/api/apps/user/{CloudStandInHost.BobId}/devices")).StatusCode);
+        CloudStandInHost.State.Groups.RemoveAll(daveGroups.Contains);
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync($"/api/apps/user/{CloudStandInHost.BobId}/devices")).StatusCode);
         Assert.Contains("Productivity", await user.GetStringAsync("/api/apps/categories"));
         var access = await user.GetFromJsonAsync<JsonElement>($"/api/apps/{SevenZip}/check-access");

@@ -72,7 +72,7 @@ public class PackagingTests : IClassFixture<StorageFactory>
     public async Task AgentCompletesAQueuedJob_IntoAWin32AppWithCommittedContent()
     {
         var admin = await _factory.CreateClient().SignedIn("alice@contoso.test");
-        var jobId = await CreateJob(admin);
+        var jobId = await CreateJob(admin, name: "Git\u2019s Bash");
 
         var queue = new QueueClient("UseDevelopmentStorage=true", _factory.QueueName);
         var message = (await queue.PeekMessagesAsync(32)).Value
@@ -96,6 +96,9 @@ public class PackagingTests : IClassFixture<StorageFactory>
         Assert.Equal("1", (string?)app["committedContentVersion"]);
         Assert.True((bool)app["contentVersions"]![0]!["files"]![0]!["isCommitted"]!);
         Assert.Equal("\"Git-2.47.1-64-bit.exe\" /S /silent", (string?)app["installCommandLine"]);
+        // The typographic apostrophe closes a PowerShell string too, so it is doubled like ' is.
+        var detection = Encoding.UTF8.GetString(Convert.FromBase64String((string)app["detectionRules"]![0]!["scriptContent"]!));
+        Assert.Contains("-like '*Git\u2019\u2019s Bash*'", detection);
         Assert.Contains(CloudStandInHost.State.Mails, m => (string?)m["to"] == "alice@contoso.test" && ((string?)m["subject"])!.Contains("App Published"));
     }
 

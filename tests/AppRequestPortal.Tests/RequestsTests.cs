@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using AppRequestPortal.Core.Interfaces;
 using AppRequestPortal.Core.Models;
 using AppRequestPortal.Infrastructure.Data;
@@ -110,7 +111,16 @@ public class RequestsTests : IClassFixture<PortalFactory>
         var bob = await _factory.CreateClient().SignedIn("bob@contoso.test");
         var carol = await _factory.CreateClient().SignedIn("carol@contoso.test");
 
+        // An approver whose address the mail service refuses keeps no other approver from theirs.
+        var eve = new JsonObject { ["id"] = "a-eve", ["displayName"] = "Eve", ["mail"] = "eve", ["roles"] = new JsonArray() };
+        var approvers = CloudStandInHost.State.FindGroup(CloudStandInHost.ApproverGroupId)!["members"]!.AsArray();
+        CloudStandInHost.State.Users.Add(eve);
+        approvers.Insert(0, "a-eve");
+        var mailsBefore = CloudStandInHost.State.Mails.Count;
         var id = (await Request(bob, appId)).GetProperty("id").GetString()!;
+        approvers.RemoveAt(0);
+        CloudStandInHost.State.Users.Remove(eve);
+        Assert.Contains(CloudStandInHost.State.Mails.Skip(mailsBefore), m => (string?)m["to"] == "carol@contoso.test" && ((string?)m["subject"])!.Contains("Approval Required"));
         Assert.Equal(HttpStatusCode.BadRequest, (await bob.PostAsJsonAsync("/api/requests", new { appId })).StatusCode);
         var token = (await Stored(id)).ActionToken;
         (await carol.PostAsJsonAsync($"/api/actions/reject/{id}?token={token}", new { reason = "Not needed" })).EnsureSuccessStatusCode();

@@ -139,6 +139,41 @@ public class UpdatesTests : IClassFixture<StorageFactory>
         });
     }
 
+    [Fact]
+    public async Task PackagedDeployment_CompletesASingleRing_HoldsAnEarlyAdvance_AndCancelRemovesAnAllDevicesAssignment()
+    {
+        foreach (var id in new[] { "update-single", "update-staged" })
+        {
+            CloudStandInHost.State.MobileApps.Add(new JsonObject { ["@odata.type"] = "#microsoft.graph.win32LobApp", ["id"] = id });
+        }
+        static UpdateDeploymentRing AllDevices() => new() { RingOrder = 1, RingName = "All Devices", TargetType = "AllDevices", Status = DeploymentRingStatus.Waiting };
+        var single = new UpdateDeployment { AppId = "app-single", ToVersion = "2.0", Status = UpdateDeploymentStatus.Packaging, Rings = { AllDevices() } };
+        var staged = new UpdateDeployment
+        {
+            AppId = "app-staged", ToVersion = "2.0", Status = UpdateDeploymentStatus.Packaging,
+            Rings = { AllDevices(), new UpdateDeploymentRing { RingOrder = 2, RingName = "Broad", DelayDays = 2, Status = DeploymentRingStatus.Waiting } }
+        };
+
+        await _factory.InScope(async services =>
+        {
+            var db = services.GetRequiredService<AppDbContext>();
+            db.Apps.AddRange(new App { Id = "app-single", DisplayName = "Single" }, new App { Id = "app-staged", DisplayName = "Staged" });
+            db.UpdateDeployments.AddRange(single, staged);
+            await db.SaveChangesAsync();
+            var rollout = services.GetRequiredService<UpdateDeploymentService>();
+
+            await rollout.OnPackagingCompleteAsync(single.Id, "update-single");
+            Assert.Equal(UpdateDeploymentStatus.Completed, single.Status);
+
+            await rollout.OnPackagingCompleteAsync(staged.Id, "update-staged");
+            Assert.Single(CloudStandInHost.State.FindApp("update-staged")!["assignments"]!.AsArray());
+            // Ring 1 is still in its evaluation period, so the advance can't start ring 2.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => rollout.AdvanceAsync(staged.Id));
+            await rollout.CancelAsync(staged.Id);
+            Assert.Empty(CloudStandInHost.State.FindApp("update-staged")!["assignments"]!.AsArray());
+        });
+    }
+
     [Theory]
     [InlineData("evaluating", 0, 0)]
     [InlineData("failing", 1, 3)]

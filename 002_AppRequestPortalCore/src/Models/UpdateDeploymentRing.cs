@@ -13,6 +13,10 @@ public class UpdateDeploymentRing : RingSettings
     public DateTime? ScheduledStartDate { get; set; }
     public DateTime? ActualStartDate { get; set; }
     public DateTime? CompletedDate { get; set; }
+    /// <summary>
+    /// The assignment of an AllDevices or AllUsers ring, which has no groups to hold it.
+    /// </summary>
+    public string? IntuneAssignmentId { get; set; }
 
     // Navigation properties
     public UpdateDeployment Deployment { get; set; } = null!;
