@@ -75,6 +75,20 @@ public class PackagingController : ControllerBase
     }
 
     /// <summary>
+    /// Whether the caller sent the packaging agent's API key. With no key configured, no caller is
+    /// the agent.
+    /// </summary>
+    private bool IsPackagingAgent(string? apiKey)
+    {
+        var configuredApiKey = _configuration["PackagingAgent:ApiKey"];
+        return !string.IsNullOrEmpty(apiKey) &&
+               !string.IsNullOrEmpty(configuredApiKey) &&
+               System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
+                   System.Text.Encoding.UTF8.GetBytes(apiKey),
+                   System.Text.Encoding.UTF8.GetBytes(configuredApiKey));
+    }
+
+    /// <summary>
     /// Create a new packaging job to package a winget application as Win32
     /// </summary>
     [HttpPost("jobs")]
@@ -213,12 +227,7 @@ public class PackagingController : ControllerBase
         try
         {
             // For packaging agent: accept API key authentication (bypasses admin check)
-            var configuredApiKey = _configuration["PackagingAgent:ApiKey"];
-            var isPackagingAgent = !string.IsNullOrEmpty(apiKey) &&
-                                    !string.IsNullOrEmpty(configuredApiKey) &&
-                                    System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
-                                        System.Text.Encoding.UTF8.GetBytes(apiKey),
-                                        System.Text.Encoding.UTF8.GetBytes(configuredApiKey));
+            var isPackagingAgent = IsPackagingAgent(apiKey);
 
             // For portal users: require admin access
             if (!isPackagingAgent && !await IsAdminAsync())
@@ -274,13 +283,8 @@ public class PackagingController : ControllerBase
     {
         try
         {
-            // Validate API key for packaging agent authentication; with no key configured, no
-            // caller is the agent
-            var configuredApiKey = _configuration["PackagingAgent:ApiKey"];
-            if (string.IsNullOrEmpty(configuredApiKey) || string.IsNullOrEmpty(apiKey) ||
-                !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
-                    System.Text.Encoding.UTF8.GetBytes(apiKey),
-                    System.Text.Encoding.UTF8.GetBytes(configuredApiKey)))
+            // Validate API key for packaging agent authentication
+            if (!IsPackagingAgent(apiKey))
             {
                 return Unauthorized(new { message = "Invalid API key" });
             }
@@ -331,13 +335,8 @@ public class PackagingController : ControllerBase
     {
         try
         {
-            // Validate API key for packaging agent authentication; with no key configured, no
-            // caller is the agent
-            var configuredApiKey = _configuration["PackagingAgent:ApiKey"];
-            if (string.IsNullOrEmpty(configuredApiKey) || string.IsNullOrEmpty(apiKey) ||
-                !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
-                    System.Text.Encoding.UTF8.GetBytes(apiKey),
-                    System.Text.Encoding.UTF8.GetBytes(configuredApiKey)))
+            // Validate API key for packaging agent authentication
+            if (!IsPackagingAgent(apiKey))
             {
                 return Unauthorized(new { message = "Invalid API key" });
             }
@@ -619,12 +618,8 @@ public class PackagingController : ControllerBase
     {
         try
         {
-            // Validate API key; with no key configured, no caller is the agent
-            var configuredApiKey = _configuration["PackagingAgent:ApiKey"];
-            if (string.IsNullOrEmpty(configuredApiKey) || string.IsNullOrEmpty(apiKey) ||
-                !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
-                    System.Text.Encoding.UTF8.GetBytes(apiKey),
-                    System.Text.Encoding.UTF8.GetBytes(configuredApiKey)))
+            // Validate API key
+            if (!IsPackagingAgent(apiKey))
             {
                 return Unauthorized(new { message = "Invalid API key" });
             }
