@@ -52,7 +52,8 @@ public class PortalSettingsService : IPortalSettingsService
         var settings = await _dbContext.PortalSettings.FirstOrDefaultAsync(s => s.Id == 1);
 
         // No row yet means first use: defaults are seeded from configuration and saved before
-        // caching. Two concurrent first calls can both reach here, and both try to insert Id 1.
+        // caching. Two concurrent first calls can both reach here; the one whose insert of Id 1
+        // fails reads the row the other saved.
         if (settings == null)
         {
             // Create default settings from configuration (first-time migration)
@@ -60,8 +61,16 @@ public class PortalSettingsService : IPortalSettingsService
             // The seeded row is saved at once, so later reads find it and configuration is no
             // longer consulted.
             _dbContext.PortalSettings.Add(settings);
-            await _dbContext.SaveChangesAsync();
-            _logger.LogInformation("Created default portal settings from configuration");
+            try
+            {
+                await _dbContext.SaveChangesAsync();
+                _logger.LogInformation("Created default portal settings from configuration");
+            }
+            catch (DbUpdateException)
+            {
+                _dbContext.Entry(settings).State = EntityState.Detached;
+                settings = await _dbContext.PortalSettings.FirstAsync(s => s.Id == 1);
+            }
         }
 
         // Cache for future requests

@@ -22,6 +22,7 @@ public class WingetCacheStreamingService : BackgroundService
     private const int BATCH_SIZE = 100;             // Process 100 packages per batch
     private const int DELAY_BETWEEN_BATCHES_MINUTES = 10; // Wait 10 min between batches = 6/hour
     private const int STARTUP_DELAY_MINUTES = 5;    // Wait 5 min after startup before syncing
+    private readonly SemaphoreSlim _syncLock = new(1, 1);
     private bool _isStreaming = false;
     private int _totalPackages = 0;
     private int _processedPackages = 0;
@@ -121,8 +122,15 @@ public class WingetCacheStreamingService : BackgroundService
         githubService.SetRepository(settings.WingetRepoUrl);
         githubService.SetAuthToken(settings.GitHubPersonalAccessToken);
 
-        // The flag is set before the cache is read and is cleared in the finally block. An early
-        // return or an exception therefore never leaves it stuck at true.
+        // Only one sync runs at a time: a manual trigger or daily refresh that finds another run
+        // holding the lock returns at once. The flag is set before the cache is read and is
+        // cleared, with the lock released, in the finally block. An early return or an exception
+        // therefore never leaves either held.
+        if (!_syncLock.Wait(0))
+        {
+            _logger.LogWarning("Sync already in progress. Skipping this run.");
+            return;
+        }
         _isStreaming = true;
         
         try
@@ -193,6 +201,7 @@ public class WingetCacheStreamingService : BackgroundService
         finally
         {
             _isStreaming = false;
+            _syncLock.Release();
         }
     }
 
@@ -266,8 +275,8 @@ public class WingetCacheStreamingService : BackgroundService
     /// </summary>
     public async Task TriggerManualSyncAsync()
     {
-        // This check and the flag being set inside the sync are separate steps with nothing
-        // locking them together. Two triggers that arrive close together can both get past it.
+        // Two triggers that arrive close together can both get past this check; the lock inside
+        // the sync then lets only one of them run.
         if (_isStreaming)
         {
             _logger.LogWarning("Sync already in progress. Ignoring manual trigger.");
