@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 dotnet build stubs/CloudStandIn/CloudStandIn.csproj -v q -nologo
-dotnet build 001_AppRequestPortalAPI/AppRequestPortal.API.csproj -v q -nologo
+dotnet build AppRequestPortal.API/AppRequestPortal.API.csproj -v q -nologo
 
 command -v msiinfo >/dev/null || { apt-get update -qq && apt-get install -y -qq msitools >/dev/null; }
 azurite=$(bash tools/azurite.sh)
@@ -17,4 +17,4 @@ trap 'kill $standin $azurite 2>/dev/null || true' EXIT
 export ASPNETCORE_ENVIRONMENT=Local
 export IDENTITY_ENDPOINT=http://127.0.0.1:5099/msi/token
 export IDENTITY_HEADER=stand-in-identity
-dotnet run --no-build --project 001_AppRequestPortalAPI/AppRequestPortal.API.csproj --urls http://127.0.0.1:5080
+dotnet run --no-build --project AppRequestPortal.API/AppRequestPortal.API.csproj --urls http://127.0.0.1:5080

@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using AppRequestPortal.Core.Models;
 using AppRequestPortal.Infrastructure;
-using Systemi = System;
 
 namespace AppRequestPortal.API.Controllers;
 
@@ -107,7 +106,7 @@ public partial class ReportsController : ControllerBase
                 InstallStatusDistribution = installStatusDistribution
             });
         }
-        catch (Systemi.Exception ex)
+        catch (Exception ex)
         {
             // The exception goes only to the log; the client receives a fixed message without
             // details.
