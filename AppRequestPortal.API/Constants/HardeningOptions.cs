@@ -6,7 +6,7 @@ namespace AppRequestPortal.API.Constants;
 public static class HardeningOptions
 {
     /// <summary>
-    /// The largest package icon accepted, in bytes after base64 decoding.
+    /// The largest package or app icon accepted, in bytes after base64 decoding.
     /// </summary>
     public const int MaxPackageIconUploadBytes = 1024 * 1024;
 }

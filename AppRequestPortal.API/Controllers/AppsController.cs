@@ -1,3 +1,4 @@
+using AppRequestPortal.API.Constants;
 using AppRequestPortal.API.DTOs;
 using AppRequestPortal.Core.Interfaces;
 using AppRequestPortal.Core.Models;
@@ -1005,7 +1006,7 @@ public class AppsController : ControllerBase
             try
             {
                 var bytes = Convert.FromBase64String(request.IconBase64);
-                if (bytes.Length > 1048576)
+                if (bytes.Length > HardeningOptions.MaxPackageIconUploadBytes)
                 {
                     return BadRequest(new { message = "Icon file is too large. Maximum size is 1MB." });
                 }

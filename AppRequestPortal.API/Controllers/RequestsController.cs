@@ -63,8 +63,7 @@ public class RequestsController : ControllerBase
             ?? User.FindFirstValue(ClaimTypes.Email)
             ?? User.FindFirstValue("email")
             ?? User.FindFirstValue(ClaimTypes.Upn)
-            ?? User.FindFirstValue("upn")
-            ?? User.FindFirstValue(ClaimTypes.Upn);
+            ?? User.FindFirstValue("upn");
     }
 
     private string? GetUserName()
