@@ -45,7 +45,7 @@ public class WingetController : ControllerBase
 
     /// <summary>
     /// Checks if the current user is an admin via group membership.
-    /// Returns true if no admin group is configured (allows all authenticated users for backward compatibility).
+    /// Returns false if no admin group is configured.
     /// </summary>
     private async Task<bool> IsAdminAsync()
     {
