@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using AppRequestPortal.Core.Interfaces;
+using AppRequestPortal.Core.Models;
 using AppRequestPortal.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -99,22 +100,22 @@ public class MetricsService : IMetricsService
             .CountAsync();
 
         var completedRequests = await _dbContext.AppRequests
-            .Where(r => r.RequestedDate >= since && ((int)r.Status == 4 || (int)r.Status == 1))
+            .Where(r => r.RequestedDate >= since && (r.Status == RequestStatus.Completed || r.Status == RequestStatus.Approved))
             .CountAsync();
 
         var pendingRequests = await _dbContext.AppRequests
-            .Where(r => r.RequestedDate >= since && ((int)r.Status == 0 || (int)r.Status == 3))
+            .Where(r => r.RequestedDate >= since && (r.Status == RequestStatus.Pending || r.Status == RequestStatus.Processing))
             .CountAsync();
 
         var failedRequests = await _dbContext.AppRequests
-            .Where(r => r.RequestedDate >= since && (int)r.Status == 5)
+            .Where(r => r.RequestedDate >= since && r.Status == RequestStatus.Failed)
             .CountAsync();
 
         // Whatever is not pending counts as processed, including failed and any other status. That
         // makes this the divisor for the success rate.
         var processedRequests = totalRequests - pendingRequests;
 
-        // The failed status (5) is neither pending nor completed, so failed requests lower this
+        // The failed status is neither pending nor completed, so failed requests lower this
         // rate. For example, 10 requests with 2 pending and 6 completed give 6 / 8 = 75.0. With no
         // processed requests the rate reports 100, not 0.
         var successRate = processedRequests > 0 
@@ -163,7 +164,7 @@ public class MetricsService : IMetricsService
             .Where(r => r.RequestedDate >= since)
             .CountAsync();
         var failedRequestsForRate = await _dbContext.AppRequests
-            .Where(r => r.RequestedDate >= since && (int)r.Status == 5)
+            .Where(r => r.RequestedDate >= since && r.Status == RequestStatus.Failed)
             .CountAsync();
         // Unlike the success rate, the divisor here is every request in the window, pending ones
         // included, and an empty window gives 0. For example, 3 failed out of 40 gives 7.5.
@@ -171,7 +172,7 @@ public class MetricsService : IMetricsService
 
         // Get error trend by day
         var trendDays = await _dbContext.AppRequests
-            .Where(r => r.RequestedDate >= since && (int)r.Status == 5)
+            .Where(r => r.RequestedDate >= since && r.Status == RequestStatus.Failed)
             .GroupBy(r => r.RequestedDate.Date)
             .Select(g => new { Date = g.Key, Count = g.Count() })
             .OrderBy(x => x.Date)
@@ -189,7 +190,7 @@ public class MetricsService : IMetricsService
                     Message = "App deployment failed",
                     Count = failedRequestsForRate,
                     LastOccurred = await _dbContext.AppRequests
-                        .Where(r => r.RequestedDate >= since && (int)r.Status == 5) // Failed
+                        .Where(r => r.RequestedDate >= since && r.Status == RequestStatus.Failed)
                         .OrderByDescending(r => r.RequestedDate)
                         .Select(r => (DateTime?)r.RequestedDate)
                         .FirstOrDefaultAsync()

@@ -193,8 +193,7 @@ public class PsadtService
                     var name = asset.GetProperty("name").GetString();
                     if (name != null && name.Equals(PsadtTemplateAssetName, StringComparison.OrdinalIgnoreCase))
                     {
-                        var url = asset.GetProperty("browser_download_url").GetString();
-                        return url;
+                        return asset.GetProperty("browser_download_url").GetString();
                     }
                 }
 
